@@ -15,7 +15,7 @@ namespace Perimetro.Gameplay
         /// zero, when the object is hidden again.
         /// </summary>
         private sealed class Shard { public Transform t; public Vector2 vel; public float life, maxLife, spin, length; public bool alive; }
-        private sealed class Floater { public Transform t; public TextMesh tm; public MeshRenderer mr; public float life, maxLife, rise; public Color color; public float size; public bool alive; }
+        private sealed class Floater { public Transform t; public TextMesh tm; public MeshRenderer mr; public float life, maxLife, rise; public Color color; public float size; public bool alive, scaled; }
 
         public static Fx Instance { get; private set; }
 
@@ -166,13 +166,14 @@ namespace Perimetro.Gameplay
             return new Floater { t = go.transform, tm = tm, mr = mr };
         }
 
-        public static void Float(Vector2 pos, string text, Color color, bool big = false)
+        /// <summary>scaledDuration: the floater ages on game time instead of real time.</summary>
+        public static void Float(Vector2 pos, string text, Color color, bool big = false, bool scaledDuration = false)
         {
             if (Instance == null) return;
-            Instance.DoFloat(pos, text, color, big);
+            Instance.DoFloat(pos, text, color, big, scaledDuration);
         }
 
-        private void DoFloat(Vector2 pos, string text, Color color, bool big)
+        private void DoFloat(Vector2 pos, string text, Color color, bool big, bool scaled)
         {
             if (!big && Time.timeScale > 4.5f) return;     // megafast waves: skip the reward spam
             // Big floaters always show; the small ones are capped per frame so bulk kills don't clog the screen.
@@ -187,15 +188,16 @@ namespace Perimetro.Gameplay
             f.maxLife = f.life = big ? 0.95f : 0.7f;
             f.rise = big ? 1.6f : 1.1f;
             f.t.position = new Vector3(pos.x + Random.Range(-0.15f, 0.15f), pos.y, 0f);
-            f.alive = true; f.t.gameObject.SetActive(true);
+            f.alive = true; f.scaled = scaled; f.t.gameObject.SetActive(true);
         }
 
-        private void StepFloaters(float dt)
+        private void StepFloaters(float realDt, float sim)
         {
             for (var i = 0; i < floaters.Count; i++)
             {
                 var f = floaters[i];
                 if (!f.alive) continue;
+                float dt = f.scaled ? sim : realDt;
                 f.life -= dt;
                 if (f.life <= 0f) { f.alive = false; f.t.gameObject.SetActive(false); continue; }
                 var k = f.life / f.maxLife;                 // 1 → 0
@@ -212,13 +214,13 @@ namespace Perimetro.Gameplay
 
         // ------------------------------------------------------------------
         // Shards move on scaled time and freeze with the world; floating text
-        // runs on real time.
+        // runs on real time unless it asked for game time.
         private void Update()
         {
             var sim = Time.deltaTime;
             // When time is stopped, shards are not stepped and stay frozen in place.
             if (sim > 0f) { Step(red, sim); Step(gold, sim); }
-            StepFloaters(Time.unscaledDeltaTime);
+            StepFloaters(Time.unscaledDeltaTime, sim);
         }
     }
 }

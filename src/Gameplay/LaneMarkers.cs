@@ -39,7 +39,7 @@ namespace Perimetro.Gameplay
             }
         }
 
-        public void Show(float[] laneAngles, bool isPreview)
+        public void Show(float[] laneAngles, bool isPreview = false)
         {
             count = Mathf.Min(MaxLanes, laneAngles.Length);
             preview = isPreview;

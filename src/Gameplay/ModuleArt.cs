@@ -13,7 +13,7 @@ namespace Perimetro.Gameplay
         /// <summary>
         /// SetParent with false makes pos and rotDeg local to the parent.
         /// </summary>
-        public static Transform Container(Transform parent, string name, Vector2 pos, float rotDeg)
+        public static Transform Container(Transform parent, string name, Vector2 pos, float rotDeg = 0f)
         {
             var g = new GameObject(name);
             g.transform.SetParent(parent, false);
@@ -50,7 +50,8 @@ namespace Perimetro.Gameplay
         }
 
         public static void Rect(Transform parent, float width, float length, Color color, int order,
-                                Vector2 pos = default, float rotDeg = 0f, float border = 0f, bool centered = false)
+                                Vector2 pos = default, float rotDeg = 0f, float border = 0f, bool centered = false,
+                                bool tapered = false)
         {
             // The local encoding is width along x, length along y: centering an OFFSET rect has to
             // shift along the module's forward vector, not along its local y. Rotation-aware, so a
@@ -62,14 +63,14 @@ namespace Perimetro.Gameplay
             Vector2 c = centered ? pos - fwd * (length * 0.5f) : pos;
             if (border > 0f)
             {
-                Transform bg = Piece(parent, "Border", Shapes.Barrel(), Black, order - 1).transform;
+                Transform bg = Piece(parent, "Border", tapered ? Shapes.Tapered() : Shapes.Barrel(), Black, order - 1).transform;
                 // Pulled back by border along fwd and grown by 2·border each way, so the black
                 // frame also covers the base end.
                 bg.localPosition = c - fwd * border;
                 bg.localRotation = Quaternion.Euler(0f, 0f, rotDeg);
                 bg.localScale = new Vector3(width + 2f * border, length + 2f * border, 1f);
             }
-            Transform t = Piece(parent, "Rect", Shapes.Barrel(), color, order).transform;
+            Transform t = Piece(parent, "Rect", tapered ? Shapes.Tapered() : Shapes.Barrel(), color, order).transform;
             t.localPosition = c;
             t.localRotation = Quaternion.Euler(0f, 0f, rotDeg);
             t.localScale = new Vector3(width, length, 1f);

@@ -137,6 +137,24 @@ namespace Perimetro.Gameplay
             return barrelQuad;
         }
 
+        static Mesh taperQuad;
+
+        // Barrel's quad narrowed towards its tip (y = 1) to a third of its base width.
+        public static Mesh Tapered()
+        {
+            if (taperQuad != null) return taperQuad;
+            var mesh = new Mesh { name = "Tapered" };
+            mesh.vertices = new[]
+            {
+                new Vector3(-0.5f, 0f, 0f), new Vector3(0.5f, 0f, 0f),
+                new Vector3(1f / 6f, 1f, 0f), new Vector3(-1f / 6f, 1f, 0f),
+            };
+            mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
+            taperQuad = mesh;
+            taperQuad.RecalculateBounds();
+            return taperQuad;
+        }
+
         public static Material Material(Tint tint)
         {
             Material cached;
@@ -151,7 +169,7 @@ namespace Perimetro.Gameplay
             return cached;
         }
 
-        public static MeshRenderer CreateObject(string name, Mesh mesh, Tint tint, int sortingOrder, Transform parent)
+        public static MeshRenderer CreateObject(string name, Mesh mesh, Tint tint, int sortingOrder, Transform parent = null)
         {
             var go = new GameObject(name);
             // SetParent with false keeps the identity local transform, so the object appears at

@@ -433,6 +433,7 @@ namespace Perimetro.Gameplay
             // after the saved one.
             if (back < 0) { loading = false; StartWave(); yield break; }
             GameState.Instance.Wave = back + 1;
+            GameHud.LoadedPending = true;
             loading = false;
             StartWave();
         }

@@ -298,7 +298,7 @@ namespace Perimetro.UI
             iy -= 90f;
 
             fullscreen = MenuRow.Create(optionsPanel, "Fullscreen", new Vector2(0, iy), osz);
-            fullscreen.Label = () => Loc.T("") + ":   <  " + Loc.T(GameSettings.Fullscreen ? "options.on" : "options.off") + "  >";
+            fullscreen.Label = () => Loc.T("options.fullscreen") + ":   <  " + Loc.T(GameSettings.Fullscreen ? "options.on" : "options.off") + "  >";
             fullscreen.OnStep = (d) =>
             {
                 GameSettings.Fullscreen = !GameSettings.Fullscreen;

@@ -42,6 +42,7 @@ namespace Perimetro.UI
         readonly float[] th = new float[2];    // altura medida por modo
 
         public int LabelSide { get; private set; } = 1;        // 1 direita, -1 esquerda, 2 cima, 0 baixo
+        public RectTransform Rect => (RectTransform)transform;
 
         public static TreeNodeView Create(Transform parent, UpgradeNode node, Vector2 position, float size, int labelSide)
         {
@@ -202,7 +203,7 @@ namespace Perimetro.UI
                     case TextAnchor.LowerLeft: case TextAnchor.LowerCenter: case TextAnchor.LowerRight: y = tb.yMin;    break;
                 }
                 var tr = new Rect(x, y, w, h);
-                box = Rect.MinMaxRect(Mathf.Min(box.xMin, tr.xMin), Mathf.Min(box.yMin, tr.yMin), Mathf.Max(box.xMax, tr.xMax), Mathf.Max(box.yMax, tr.yMax));
+                box = UnityEngine.Rect.MinMaxRect(Mathf.Min(box.xMin, tr.xMin), Mathf.Min(box.yMin, tr.yMin), Mathf.Max(box.xMax, tr.xMax), Mathf.Max(box.yMax, tr.yMax));
             }
             return box;
         }
@@ -215,7 +216,7 @@ namespace Perimetro.UI
             var min = space.InverseTransformPoint(c[0]);
             var max = space.InverseTransformPoint(c[2]);
             // Min/max because the two corners can swap when the space is flipped or rotated.
-            return Rect.MinMaxRect(Mathf.Min(min.x, max.x), Mathf.Min(min.y, max.y), Mathf.Max(min.x, max.x), Mathf.Max(min.y, max.y));
+            return UnityEngine.Rect.MinMaxRect(Mathf.Min(min.x, max.x), Mathf.Min(min.y, max.y), Mathf.Max(min.x, max.x), Mathf.Max(min.y, max.y));
         }
 
         bool IsSelected => EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;

@@ -9,6 +9,8 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 
 namespace Player
 {
@@ -233,7 +235,8 @@ namespace Player
 
         /// <summary>
         /// What a person would see: the texts of active Text and TextMesh objects in hierarchy
-        /// order (the selected object's marked with '>'), what OnGUI drew, and the audio playing.
+        /// order (the selected object's marked with '>'; under a RectMask2D only the lines inside it),
+        /// what OnGUI drew, the window mode and glow, and the audio playing.
         /// </summary>
         public string ScreenText()
         {
@@ -246,6 +249,8 @@ namespace Player
             if (selected != null) sb.Append("selected: ").Append(PathOf(selected)).Append('\n');
 
             var audio = new List<string>();
+            // The window mode and the glow of the post-processing volumes.
+            string display = "display: " + Screen.fullScreenMode;
             foreach (GameObject root in Engine.Roots())
             {
                 foreach (GameObject go in Engine.Walk(root))
@@ -258,10 +263,14 @@ namespace Player
                     {
                         string d = c is AudioSource src && !src.destroyed ? src.Describe() : null;
                         if (d != null) audio.Add("audio " + PathOf(go) + ": " + d);
+                        if (c is Volume v && !v.destroyed && v.enabled && v.sharedProfile != null)
+                            foreach (VolumeComponent vc in v.sharedProfile.components)
+                                if (vc is Bloom b) display += ", bloom " + b.intensity.value.ToString("0.00", CultureInfo.InvariantCulture);
                     }
                 }
             }
             foreach (string g in Engine.CollectGui()) sb.Append("gui: ").Append(Clean(g)).Append('\n');
+            sb.Append(display).Append('\n');
             foreach (string a in audio) sb.Append(a).Append('\n');
             return sb.ToString();
         }
@@ -280,7 +289,7 @@ namespace Player
             {
                 var t = c as UnityEngine.UI.Text;
                 if (t == null || t.destroyed || !t.enabled || string.IsNullOrEmpty(t.text) || t.color.a <= 0f) continue;
-                return t.text;
+                return Masked(t);
             }
             TextMesh tm = go.GetComponent<TextMesh>();
             if (tm != null && !string.IsNullOrEmpty(tm.text))
@@ -289,6 +298,32 @@ namespace Player
                 if (r == null || r.enabled) return tm.text;
             }
             return null;
+        }
+
+        // Under a RectMask2D only the lines whose middle lies inside the mask's rect are seen. The
+        // lines run down from the top of the text's rect, TextGenerator.LineHeight x fontSize each.
+        private static string Masked(UnityEngine.UI.Text t)
+        {
+            RectTransform mask = null;
+            for (Transform p = t.transform.parent; p != null && mask == null; p = p.parent)
+            {
+                var m = p.GetComponent<UnityEngine.UI.RectMask2D>();
+                if (m != null && m.enabled) mask = p as RectTransform;
+            }
+            if (mask == null || t.rectTransform == null) return t.text;
+            var box = new Vector3[4];
+            var view = new Vector3[4];
+            t.rectTransform.GetWorldCorners(box);
+            mask.GetWorldCorners(view);
+            float line = TextGenerator.LineHeight * t.fontSize * t.rectTransform.lossyScale.y;
+            List<string> lines = t.cachedTextGenerator.Layout(t.text, t.GetGenerationSettings(new Vector2(t.GetPixelAdjustedRect().width, 0f)));
+            var shown = new List<string>();
+            for (int i = 0; i < lines.Count; i++)
+            {
+                float mid = box[1].y - (i + 0.5f) * line;
+                if (mid <= view[1].y && mid >= view[0].y) shown.Add(lines[i]);
+            }
+            return shown.Count > 0 ? string.Join("\n", shown) : null;
         }
 
         private static readonly Regex RichTag = new Regex(@"</?(b|i|color|size|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);

@@ -86,7 +86,7 @@ namespace UnityEngine
         }
 
         // The lines str breaks into: at each '\n', and at word breaks past the extent's width when wrapping.
-        private List<string> Layout(string str, TextGenerationSettings settings)
+        internal List<string> Layout(string str, TextGenerationSettings settings)
         {
             string text = str ?? "";
             if (settings.richText) text = Tags.Replace(text, "");

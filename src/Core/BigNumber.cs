@@ -237,7 +237,7 @@ namespace Perimetro.Core
             if (exponent < 3)
             {
                 double v = m * Math.Pow(10, exponent);
-                string fmt = exponent == 0 ? "0.##" : exponent == 1 ? "0.#" : "0";
+                string fmt = exponent <= 0 ? "0.##" : exponent == 1 ? "0.#" : "0";
                 return sign + v.ToString(fmt, Inv);
             }
 

@@ -1024,9 +1024,9 @@ namespace Perimetro.UI
                     title = Loc.T("hud.loaded");
                     var pre = new List<string>();
                     var preIcons = new List<PopupWindow.IconSpec>();
-                    AppendNextWave(pre, preIcons, gs.Wave + 1, gs.Wave, false);
+                    AppendNextWave(pre, preIcons, gs.Wave, gs.Wave - 1, false);
                     if (preIcons.Count > 0) popupIcons = preIcons.ToArray();
-                    body = string.Format(Loc.T("hud.loaded.sub"), gs.Wave + 1);
+                    body = string.Format(Loc.T("hud.loaded.sub"), gs.Wave);
                     if (pre.Count > 0) popupCols = new PopupWindow.Columns { Right = Paragraphs(pre.ToArray()), LeftTitle = Loc.T("popup.col.loaded") };
                     footer = cont;
                     break;

@@ -2,6 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Xunit;
+
+// Some tests point the game's static save folder (SaveStore.RootOverride) and settings at their own data;
+// run the classes one at a time so they never share it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Perimetro.Tests
 {

@@ -295,6 +295,9 @@ namespace Player
             if (tm != null && !string.IsNullOrEmpty(tm.text))
             {
                 MeshRenderer r = go.GetComponent<MeshRenderer>();
+                // A copy of its parent's text drawn behind it is that label's outline, not a second text.
+                TextMesh over = go.transform.parent != null ? go.transform.parent.GetComponent<TextMesh>() : null;
+                if (over != null && over.text == tm.text) return null;
                 if (r == null || r.enabled) return tm.text;
             }
             return null;

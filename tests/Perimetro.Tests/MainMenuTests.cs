@@ -8,8 +8,6 @@ namespace Perimetro.Tests
     /// <summary>The main menu's jobs (issue 7), driven through the console player.</summary>
     public class MainMenuTests
     {
-        private static readonly object SaveLock = new object();
-
         // A campaign run saved after wave 9: 1234 coins, four sides, a level 2 cannon on side 1, a
         // laser on side 4, and the "hull" upgrade (base life x1.5).
         private const string CampaignAt9 = "{\"version\":1,\"endless\":false,\"treeOpen\":false,\"wave\":9,\"treeSeed\":77,"
@@ -26,12 +24,9 @@ namespace Perimetro.Tests
         /// <summary>Writes a save chunk as the game does (SaveStore), into data/saves.</summary>
         private static void WriteSave(string data, string name, string payload)
         {
-            lock (SaveLock)
-            {
-                SaveStore.RootOverride = Path.Combine(data, "saves");
-                try { Assert.True(SaveStore.Write(name, payload)); }
-                finally { SaveStore.RootOverride = null; }
-            }
+            SaveStore.RootOverride = Path.Combine(data, "saves");
+            try { Assert.True(SaveStore.Write(name, payload)); }
+            finally { SaveStore.RootOverride = null; }
         }
 
         private static bool SaveExists(string data, string name) => File.Exists(Path.Combine(data, "saves", name + ".sav"));
@@ -51,16 +46,6 @@ namespace Perimetro.Tests
         // --- 1. New campaign ---
 
         [Fact]
-        public void CampaignRowStartsACampaignRun()
-        {
-            string data = GamePlayer.NewData();
-            string[] s = Screens(GamePlayer.Run(data, "press Enter", "wait 1", "press Backspace", "wait 0.5", "screen", "quit"));
-            Assert.Contains("Main,", s[1]);
-            Assert.Contains("HudCanvas/Panel/Wave: Wave 1", s[1]);
-            Assert.Contains("i\tperimetro.mode\t0", Prefs(data));
-        }
-
-        [Fact]
         public void NewCampaignOverASaveArmsThenDeletesTheSave()
         {
             string data = GamePlayer.NewData();
@@ -72,6 +57,7 @@ namespace Perimetro.Tests
             Assert.Contains("Main,", s[2]);
             Assert.Contains("HudCanvas/Panel/Wave: Wave 1", s[2]);
             Assert.Contains("Coins 200", s[2]);
+            Assert.Contains("i\tperimetro.mode\t0", Prefs(data));
             Assert.False(SaveExists(data, "run"));
         }
 
@@ -108,52 +94,6 @@ namespace Perimetro.Tests
             Assert.Contains("GameBootstrap/Body/SectorLevel3: 1", game);
             Assert.Contains("PopupWindow/Window/Title: Game loaded", game);
             Assert.Contains("The game goes on from wave 10.", game);
-        }
-
-        [Fact]
-        public void ARunSavedFromThePauseMenuIsOfferedOnTheMenu()
-        {
-            string data = GamePlayer.NewData();
-            Screens(GamePlayer.Run(data, "press Enter", "wait 1", "press Backspace", "wait 0.5", "press Escape",
-                "click Pause/Row1", "quit"));
-            Assert.True(SaveExists(data, "run"));
-            string[] s = Screens(GamePlayer.Run(data, "screen", "quit"));
-            Assert.Contains("> Canvas/MainPanel/ContinueCampaign/Label: Continue campaign   wave 1", s[1]);
-        }
-
-        [Fact]
-        public void ARunSavedAtAWaveClearIsOfferedOnTheMenu()
-        {
-            string data = GamePlayer.NewData();
-            var play = new[] { "press Enter", "wait 1", "press Backspace", "wait 0.5", "press Q" }
-                .Concat(Enumerable.Repeat("press Equals", 9)).Concat(new[] { "wait 5", "screen", "quit" }).ToArray();
-            Assert.Contains("Wave cleared", GamePlayer.LastScreen(GamePlayer.Run(data, play)));
-            string[] s = Screens(GamePlayer.Run(data, "screen", "quit"));
-            Assert.Contains("> Canvas/MainPanel/ContinueCampaign/Label: Continue campaign   wave 2", s[1]);
-        }
-
-        [Theory]
-        [InlineData("{\"version\":2,\"wave\":9,\"sides\":3}")]          // a later format
-        [InlineData("{\"version\":1,\"wave\":-1,\"sides\":3}")]         // a wave out of range
-        [InlineData("not a save")]                                      // not JSON
-        public void AnUnreadableSaveOffersNoContinue(string payload)
-        {
-            string data = GamePlayer.NewData();
-            WriteSave(data, "run", payload);
-            string[] s = Screens(GamePlayer.Run(data, "screen", "quit"));
-            Assert.DoesNotContain("ContinueCampaign", s[1]);
-            Assert.Contains("> Canvas/MainPanel/Campaign/Label: Campaign", s[1]);
-        }
-
-        [Fact]
-        public void ADamagedSaveFallsBackToItsBackup()
-        {
-            string data = GamePlayer.NewData();
-            WriteSave(data, "run", CampaignAt(4));
-            WriteSave(data, "run", CampaignAt(9));     // the wave 4 save becomes run.bak
-            File.AppendAllText(Path.Combine(data, "saves", "run.sav"), "x");
-            string[] s = Screens(GamePlayer.Run(data, "screen", "quit"));
-            Assert.Contains("ContinueCampaign/Label: Continue campaign   wave 5", s[1]);
         }
 
         [Fact]

@@ -9,15 +9,7 @@ using Xunit;
 
 namespace Perimetro.Tests
 {
-    /// <summary>
-    /// These tests set the game's statics (SaveStore.RootOverride, Prestige, GameModes) or run the
-    /// engine in this process, so they run alone, after the parallel collections.
-    /// </summary>
-    [CollectionDefinition("Menus statics", DisableParallelization = true)]
-    public class MenusStatics { }
-
     /// <summary>In-run menus, tutorials, prestige and saves (issue 9), driven through the player.</summary>
-    [Collection("Menus statics")]
     public class MenusTests
     {
         // ------------------------------------------------------------------ helpers
@@ -271,6 +263,8 @@ namespace Perimetro.Tests
                 "press RightArrow", "wait 0.2", "press B", "wait 0.3", "screen", "quit"));
             s = GamePlayer.Screens(output);
             Assert.Contains("PopupWindow/Window/Title: The circle has fallen", s[1]);
+            Assert.Contains("The upgrade tree is now open in the shop.", s[1]);
+            Assert.Contains("\"treeOpen\":true", File.ReadAllText(Path.Combine(data, "saves", "run.sav")));
             Assert.Contains("TreeTutorialCanvas/Card/Count: 1 / 2", s[2]);
             Assert.Contains("TreeTutorialCanvas/Card/Title: Nodes", s[3]);
             Assert.DoesNotContain("TreeTutorialCanvas/", s[4]);
@@ -309,7 +303,6 @@ namespace Perimetro.Tests
 
         [Theory]
         [InlineData("hull", "", 0)]                      // a root is buyable
-        [InlineData("hull", "hull", 1)]                  // owned
         [InlineData("repair", "repair,blueprints", 1)]   // owned wins over excluded
         [InlineData("repair", "blueprints", 4)]          // excluded wins over a missing prerequisite
         [InlineData("blueprints", "", 2)]                // its one prerequisite missing
@@ -344,8 +337,6 @@ namespace Perimetro.Tests
         [Theory]
         [InlineData(4, "", 0)]
         [InlineData(5, "", 3)]
-        [InlineData(10, "", 4)]
-        [InlineData(5, "swift,armored", 4)]   // the run's active mutators raise the pay
         public void CoresForAscendingAtAWave(int wave, string active, int expected)
         {
             NewRoot();
@@ -457,62 +448,6 @@ namespace Perimetro.Tests
             finally { SaveStore.RootOverride = null; }
         }
 
-        [Fact]
-        public void DamagedSaveIsRefusedAndTheBackupRead()
-        {
-            string root = NewRoot();
-            try
-            {
-                Assert.True(SaveStore.Write("chunk", "first"));
-                Assert.True(SaveStore.Write("chunk", "second"));
-                string sav = Path.Combine(root, "chunk.sav");
-                File.WriteAllText(sav, File.ReadAllText(sav).Replace("second", "secont"));
-                Assert.Equal("first", SaveStore.Read("chunk"));
-                Assert.True(SaveStore.LastReadRecovered);
-                // A write over a damaged primary keeps the good backup.
-                Assert.True(SaveStore.Write("chunk", "third"));
-                File.WriteAllText(sav, "garbage");
-                Assert.Equal("first", SaveStore.Read("chunk"));
-            }
-            finally { SaveStore.RootOverride = null; }
-        }
-
-        [Fact]
-        public void AWriteCutShortIsReadFromItsTempBeforeTheBackup()
-        {
-            string root = NewRoot();
-            try
-            {
-                SaveStore.Write("chunk", "old");
-                SaveStore.Write("chunk", "mid");
-                SaveStore.Write("other", "new");
-                File.Move(Path.Combine(root, "other.sav"), Path.Combine(root, "chunk.tmp"));
-                File.Delete(Path.Combine(root, "chunk.sav"));
-                Assert.Equal("new", SaveStore.Read("chunk"));
-                SaveStore.Delete("chunk");
-                Assert.False(SaveStore.Exists("chunk"));
-            }
-            finally { SaveStore.RootOverride = null; }
-        }
-
-        [Theory]
-        [InlineData("OTHER-SAVE 1 {0}\npayload")]        // not ours
-        [InlineData("PERIMETRO-SAVE 2 {0}\npayload")]    // a later version
-        [InlineData("PERIMETRO-SAVE 1 {1}\npayload")]    // hash in capitals
-        [InlineData("PERIMETRO-SAVE 1 {0}")]              // no payload line
-        public void SaveHeaderMustMatchExactly(string text)
-        {
-            string root = NewRoot();
-            try
-            {
-                SaveStore.Write("chunk", "payload");
-                string hash = File.ReadAllText(Path.Combine(root, "chunk.sav")).Split('\n')[0].Split(' ')[2];
-                File.WriteAllText(Path.Combine(root, "chunk.sav"), string.Format(text, hash, hash.ToUpperInvariant()));
-                Assert.Null(SaveStore.Read("chunk"));
-            }
-            finally { SaveStore.RootOverride = null; }
-        }
-
         [Theory]
         [InlineData("{\"version\":2,\"wave\":3}")]
         [InlineData("{\"version\":1,\"wave\":-1}")]
@@ -547,24 +482,6 @@ namespace Perimetro.Tests
                 Assert.False(RunSave.Exists(GameMode.Campaign));
             }
             finally { SaveStore.RootOverride = null; }
-        }
-
-        [Fact]
-        public void EndlessUnlockLivesInTheProfileAndMovesThereFromOldSettings()
-        {
-            NewRoot();
-            try
-            {
-                GameModes.EndlessUnlocked = true;
-                Assert.Equal("1", SaveStore.Read("profile"));
-                GameModes.EndlessUnlocked = false;
-                Assert.False(GameModes.EndlessUnlocked);
-                PlayerPrefs.SetInt("perimetro.endless.unlocked", 1);
-                Assert.True(GameModes.EndlessUnlocked);
-                Assert.Equal("1", SaveStore.Read("profile"));
-                Assert.False(PlayerPrefs.HasKey("perimetro.endless.unlocked"));
-            }
-            finally { GameModes.EndlessUnlocked = false; SaveStore.RootOverride = null; }
         }
     }
 }

@@ -24,14 +24,11 @@ namespace UnityEngine
         Swedish = 35,
         Turkish = 37,
         Ukrainian = 38,
-        Unknown = 42,
     }
 
     public enum FullScreenMode
     {
-        ExclusiveFullScreen = 0,
         FullScreenWindow = 1,
-        MaximizedWindow = 2,
         Windowed = 3,
     }
 

@@ -33,8 +33,7 @@ namespace UnityEngine {
         }
 
         /// <summary>Length in samples per channel.</summary>
-        public int samples => sampleCount;
-        public int frequency => rate;
+        internal int samples => sampleCount;
         /// <summary>Length in seconds.</summary>
         public float length => sampleCount / (float)rate;
 
@@ -58,6 +57,8 @@ namespace UnityEngine {
         AudioClip current;
         bool playing, listed;
         float position;
+
+        internal AudioSource() { }
 
         /// <summary>Setting another clip stops the one playing.</summary>
         public AudioClip clip {
@@ -163,6 +164,8 @@ namespace UnityEngine {
 
     /// <summary>The one ear of the scene; only its master volume is kept.</summary>
     public sealed class AudioListener : Behaviour {
+        internal AudioListener() { }
+
         public static float volume { get; set; } = 1f;
     }
 }

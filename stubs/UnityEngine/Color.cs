@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (not Unity's code): colours as floats (0..1) and bytes.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -73,11 +72,6 @@ namespace UnityEngine
 
         public override bool Equals(object other) { return other is Color c && c.r == r && c.g == g && c.b == b && c.a == a; }
         public override int GetHashCode() { return r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
-        }
     }
 
     public struct Color32
@@ -98,11 +92,6 @@ namespace UnityEngine
         internal Color ToColor()
         {
             return new Color(r / 255f, g / 255f, b / 255f, a / 255f);
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", r, g, b, a);
         }
     }
 

@@ -64,6 +64,10 @@ namespace UnityEngine
 
     public class GUIStyleState
     {
+        internal GUIStyleState()
+        {
+        }
+
         public Color textColor { get; set; } = Color.black;
     }
 }

@@ -9,11 +9,6 @@ namespace UnityEngine
     {
         None = 0,
         HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61,
     }
@@ -21,7 +16,6 @@ namespace UnityEngine
     public enum FindObjectsSortMode
     {
         None = 0,
-        InstanceID = 1,
     }
 
     public class Object
@@ -101,11 +95,6 @@ namespace UnityEngine
         public override int GetHashCode()
         {
             return id;
-        }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().FullName + ")";
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (not Unity's code): a rotation as a unit quaternion. Euler
 // angles are in degrees and apply z first, then x, then y, as in Unity.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -96,14 +95,6 @@ namespace UnityEngine
                 point.x + rotation.w * tx + (rotation.y * tz - rotation.z * ty),
                 point.y + rotation.w * ty + (rotation.z * tx - rotation.x * tz),
                 point.z + rotation.w * tz + (rotation.x * ty - rotation.y * tx));
-        }
-
-        public override bool Equals(object other) { return other is Quaternion q && q.x == x && q.y == y && q.z == z && q.w == w; }
-        public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
         }
     }
 }

@@ -167,8 +167,6 @@ namespace UnityEngine
     {
         Skybox = 1,
         SolidColor = 2,
-        Depth = 3,
-        Nothing = 4,
     }
 
     public class Camera : Behaviour
@@ -213,7 +211,6 @@ namespace UnityEngine
     {
         Left = 0,
         Center = 1,
-        Right = 2,
     }
 
     public class TextMesh : Component
@@ -331,7 +328,6 @@ namespace UnityEngine
     public enum SpriteMeshType
     {
         FullRect = 0,
-        Tight = 1,
     }
 
     public class Sprite : Object

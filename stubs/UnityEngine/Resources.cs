@@ -71,6 +71,10 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
+        internal ScriptableObject()
+        {
+        }
+
         public static T CreateInstance<T>() where T : ScriptableObject
         {
             var o = (T)Activator.CreateInstance(typeof(T), true);

@@ -30,6 +30,10 @@ namespace UnityEngine.EventSystems
         private GameObject selected;
         private bool selecting;
 
+        internal EventSystem()
+        {
+        }
+
         /// <summary>The event system enabled last, or null.</summary>
         public static EventSystem current
         {
@@ -46,17 +50,15 @@ namespace UnityEngine.EventSystems
             get { return selected; }
         }
 
-        /// <summary>Sends OnDeselect to the old selection's Selectables, then OnSelect to the new one's.</summary>
+        /// <summary>Makes selected the selection and sends OnSelect to its Selectables.</summary>
         public void SetSelectedGameObject(GameObject selected)
         {
-            // A selection change from inside OnSelect/OnDeselect is ignored, as in the engine.
+            // A selection change from inside OnSelect is ignored, as in the engine.
             if (selecting || selected == this.selected) return;
             selecting = true;
             try
             {
                 var data = new BaseEventData(this);
-                if (this.selected != null)
-                    foreach (Selectable s in Handlers<Selectable>(this.selected)) s.OnDeselect(data);
                 this.selected = selected;
                 if (selected != null)
                     foreach (Selectable s in Handlers<Selectable>(selected)) s.OnSelect(data);

@@ -103,6 +103,10 @@ namespace UnityEngine.InputSystem
     {
         private InputAction actionValue;
 
+        internal InputActionReference()
+        {
+        }
+
         public InputAction action
         {
             get { return actionValue; }

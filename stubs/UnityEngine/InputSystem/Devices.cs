@@ -15,10 +15,9 @@ namespace UnityEngine.InputSystem
         Slash,
         Minus,
         Equals,
-        LeftBracket,
         RightBracket,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
+        A, B, D, E, G, H, K, M, N, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit1, Digit2, Digit3,
         LeftArrow,
         RightArrow,
         UpArrow,
@@ -35,7 +34,7 @@ namespace UnityEngine.InputSystem
         Numpad1,
         Numpad2,
         Numpad3,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        F2, F3, F5, F6, F7, F8,    // the legacy KeyCode keys (Input.GetKeyDown)
     }
 
     public class Keyboard : InputDevice

@@ -27,6 +27,10 @@ namespace UnityEngine.InputSystem.UI
         private InputActionReference moveReference;
         private InputAction submit;
 
+        internal InputSystemUIInputModule()
+        {
+        }
+
         /// <summary>The UI move action; null until AssignDefaultActions.</summary>
         public InputActionReference move
         {

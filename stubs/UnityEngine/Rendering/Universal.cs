@@ -4,6 +4,10 @@ namespace UnityEngine.Rendering.Universal
 {
     public sealed class Bloom : VolumeComponent
     {
+        internal Bloom()
+        {
+        }
+
         public MinFloatParameter threshold = new MinFloatParameter(0.9f, 0f);
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
@@ -13,6 +17,10 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class Vignette : VolumeComponent
     {
+        internal Vignette()
+        {
+        }
+
         public ColorParameter color = new ColorParameter(Color.black);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
@@ -20,6 +28,10 @@ namespace UnityEngine.Rendering.Universal
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
+        internal UniversalAdditionalCameraData()
+        {
+        }
+
         public bool renderPostProcessing { get; set; }
     }
 

@@ -9,12 +9,14 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
     }
 
     public class Volume : MonoBehaviour
     {
+        internal Volume()
+        {
+        }
+
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
         public VolumeProfile sharedProfile { get; set; }
@@ -23,6 +25,10 @@ namespace UnityEngine.Rendering
     public class VolumeProfile : ScriptableObject
     {
         internal readonly List<VolumeComponent> components = new List<VolumeComponent>();
+
+        internal VolumeProfile()
+        {
+        }
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
@@ -35,6 +41,10 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
+        internal VolumeComponent()
+        {
+        }
+
         internal void SetAllOverrides(bool state)
         {
             foreach (System.Reflection.FieldInfo f in GetType().GetFields())
@@ -45,6 +55,10 @@ namespace UnityEngine.Rendering
     public abstract class VolumeParameter
     {
         internal bool overrideState;
+
+        internal VolumeParameter()
+        {
+        }
     }
 
     public class VolumeParameter<T> : VolumeParameter

@@ -12,6 +12,10 @@ namespace UnityEngine
 
     public class Canvas : Behaviour
     {
+        internal Canvas()
+        {
+        }
+
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
@@ -39,6 +43,10 @@ namespace UnityEngine.UI
             MatchWidthOrHeight,
         }
 
+        internal CanvasScaler()
+        {
+        }
+
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; }
@@ -47,9 +55,15 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : UIBehaviour
     {
+        internal GraphicRaycaster()
+        {
+        }
     }
 
     public class RectMask2D : UIBehaviour
     {
+        internal RectMask2D()
+        {
+        }
     }
 }

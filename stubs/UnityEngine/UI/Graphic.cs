@@ -123,6 +123,10 @@ namespace UnityEngine.UI
         private Sprite spriteValue;
         private Type typeValue;
 
+        internal Image()
+        {
+        }
+
         public Sprite sprite
         {
             get { return spriteValue; }
@@ -147,6 +151,10 @@ namespace UnityEngine.UI
     /// <summary>A text outline effect: a plain holder of its colour and distance.</summary>
     public class Outline : UIBehaviour
     {
+        internal Outline()
+        {
+        }
+
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
     }

@@ -5,6 +5,10 @@ namespace UnityEngine.UI
 {
     public class LayoutElement : EventSystems.UIBehaviour
     {
+        internal LayoutElement()
+        {
+        }
+
         public virtual float minWidth { get; set; } = -1f;
         public virtual float minHeight { get; set; } = -1f;
         public virtual float preferredWidth { get; set; } = -1f;
@@ -15,11 +19,19 @@ namespace UnityEngine.UI
 
     public abstract class LayoutGroup : EventSystems.UIBehaviour
     {
+        internal LayoutGroup()
+        {
+        }
+
         public TextAnchor childAlignment { get; set; }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
+        internal HorizontalOrVerticalLayoutGroup()
+        {
+        }
+
         public float spacing { get; set; }
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
@@ -29,6 +41,9 @@ namespace UnityEngine.UI
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
+        internal HorizontalLayoutGroup()
+        {
+        }
     }
 
     public class ContentSizeFitter : EventSystems.UIBehaviour
@@ -37,6 +52,10 @@ namespace UnityEngine.UI
         {
             Unconstrained,
             PreferredSize,
+        }
+
+        internal ContentSizeFitter()
+        {
         }
 
         public FitMode verticalFit { get; set; }

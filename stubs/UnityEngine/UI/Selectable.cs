@@ -41,10 +41,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public virtual void OnDeselect(BaseEventData eventData)
-        {
-        }
-
         /// <summary>Selects the nearest Selectable in the move's direction, if there is one.</summary>
         public virtual void OnMove(AxisEventData eventData)
         {

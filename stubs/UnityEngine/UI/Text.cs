@@ -143,6 +143,10 @@ namespace UnityEngine.UI
         private TextGenerator generator;
         private TextGenerator layoutGenerator;
 
+        internal Text()
+        {
+        }
+
         public virtual string text
         {
             get { return textValue; }
@@ -218,12 +222,6 @@ namespace UnityEngine.UI
                 richText = supportRichText,
                 generationExtents = extents,
             };
-        }
-
-        /// <summary>Glyphs are not drawn here, so the mesh stays empty.</summary>
-        protected override void OnPopulateMesh(VertexHelper vh)
-        {
-            vh.Clear();
         }
     }
 }

@@ -249,6 +249,7 @@ namespace Player
             if (selected != null) sb.Append("selected: ").Append(PathOf(selected)).Append('\n');
 
             var audio = new List<string>();
+            string lastKey = null;
             // The window mode and the glow of the post-processing volumes.
             string display = "display: " + Screen.fullScreenMode;
             foreach (GameObject root in Engine.Roots())
@@ -258,7 +259,16 @@ namespace Player
                     if (!go.activeInHierarchy) continue;
                     string mark = selected != null && IsUnder(go, selected) ? "> " : "";
                     string text = TextOf(go);
-                    if (text != null) sb.Append(mark).Append(PathOf(go)).Append(": ").Append(Clean(text)).Append('\n');
+                    if (text != null)
+                    {
+                        // UI texts side by side under one path (the words of a flowing line) read as one line;
+                        // world labels (floaters, enemy counters) stay apart.
+                        string key = mark + PathOf(go);
+                        if (key == lastKey) sb.Length--;
+                        else sb.Append(key).Append(':');
+                        sb.Append(' ').Append(Clean(text)).Append('\n');
+                        lastKey = go.GetComponent<TextMesh>() == null ? key : null;
+                    }
                     foreach (Component c in go.components.ToArray())
                     {
                         string d = c is AudioSource src && !src.destroyed ? src.Describe() : null;

@@ -13,17 +13,12 @@ namespace Perimetro.Tests
         /// <summary>Campaign from the menu, tutorial skipped.</summary>
         static readonly string[] StartCampaign = { "press Enter", "wait 2", "press Backspace", "wait 1" };
 
-        /// <summary>Nine presses of = give 10x.</summary>
-        static readonly string[] Fastest = Enumerable.Repeat("press Equals", 9).ToArray();
-
-        static string[] Commands(params string[][] parts) => parts.SelectMany(p => p).ToArray();
-
         static string[] GuiLines(string screen) => screen.Split('\n').Where(l => l.StartsWith("gui: ")).ToArray();
 
         [Fact]
         public void F3ShowsTheOverlayAndKAddsAThousandCoins()
         {
-            string output = GamePlayer.Run(GamePlayer.NewData(), true, Commands(StartCampaign,
+            string output = GamePlayer.Run(GamePlayer.NewData(), true, GamePlayer.Commands(StartCampaign,
                 new[] { "screen", "press F3", "press K", "wait 0.5", "screen", "press F3", "wait 0.5", "screen", "quit" }));
             string[] screens = GamePlayer.Screens(output);
             string shown = screens[screens.Length - 2];
@@ -39,7 +34,7 @@ namespace Perimetro.Tests
         [Fact]
         public void F2RunsTheStressSwarmUntilF2Again()
         {
-            string output = GamePlayer.Run(GamePlayer.NewData(), true, Commands(StartCampaign, Fastest,
+            string output = GamePlayer.Run(GamePlayer.NewData(), true, GamePlayer.Commands(StartCampaign, GamePlayer.Speed10,
                 new[] { "press F3", "press F2", "wait 6", "screen", "press F2", "wait 0.5", "screen", "quit" }));
             string[] screens = GamePlayer.Screens(output);
             string during = screens[screens.Length - 2], after = screens[screens.Length - 1];
@@ -61,7 +56,7 @@ namespace Perimetro.Tests
         public void EachCampaignWaveStartAndClearWritesItsNumberedTestSave()
         {
             string data = GamePlayer.NewData();
-            GamePlayer.Run(data, true, Commands(StartCampaign, Fastest, new[] { "wait 10", "quit" }));
+            GamePlayer.Run(data, true, GamePlayer.Commands(StartCampaign, GamePlayer.Speed10, new[] { "wait 10", "quit" }));
             string tests = Path.Combine(data, "saves", "tests");
 
             Assert.Equal(new[] { "campana-001.sav", "campana-002.sav" },
@@ -74,8 +69,8 @@ namespace Perimetro.Tests
         public void WithoutDevelopmentThereIsNoOverlayStressCoinKeyOrTestSave()
         {
             string data = GamePlayer.NewData();
-            string output = GamePlayer.Run(data, Commands(StartCampaign,
-                new[] { "press F3", "press F2", "press K", "wait 1", "screen" }, Fastest, new[] { "wait 10", "quit" }));
+            string output = GamePlayer.Run(data, GamePlayer.Commands(StartCampaign,
+                new[] { "press F3", "press F2", "press K", "wait 1", "screen" }, GamePlayer.Speed10, new[] { "wait 10", "quit" }));
             string screen = GamePlayer.Screens(output)[^1];
 
             Assert.Empty(GuiLines(output));
@@ -90,9 +85,9 @@ namespace Perimetro.Tests
         public void AnEndlessRunWritesNoTestSave()
         {
             string data = GamePlayer.NewData();
-            File.WriteAllText(Path.Combine(data, "PlayerPrefs.txt"), "i\tperimetro.endless.unlocked\t1\ni\tperimetro.tutorial.done\t1\n");
-            GamePlayer.Run(data, true, Commands(new[] { "press DownArrow", "press Enter", "wait 2", "press Backspace", "wait 1" },
-                Fastest, new[] { "wait 10", "quit" }));
+            GamePlayer.WritePrefs(data, "i\tperimetro.endless.unlocked\t1", "i\tperimetro.tutorial.done\t1");
+            GamePlayer.Run(data, true, GamePlayer.Commands(new[] { "press DownArrow", "press Enter", "wait 2", "press Backspace", "wait 1" },
+                GamePlayer.Speed10, new[] { "wait 10", "quit" }));
 
             Assert.True(File.Exists(Path.Combine(data, "saves", "endless.sav")));
             Assert.False(Directory.Exists(Path.Combine(data, "saves", "tests")));

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Perimetro.Core;
 using Xunit;
 
 // Some tests point the game's static save folder (SaveStore.RootOverride) and settings at their own data;
@@ -59,5 +61,24 @@ namespace Perimetro.Tests
         /// <summary>The output's screens, in order.</summary>
         public static string[] Screens(string output)
             => output.Split("--- screen:").Skip(1).ToArray();
+
+        /// <summary>Nine presses of = give 10x.</summary>
+        internal static readonly string[] Speed10 = Enumerable.Repeat("press Equals", 9).ToArray();
+
+        /// <summary>One command list from parts, each a command or a list of commands.</summary>
+        internal static string[] Commands(params object[] parts)
+            => parts.SelectMany(p => p as IEnumerable<string> ?? new[] { (string)p }).ToArray();
+
+        /// <summary>Runs `write` with the game's SaveStore pointed at data/saves, so it writes saves as the game does.</summary>
+        internal static void WithSaves(string data, Action write)
+        {
+            SaveStore.RootOverride = Path.Combine(data, "saves");
+            try { write(); }
+            finally { SaveStore.RootOverride = null; }
+        }
+
+        /// <summary>Settings as the player keeps them (kind, key, value a line), in data/PlayerPrefs.txt.</summary>
+        internal static void WritePrefs(string data, params string[] lines)
+            => File.WriteAllText(Path.Combine(data, "PlayerPrefs.txt"), string.Join("\n", lines) + "\n");
     }
 }

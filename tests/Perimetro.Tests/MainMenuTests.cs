@@ -23,17 +23,9 @@ namespace Perimetro.Tests
 
         /// <summary>Writes a save chunk as the game does (SaveStore), into data/saves.</summary>
         private static void WriteSave(string data, string name, string payload)
-        {
-            SaveStore.RootOverride = Path.Combine(data, "saves");
-            try { Assert.True(SaveStore.Write(name, payload)); }
-            finally { SaveStore.RootOverride = null; }
-        }
+            => GamePlayer.WithSaves(data, () => Assert.True(SaveStore.Write(name, payload)));
 
         private static bool SaveExists(string data, string name) => File.Exists(Path.Combine(data, "saves", name + ".sav"));
-
-        /// <summary>Settings as the player keeps them (kind, key, value a line).</summary>
-        private static void WritePrefs(string data, params string[] lines)
-            => File.WriteAllText(Path.Combine(data, "PlayerPrefs.txt"), string.Join("\n", lines) + "\n");
 
         private static string Prefs(string data) => File.ReadAllText(Path.Combine(data, "PlayerPrefs.txt"));
 
@@ -100,7 +92,7 @@ namespace Perimetro.Tests
         public void AnOldSettingsKeyRunIsMovedToTheSaveFolder()
         {
             string data = GamePlayer.NewData();
-            WritePrefs(data, "s\tperimetro.run\t" + CampaignAt(6));
+            GamePlayer.WritePrefs(data, "s\tperimetro.run\t" + CampaignAt(6));
             string[] s = Screens(GamePlayer.Run(data, "screen", "quit"));
             Assert.Contains("ContinueCampaign/Label: Continue campaign   wave 7", s[1]);
             Assert.True(SaveExists(data, "run"));
@@ -161,7 +153,7 @@ namespace Perimetro.Tests
         public void AnOldSettingsUnlockMarkIsMovedToTheProfile()
         {
             string data = GamePlayer.NewData();
-            WritePrefs(data, "i\tperimetro.endless.unlocked\t1");
+            GamePlayer.WritePrefs(data, "i\tperimetro.endless.unlocked\t1");
             string[] s = Screens(GamePlayer.Run(data, "screen", "quit"));
             Assert.Contains("Canvas/MainPanel/Endless/Label: Endless", s[1]);
             Assert.DoesNotContain("(locked)", s[1]);
@@ -223,7 +215,7 @@ namespace Perimetro.Tests
         public void TheLanguageIsTheSavedOneElseTheBuildsDefault(string saved, bool development, string campaign)
         {
             string data = GamePlayer.NewData();
-            if (saved.Length > 0) WritePrefs(data, "s\tlang\t" + saved);
+            if (saved.Length > 0) GamePlayer.WritePrefs(data, "s\tlang\t" + saved);
             string[] s = Screens(GamePlayer.Run(data, development, "screen", "quit"));
             Assert.Contains("Canvas/MainPanel/Campaign/Label: " + campaign, s[1]);
         }
@@ -234,7 +226,7 @@ namespace Perimetro.Tests
         public void NoScreenOfTheMenuShowsAMissingText(string lang)
         {
             string data = GamePlayer.NewData();
-            WritePrefs(data, "s\tlang\t" + lang);
+            GamePlayer.WritePrefs(data, "s\tlang\t" + lang);
             WriteSave(data, "profile", "1");
             WriteSave(data, "endless", EndlessAt20);
             WriteSave(data, "run", CampaignAt(4));

@@ -14,19 +14,6 @@ namespace Perimetro.Tests
     {
         // ------------------------------------------------------------------ helpers
 
-        private static readonly string[] TenTimes = Enumerable.Repeat("press Equals", 9).ToArray();
-
-        private static string[] Cmd(params object[] parts)
-            => parts.SelectMany(p => p is string[] a ? a : new[] { (string)p }).ToArray();
-
-        /// <summary>Writes saves into data/saves with the game's own SaveStore.</summary>
-        private static void WithSaves(string data, Action write)
-        {
-            SaveStore.RootOverride = Path.Combine(data, "saves");
-            try { write(); }
-            finally { SaveStore.RootOverride = null; }
-        }
-
         private static string NewRoot()
         {
             string root = Path.Combine(GamePlayer.NewData(), "saves");
@@ -52,7 +39,7 @@ namespace Perimetro.Tests
         public void PauseStopsTimeSavesShowsOptionsAndLeavesWithoutSaving()
         {
             string data = GamePlayer.NewData();
-            string output = GamePlayer.Run(data, Cmd("press Enter", "wait 1", "press Backspace", TenTimes,
+            string output = GamePlayer.Run(data, GamePlayer.Commands("press Enter", "wait 1", "press Backspace", GamePlayer.Speed10,
                 "press Escape", "wait 6", "screen",
                 "press DownArrow", "press Enter", "screen",
                 "press DownArrow", "press Enter", "press RightArrow", "screen",
@@ -81,7 +68,7 @@ namespace Perimetro.Tests
         [Fact]
         public void ShopBuildsUpgradesRemovesAndAddsSidesWhileTimeStands()
         {
-            string output = GamePlayer.Run(GamePlayer.NewData(), Cmd("press Enter", "wait 1", "press Backspace", TenTimes,
+            string output = GamePlayer.Run(GamePlayer.NewData(), GamePlayer.Commands("press Enter", "wait 1", "press Backspace", GamePlayer.Speed10,
                 "press Tab", "wait 6", "screen",
                 "press Enter", "screen",
                 "press UpArrow", "press RightArrow", "screen",
@@ -114,7 +101,7 @@ namespace Perimetro.Tests
             string data = GamePlayer.NewData();
             // Wave 52 of a campaign whose tree is open; blueprints owned, so repair is ruled out.
             double hull = UpgradeTree.Find("hull").CostAt(52), rapid = UpgradeTree.Find("rapid").CostAt(52);
-            WithSaves(data, () => RunSave.LoadGenerated(52, Modules(1, 0, 0), 3, new[] { "blueprints" }, new BigNumber(hull + rapid - 1)));
+            GamePlayer.WithSaves(data, () => RunSave.LoadGenerated(52, Modules(1, 0, 0), 3, new[] { "blueprints" }, new BigNumber(hull + rapid - 1)));
             string output = GamePlayer.Run(data, "press Enter", "wait 1", "press Enter", "press B", "wait 0.3", "screen",
                 "click Node_repair", "screen", "click Node_radar", "screen",
                 "click Node_hull", "screen", "click Node_rapid", "screen", "press B", "screen", "quit");
@@ -136,7 +123,7 @@ namespace Perimetro.Tests
         public void TreeMapPansByKeysWheelAndDragAndEdgeMarksJumpToNodes()
         {
             string data = GamePlayer.NewData();
-            WithSaves(data, () => RunSave.LoadGenerated(52, Modules(1, 0, 0), 3, null, new BigNumber(1e9)));
+            GamePlayer.WithSaves(data, () => RunSave.LoadGenerated(52, Modules(1, 0, 0), 3, null, new BigNumber(1e9)));
             var player = new ConsolePlayer();
             SaveStore.RootOverride = Path.Combine(data, "saves");
             try
@@ -180,7 +167,7 @@ namespace Perimetro.Tests
         public void AscendPaysCoresRestartsAndKeepsPrestigeAndTheEndlessTree()
         {
             string data = GamePlayer.NewData();
-            WithSaves(data, () => { GameModes.EndlessUnlocked = true; SaveStore.Write("endless", EndlessRun(5)); });
+            GamePlayer.WithSaves(data, () => { GameModes.EndlessUnlocked = true; SaveStore.Write("endless", EndlessRun(5)); });
             string output = GamePlayer.Run(data, "press DownArrow", "press Enter", "wait 1", "press Enter", "wait 0.2",
                 "press P", "wait 0.2", "screen", "press Enter", "screen", "press Enter", "screen",
                 "press DownArrow", "press Enter", "press DownArrow", "press DownArrow", "press DownArrow", "press DownArrow",
@@ -243,7 +230,7 @@ namespace Perimetro.Tests
         public void TreeTutorialShowsOnEndlessStartAndWhenTheCampaignTreeOpens()
         {
             string data = GamePlayer.NewData();
-            WithSaves(data, () => GameModes.EndlessUnlocked = true);
+            GamePlayer.WithSaves(data, () => GameModes.EndlessUnlocked = true);
             string output = GamePlayer.Run(data, "press DownArrow", "press Enter", "wait 1", "press Backspace", "wait 0.2", "screen",
                 "press RightArrow", "screen", "press Backspace", "wait 0.2", "screen", "quit");
             string[] s = GamePlayer.Screens(output);
@@ -257,8 +244,8 @@ namespace Perimetro.Tests
 
             // Campaign: beating the wave 50 boss opens the tree and its two-page tour.
             data = GamePlayer.NewData();
-            WithSaves(data, () => RunSave.LoadGenerated(50, Modules(6, -1, 100), 6, null, new BigNumber(1e6)));
-            output = GamePlayer.Run(data, Cmd("press Enter", "wait 1", "press Enter", "wait 0.3", "press Enter", TenTimes,
+            GamePlayer.WithSaves(data, () => RunSave.LoadGenerated(50, Modules(6, -1, 100), 6, null, new BigNumber(1e6)));
+            output = GamePlayer.Run(data, GamePlayer.Commands("press Enter", "wait 1", "press Enter", "wait 0.3", "press Enter", GamePlayer.Speed10,
                 "wait 10", "screen", "press Enter", "wait 0.2", "screen", "press RightArrow", "screen",
                 "press RightArrow", "wait 0.2", "press B", "wait 0.3", "screen", "quit"));
             s = GamePlayer.Screens(output);
@@ -276,7 +263,7 @@ namespace Perimetro.Tests
         public void RunSavedAtWaveClearIsContinuedAndADamagedSaveFallsBackToItsBackup()
         {
             string data = GamePlayer.NewData();
-            GamePlayer.Run(data, Cmd("press Enter", "wait 1", "press Backspace", TenTimes, "wait 5", "quit"));
+            GamePlayer.Run(data, GamePlayer.Commands("press Enter", "wait 1", "press Backspace", GamePlayer.Speed10, "wait 5", "quit"));
             string output = GamePlayer.Run(data, "screen", "press Enter", "wait 1", "screen", "quit");
             string[] s = GamePlayer.Screens(output);
             Assert.Contains("> Canvas/MainPanel/ContinueCampaign/Label: Continue campaign   wave 2", s[0]);
@@ -285,7 +272,7 @@ namespace Perimetro.Tests
 
             // Two saves (waves 7 and 9 cleared); the newer one is damaged, so its backup is used.
             data = GamePlayer.NewData();
-            WithSaves(data, () =>
+            GamePlayer.WithSaves(data, () =>
             {
                 RunSave.LoadGenerated(8, Modules(1, 0, 0), 4, null, new BigNumber(300));
                 RunSave.LoadGenerated(10, Modules(1, 0, 0), 5, null, new BigNumber(300));

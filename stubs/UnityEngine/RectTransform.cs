@@ -7,67 +7,37 @@ namespace UnityEngine
     {
         internal const float CanvasWidth = 1920f, CanvasHeight = 1080f;
 
-        private Vector2 anchorMinField = new Vector2(0.5f, 0.5f);
-        private Vector2 anchorMaxField = new Vector2(0.5f, 0.5f);
-        private Vector2 pivotField = new Vector2(0.5f, 0.5f);
-        private Vector2 anchoredPositionField;
-        private Vector2 sizeDeltaField = new Vector2(100f, 100f);
-
         internal RectTransform()
         {
         }
 
-        public Vector2 anchorMin
-        {
-            get { return anchorMinField; }
-            set { anchorMinField = value; }
-        }
-
-        public Vector2 anchorMax
-        {
-            get { return anchorMaxField; }
-            set { anchorMaxField = value; }
-        }
-
-        public Vector2 pivot
-        {
-            get { return pivotField; }
-            set { pivotField = value; }
-        }
-
-        public Vector2 anchoredPosition
-        {
-            get { return anchoredPositionField; }
-            set { anchoredPositionField = value; }
-        }
-
-        public Vector2 sizeDelta
-        {
-            get { return sizeDeltaField; }
-            set { sizeDeltaField = value; }
-        }
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
         /// <summary>Lower-left corner relative to the anchors.</summary>
         public Vector2 offsetMin
         {
-            get { return anchoredPositionField - Vector2.Scale(sizeDeltaField, pivotField); }
+            get { return anchoredPosition - Vector2.Scale(sizeDelta, pivot); }
             set
             {
                 Vector2 d = value - offsetMin;
-                sizeDeltaField -= d;
-                anchoredPositionField += Vector2.Scale(d, Vector2.one - pivotField);
+                sizeDelta -= d;
+                anchoredPosition += Vector2.Scale(d, Vector2.one - pivot);
             }
         }
 
         /// <summary>Upper-right corner relative to the anchors.</summary>
         public Vector2 offsetMax
         {
-            get { return anchoredPositionField + Vector2.Scale(sizeDeltaField, Vector2.one - pivotField); }
+            get { return anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); }
             set
             {
                 Vector2 d = value - offsetMax;
-                sizeDeltaField += d;
-                anchoredPositionField += Vector2.Scale(d, pivotField);
+                sizeDelta += d;
+                anchoredPosition += Vector2.Scale(d, pivot);
             }
         }
 
@@ -83,7 +53,7 @@ namespace UnityEngine
             get
             {
                 Vector2 size = Size;
-                Vector2 p = IsCanvasRoot ? new Vector2(0.5f, 0.5f) : pivotField;
+                Vector2 p = IsCanvasRoot ? new Vector2(0.5f, 0.5f) : pivot;
                 return new Rect(-p.x * size.x, -p.y * size.y, size.x, size.y);
             }
         }
@@ -94,8 +64,8 @@ namespace UnityEngine
             {
                 if (IsCanvasRoot) return new Vector2(CanvasWidth, CanvasHeight);
                 Rect pr = ((RectTransform)parentField).rect;
-                return new Vector2(pr.width * (anchorMaxField.x - anchorMinField.x) + sizeDeltaField.x,
-                                   pr.height * (anchorMaxField.y - anchorMinField.y) + sizeDeltaField.y);
+                return new Vector2(pr.width * (anchorMax.x - anchorMin.x) + sizeDelta.x,
+                                   pr.height * (anchorMax.y - anchorMin.y) + sizeDelta.y);
             }
         }
 
@@ -105,7 +75,7 @@ namespace UnityEngine
             get
             {
                 Rect pr = ((RectTransform)parentField).rect;
-                Vector2 a = anchorMinField + Vector2.Scale(anchorMaxField - anchorMinField, pivotField);
+                Vector2 a = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot);
                 return new Vector2(pr.x + pr.width * a.x, pr.y + pr.height * a.y);
             }
         }
@@ -117,14 +87,14 @@ namespace UnityEngine
                 // A canvas root sits at the screen centre unless it was put under a plain Transform.
                 return parentField == null ? new Vector3(CanvasWidth / 2f, CanvasHeight / 2f, localPositionField.z) : localPositionField;
             }
-            Vector2 p = AnchorReference + anchoredPositionField;
+            Vector2 p = AnchorReference + anchoredPosition;
             return new Vector3(p.x, p.y, localPositionField.z);
         }
 
         internal override void SetLocalPosition(Vector3 value)
         {
             localPositionField = value;
-            if (!IsCanvasRoot) anchoredPositionField = new Vector2(value.x, value.y) - AnchorReference;
+            if (!IsCanvasRoot) anchoredPosition = new Vector2(value.x, value.y) - AnchorReference;
         }
 
         /// <summary>Fills the array with the world corners: bottom-left, top-left, top-right, bottom-right.</summary>

@@ -755,7 +755,7 @@ namespace Perimetro.Gameplay
                         if (TreeTutorial.UnlockAtWaveEnd)
                         {
                             TreeTutorial.UnlockAtWaveEnd = false;
-                            if (!GameModes.IsEndless) { GameModes.TreeOpen = true; TreeTutorial.Pending = true; }
+                            if (!GameModes.IsEndless) { GameModes.TreeOpen = true; TreeTutorial.Pending = PlayerPrefs.GetInt(TreeTutorial.DoneKey, 0) == 0; }
                             GameHud.VictoryPending = true;
                         }
                         interTimer = IntermissionTime;

@@ -16,7 +16,7 @@ namespace Perimetro.UI
         /// <summary>
         /// Written when the tour finishes or is skipped.
         /// </summary>
-        private const string DoneKey = "perimetro.treetutorial.done";
+        public const string DoneKey = "perimetro.treetutorial.done";
         /// <summary>
         /// Until this is set, every endless scene load requests the tour again.
         /// </summary>

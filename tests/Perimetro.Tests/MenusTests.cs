@@ -257,6 +257,15 @@ namespace Perimetro.Tests
             Assert.DoesNotContain("TreeTutorialCanvas/", s[4]);
             Assert.Contains("ShopCanvas/Tree/Title: Upgrade tree", s[4]);
             NoKeyMarkers(output);
+
+            // Once done, a later campaign victory opens the tree without the tour.
+            GamePlayer.WithSaves(data, () => RunSave.LoadGenerated(50, Modules(6, -1, 100), 6, null, new BigNumber(1e6)));
+            output = GamePlayer.Run(data, GamePlayer.Commands("press Enter", "wait 1", "press Enter", "wait 0.3", "press Enter", GamePlayer.Speed10,
+                "wait 10", "screen", "press Enter", "wait 0.2", "screen", "press B", "wait 0.3", "screen", "quit"));
+            s = GamePlayer.Screens(output);
+            Assert.Contains("PopupWindow/Window/Title: The circle has fallen", s[1]);
+            Assert.DoesNotContain("TreeTutorialCanvas/", s[2] + s[3]);
+            Assert.Contains("ShopCanvas/Tree/Title: Upgrade tree", s[3]);
         }
 
         [Fact]

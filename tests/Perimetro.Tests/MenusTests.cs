@@ -244,9 +244,11 @@ namespace Perimetro.Tests
 
             // Campaign: beating the wave 50 boss opens the tree and its two-page tour.
             data = GamePlayer.NewData();
-            GamePlayer.WithSaves(data, () => RunSave.LoadGenerated(50, Modules(6, -1, 100), 6, null, new BigNumber(1e6)));
-            output = GamePlayer.Run(data, GamePlayer.Commands("press Enter", "wait 1", "press Enter", "wait 0.3", "press Enter", GamePlayer.Speed10,
-                "wait 10", "screen", "press Enter", "wait 0.2", "screen", "press RightArrow", "screen",
+            Action save49 = () => RunSave.LoadGenerated(50, Modules(6, -1, 100), 6, null, new BigNumber(1e6));
+            string[] win = GamePlayer.Commands("press Enter", "wait 1", "press Enter", "wait 0.3", "press Enter", GamePlayer.Speed10,
+                "wait 10", "screen", "press Enter", "wait 0.2", "screen");
+            GamePlayer.WithSaves(data, save49);
+            output = GamePlayer.Run(data, GamePlayer.Commands(win, "press RightArrow", "screen",
                 "press RightArrow", "wait 0.2", "press B", "wait 0.3", "screen", "quit"));
             s = GamePlayer.Screens(output);
             Assert.Contains("PopupWindow/Window/Title: The circle has fallen", s[1]);
@@ -259,9 +261,8 @@ namespace Perimetro.Tests
             NoKeyMarkers(output);
 
             // Once done, a later campaign victory opens the tree without the tour.
-            GamePlayer.WithSaves(data, () => RunSave.LoadGenerated(50, Modules(6, -1, 100), 6, null, new BigNumber(1e6)));
-            output = GamePlayer.Run(data, GamePlayer.Commands("press Enter", "wait 1", "press Enter", "wait 0.3", "press Enter", GamePlayer.Speed10,
-                "wait 10", "screen", "press Enter", "wait 0.2", "screen", "press B", "wait 0.3", "screen", "quit"));
+            GamePlayer.WithSaves(data, save49);
+            output = GamePlayer.Run(data, GamePlayer.Commands(win, "press B", "wait 0.3", "screen", "quit"));
             s = GamePlayer.Screens(output);
             Assert.Contains("PopupWindow/Window/Title: The circle has fallen", s[1]);
             Assert.DoesNotContain("TreeTutorialCanvas/", s[2] + s[3]);

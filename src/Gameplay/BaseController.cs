@@ -320,6 +320,7 @@ namespace Perimetro.Gameplay
 
             // Center pie: its shape shows the rotate cooldown (UpdateRotateRing), its color
             // the HP (UpdateHpCore).
+            if (rotPie != null) Destroy(rotPie);
             rotPie = new Mesh { name = "HpPie" };
             PieMesh(rotPie, 1f, RotPieRadius);
             hpCore = Shapes.CreateObject("HpCore", rotPie, Tint.Dim, 25, body);

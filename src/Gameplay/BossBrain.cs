@@ -324,6 +324,15 @@ namespace Perimetro.Gameplay
                     if (shotT >= eShotEvery * glob) StartShot(bc, center);
                 }
             }
+            else if (lineT >= 0f)
+            {
+                // Beams turned off with a warning line up (a phase without them): it is taken
+                // down, as at a stall.
+                if (line != null) Destroy(line.gameObject);
+                if (line2 != null) Destroy(line2.gameObject);
+                line = null; line2 = null; lineT = -1f; shotT = 0f;
+                shotDual = false; shotAdj = false;
+            }
 
             // Late bosses run their own movement; shield/ray logic above still applies.
             if (eOrbit)
@@ -893,11 +902,11 @@ namespace Perimetro.Gameplay
             jamT = 0f;
             // Eclipse uses its phase count, circulo always 1, and others 2 at or below half HP.
             int want = (prof.Key == "eclipse" ? jamCount : (prof.Key == "circulo" ? 1 : ((boss.hp / maxHp).ToDouble() <= 0.5 ? 2 : 1)));
-            int live = 0;
-            for (int i = 0; i < bc.Sides; i++) if (bc.ModuleAt(i) != null) live++;
-            // Capped at live modules minus one, never below one: 3 modules allow 2 jams, and a
-            // single module can still be jammed.
-            want = Mathf.Min(want, Mathf.Max(1, live - 1)); // never jam every live module
+            int live = 0, jammed = 0;
+            for (int i = 0; i < bc.Sides; i++) if (bc.ModuleAt(i) != null) { live++; if (bc.ModuleAt(i).Jammed) jammed++; }
+            // Capped at live modules minus one, never below one, less those still jammed: 3
+            // modules allow 2 jams at once, and a single module can still be jammed.
+            want = Mathf.Min(want, Mathf.Max(1, live - 1) - jammed); // never jam every live module
             float dur = prof.Key == "eclipse" ? jamLeft : (prof.Key == "circulo" ? 4f : 5f);
             for (int i = 0; i < want; i++)
             {

@@ -83,7 +83,7 @@ namespace Perimetro.Gameplay
                 if (markers[i] == null) continue;
                 float rad = angles[i] * Mathf.Deg2Rad;
                 markers[i].position = new Vector3(Mathf.Cos(rad), Mathf.Sin(rad), 0f) * RadiusFor(angles[i]);
-                markers[i].rotation = Quaternion.Euler(0f, 0f, angles[i] + 90f);   // local +y out the spoke
+                markers[i].rotation = Quaternion.Euler(0f, 0f, angles[i] - 90f);   // local +y out the spoke
             }
         }
 

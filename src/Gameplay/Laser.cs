@@ -139,8 +139,8 @@ namespace Perimetro.Gameplay
                 // The range test is against the world origin, the same circle Reach clips to, not
                 // against the module.
                 if (p.sqrMagnitude > baseRange * baseRange) continue;
-                // The cone uses the fixed Outward, not aim, so the arc never turns with the beam.
-                if (!InArc(Outward, origin, p)) continue;
+                // The cone uses the drawn outward, not aim, so the arc never turns with the beam.
+                if (!InArc(vOut, origin, p)) continue;
                 float d = (p - origin).sqrMagnitude;
                 if (d < best) { best = d; target = a[i]; }
             }
@@ -168,7 +168,7 @@ namespace Perimetro.Gameplay
             // Width swings between 0.75× and 1.25×. Unscaled time keeps the pulse going at any
             // time scale.
             float pulse = 1f + 0.25f * Mathf.Sin(Time.unscaledTime * 55f);
-            beam.localScale = new Vector3(width * pulse, reach, 1f);
+            beam.localScale = new Vector3(width * pulse, reach / transform.lossyScale.x, 1f);
 
             tickTimer -= dt;
             if (tickTimer > 0f) return;

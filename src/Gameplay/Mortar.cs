@@ -163,7 +163,7 @@ namespace Perimetro.Gameplay
                 MeshRenderer f = Shapes.CreateObject("MortarBlastFill", Shapes.Polygon(48), Tint.Reward, 2);
                 f.transform.position = pos;
                 f.transform.localScale = new Vector3(radius, radius, 1f);
-                f.gameObject.AddComponent<BlastFill>().Init(f, 0.5f);
+                f.gameObject.AddComponent<BlastFill>().Init(f, life);
             }
         }
 

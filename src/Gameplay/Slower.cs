@@ -92,7 +92,7 @@ namespace Perimetro.Gameplay
             {
                 var e = list[i];
                 Vector2 p = e.t.position;
-                if (p.sqrMagnitude > reachSq || !Laser.InArc(Outward, me, p, arc)) continue;
+                if (p.sqrMagnitude > reachSq || !Laser.InArc(angle, me, p, arc)) continue;
                 // The strongest snare wins. The factor is overwritten only when the old snare has
                 // expired or this one slows more. For example, 0.6 does not replace a live 0.4,
                 // but the expiry is still refreshed.

@@ -110,9 +110,10 @@ namespace Perimetro.UI
 
         void OnDestroy()
         {
-            // The static flags outlive this object. Clearing Blocking keeps a later scene from
-            // starting blocked.
+            // The static flags outlive this object. Clearing Blocking and Paused keeps a later
+            // scene from starting blocked or paused.
             Blocking = false;   // nunca queda la partida congelada si el HUD se destruye
+            Paused = false;
             if (popup != null) popup.Destroy();
         }
 

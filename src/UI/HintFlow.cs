@@ -36,7 +36,7 @@ namespace Perimetro.UI
             return flow;
         }
 
-        private void OnEnable() { InputHints.Changed += Rebuild; }
+        private void OnEnable() { InputHints.Changed += Rebuild; Rebuild(); }
         private void OnDisable() { InputHints.Changed -= Rebuild; }
 
         /// Reconstruye con el mismo marcado cuando cambian las pistas de entrada.

@@ -29,6 +29,7 @@ namespace Perimetro.UI
         /// </summary>
         int lastState = -1;
         bool lastSel;
+        int lastWave;
         const float Half = 38f;                // metade do bloco (76x76)
         const float SideGap = 14f;             // folga entre o bloco e o texto
         const float VertGap = 8f;              // folga entre o bloco e o texto quando fica em cima/baixo
@@ -235,9 +236,10 @@ namespace Perimetro.UI
             // Runs before the early return so a language change updates the name even when status
             // and focus are unchanged.
             if (label.text != nm) label.text = nm;
-            // Colours and cost text are only rebuilt when status or focus change.
-            if (s == lastState && sel == lastSel) return;
-            lastState = s; lastSel = sel;
+            // Colours and cost text are only rebuilt when status, focus or wave change.
+            int wave = GameState.Instance != null ? GameState.Instance.Wave : 1;
+            if (s == lastState && sel == lastSel && wave == lastWave) return;
+            lastState = s; lastSel = sel; lastWave = wave;
 
             var cyan = UiTheme.Cyan;
             var orange = UiTheme.Orange;

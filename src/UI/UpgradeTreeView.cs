@@ -93,7 +93,7 @@ namespace Perimetro.UI
             if (branch == Branch.Core) return true;               // la matriz es evolución de un núcleo existente
             if (b != null && b.Count(TypeOf(branch)) > 0) return true; // branch slot is built
             foreach (UpgradeNode n in UpgradeTree.OfBranch(branch))
-                if (gs.Has(n.Id)) return true;                    // a bought node keeps it in the graph
+                if (gs != null && gs.Has(n.Id)) return true;                    // a bought node keeps it in the graph
             return false;
         }
 

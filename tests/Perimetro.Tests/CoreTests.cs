@@ -112,6 +112,7 @@ namespace Perimetro.Tests
 
         [Theory]
         [InlineData(0d, "0")]
+        [InlineData(0.25, "0.25")]
         [InlineData(3.14159, "3.14")]
         [InlineData(12.345, "12.3")]
         [InlineData(209d, "209")]

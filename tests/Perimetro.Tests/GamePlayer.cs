@@ -70,6 +70,15 @@ namespace Perimetro.Tests
             => parts.SelectMany(p => p as IEnumerable<string> ?? new[] { (string)p }).ToArray();
 
         /// <summary>Runs `write` with the game's SaveStore pointed at data/saves, so it writes saves as the game does.</summary>
+        /// <summary>The player in this process on that data, so a test can read and set live objects between commands.</summary>
+        internal static void InProcess(string data, Action<Player.ConsolePlayer> body)
+        {
+            var player = new Player.ConsolePlayer();
+            SaveStore.RootOverride = Path.Combine(data, "saves");
+            try { player.Start(new StringWriter(), new[] { "--data", data }); body(player); }
+            finally { player.Stop(); SaveStore.RootOverride = null; }
+        }
+
         internal static void WithSaves(string data, Action write)
         {
             SaveStore.RootOverride = Path.Combine(data, "saves");

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Perimetro.Core;
 using Perimetro.Gameplay;
+using Perimetro.UI;
 using Player;
 using UnityEngine;
 using Xunit;
@@ -120,6 +121,20 @@ namespace Perimetro.Tests
         }
 
         [Fact]
+        public void TreeNodesShowTheCostOfTheWaveNowPlayed()
+        {
+            string data = GamePlayer.NewData();
+            GamePlayer.WithSaves(data, () => RunSave.LoadGenerated(52, Modules(6, 0, 60), 6, null, new BigNumber(1e9)));
+            string output = GamePlayer.Run(data, GamePlayer.Commands("press Enter", "wait 1", "press Enter", "press B", "wait 0.3", "screen",
+                "press B", GamePlayer.Speed10, "wait 40", "press Enter", "wait 1", "press B", "wait 0.3", "screen", "quit"));
+            string[] s = GamePlayer.Screens(output);
+            Assert.Contains("Nodes/Node_hull/Cost: " + new BigNumber(UpgradeTree.Find("hull").CostAt(52)), s[1]);
+            Assert.Contains("Nodes/Node_hull/Cost: " + new BigNumber(UpgradeTree.Find("hull").CostAt(53)), s[2]);
+            // With no base and no game state only the core branch is drawn.
+            Assert.False(UpgradeTreeView.BranchVisible(Branch.Shield, null, null));
+        }
+
+        [Fact]
         public void TreeMapPansByKeysWheelAndDragAndEdgeMarksJumpToNodes()
         {
             string data = GamePlayer.NewData();
@@ -224,6 +239,24 @@ namespace Perimetro.Tests
             output = GamePlayer.Run(data, "press Enter", "wait 1", "screen", "quit");
             Assert.DoesNotContain("TutorialCanvas/", GamePlayer.LastScreen(output));
             Assert.Contains("HudCanvas/Panel/Wave: Wave 1", GamePlayer.LastScreen(output));
+        }
+
+        [Fact]
+        public void FlowedHintsHiddenWhenThePadIsTakenUpShowItsButtonsAgain()
+        {
+            GamePlayer.InProcess(GamePlayer.NewData(), player =>
+            {
+                // A card's text flow, as the tutorials make it, hidden while the pad takes over.
+                var flow = HintFlow.Create(ConsolePlayer.FindObject("Canvas").transform, "Probe", 34, Color.white);
+                flow.Set("[A] Go", 600f);
+                flow.gameObject.SetActive(false);
+                player.Execute("pad dpad/down");
+                flow.gameObject.SetActive(true);
+                flow.Set("[A] Go", 600f);
+                Assert.NotNull(ConsolePlayer.FindObject("Probe/PadButton"));
+                Assert.Null(ConsolePlayer.FindObject("Probe/Cap"));
+                player.Execute("press LeftArrow");   // hints back to the keyboard for the tests that follow
+            });
         }
 
         [Fact]

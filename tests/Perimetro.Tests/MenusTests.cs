@@ -139,11 +139,8 @@ namespace Perimetro.Tests
         {
             string data = GamePlayer.NewData();
             GamePlayer.WithSaves(data, () => RunSave.LoadGenerated(52, Modules(1, 0, 0), 3, null, new BigNumber(1e9)));
-            var player = new ConsolePlayer();
-            SaveStore.RootOverride = Path.Combine(data, "saves");
-            try
+            GamePlayer.InProcess(data, player =>
             {
-                player.Start(new StringWriter(), new[] { "--data", data });
                 foreach (string c in new[] { "press Enter", "wait 1", "press Enter", "press B", "wait 1" }) player.Execute(c);
                 Vector2 Pan() => ((RectTransform)ConsolePlayer.FindObject("TreeView/Content").transform).anchoredPosition;
                 string Selected() => ConsolePlayer.PathOf(UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
@@ -170,12 +167,7 @@ namespace Perimetro.Tests
                 var hull = (RectTransform)ConsolePlayer.FindObject("Node_hull").transform;
                 Assert.Equal(-hull.anchoredPosition, Pan());
                 Assert.Null(ConsolePlayer.FindObject("Edge_hull"));
-            }
-            finally
-            {
-                player.Stop();
-                SaveStore.RootOverride = null;
-            }
+            });
         }
 
         [Fact]

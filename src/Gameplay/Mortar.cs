@@ -104,23 +104,23 @@ namespace Perimetro.Gameplay
         {
             spot = default;
             count = 0;
-            List<Enemy> a = EnemyManager.Instance.Active;
+            List<Enemy> enemies = EnemyManager.Instance.Active;
             float r2 = range * range;
             float r2blast = radius * radius;
             // Examples: 100 enemies give stride 2 and 50 candidates; under 80 enemies every enemy
             // is tried.
-            int stride = Mathf.Max(1, a.Count / 40);
+            int stride = Mathf.Max(1, enemies.Count / 40);
             int best = 0;
-            for (int i = 0; i < a.Count; i += stride)
+            for (int i = 0; i < enemies.Count; i += stride)
             {
-                Vector2 p = a[i].t.position;
+                Vector2 p = enemies[i].t.position;
                 // Only candidates are range-filtered; neighbours outside range still count toward
                 // the total.
                 if ((p - center).sqrMagnitude > r2) continue;
                 int n = 0;
                 // The count includes the candidate itself, so any in-range candidate scores at
                 // least 1. Ties keep the earliest candidate.
-                for (int j = 0; j < a.Count; j++) if (((Vector2)a[j].t.position - p).sqrMagnitude <= r2blast) n++;
+                for (int j = 0; j < enemies.Count; j++) if (((Vector2)enemies[j].t.position - p).sqrMagnitude <= r2blast) n++;
                 if (n > best) { best = n; spot = p; }
             }
             count = best;
@@ -131,11 +131,11 @@ namespace Perimetro.Gameplay
         {
             EnemyManager em = EnemyManager.Instance;
             if (em == null) return;
-            List<Enemy> a = em.Active;
+            List<Enemy> enemies = em.Active;
             // Backwards, so removals by Damage don't skip unvisited enemies.
-            for (int j = a.Count - 1; j >= 0; j--)
+            for (int j = enemies.Count - 1; j >= 0; j--)
             {
-                Enemy e = a[j];
+                Enemy e = enemies[j];
                 // Adding half the enemy radius lets enemies that only partly overlap the blast be
                 // hit.
                 float rr = s.radius + e.radius * 0.5f;

@@ -13,7 +13,7 @@ namespace Perimetro.Gameplay
         /// Example: Syn.Rate 1 and MortarRate 1.25 give 2 s. A zero rate gives an infinite
         /// cooldown, so the mortar never fires.
         /// </summary>
-        public float Cooldown { get { return 2.5f / (Syn.Rate * (GameState.Instance != null ? GameState.Instance.Mods.MortarRate : 1f)); } }
+        public float Cooldown { get { return Economy.MortarCooldown / (Syn.Rate * (GameState.Instance != null ? GameState.Instance.Mods.MortarRate : 1f)); } }
         public float BlastRadius { get { return Economy.MortarBlastRadius(Level, GameState.Instance != null ? GameState.Instance.Mods.MortarRadius : 1f); } }
 
         private struct Shell
@@ -85,13 +85,13 @@ namespace Perimetro.Gameplay
             flying.Add(new Shell
             {
                 pos = spot,
-                at = Time.time + 0.8f,
+                at = Time.time + Economy.MortarFlight,
                 damage = Economy.MortarDamage(Level) * (BigNumber)(Syn.Damage * mods.MortarDamage),
                 loot = Syn.Loot,
                 radius = BlastRadius
             });
             // Warning life matches the 0.8 s flight, so the ring vanishes as the shell lands.
-            Marker(spot, BlastRadius, 0.8f, true);
+            Marker(spot, BlastRadius, Economy.MortarFlight, true);
             Sfx.PlayGame(SfxId.MortarLaunch, 0.5f, true);
             timer = Cooldown;
         }
@@ -141,7 +141,7 @@ namespace Perimetro.Gameplay
                 float rr = s.radius + e.radius * 0.5f;
                 if (((Vector2)e.t.position - s.pos).sqrMagnitude > rr * rr) continue;
                 EnemyManager.Src = 2; // mortar
-                em.Damage(e, e.boss ? s.damage * (BigNumber)2d : e.ranged == 3 ? s.damage * (BigNumber)2d : s.damage, s.loot, false); // bosses and ranged type 3 take double
+                em.Damage(e, e.boss ? s.damage * (BigNumber)Economy.MortarBossMult : e.ranged == 3 ? s.damage * (BigNumber)2d : s.damage, s.loot, false); // bosses and ranged type 3 take double
             }
             Marker(s.pos, s.radius, 0.3f, false);
             Sfx.PlayGame(SfxId.MortarBlast, 0.55f, true);

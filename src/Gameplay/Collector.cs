@@ -18,7 +18,7 @@ namespace Perimetro.Gameplay
         {
             // Se desplaza un poco hacia fuera del centro.
             gem = ModuleArt.Container(transform, "Gem", SlotModule.Dir(Outward) * 0.14f);
-            ModuleArt.Poly(gem, 4, 0.27f, ModuleArt.White, 4, Vector2.zero, 0f, 0.035f); // contorno
+            ModuleArt.Poly(gem, 4, 0.27f, ModuleArt.White, 4, Vector2.zero, 0f, ModuleArt.Border); // contorno
             ModuleArt.Poly(gem, 4, 0.22f, ModuleArt.Dark, 5); // separador Dark
             ModuleArt.Poly(gem, 4, 0.17f, ModuleColors.Of(ModuleType.Collector), 6); // cuerpo
             ModuleArt.Poly(gem, 4, 0.085f, ModuleArt.White, 7); // corazón blanco

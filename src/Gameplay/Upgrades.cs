@@ -44,7 +44,7 @@ namespace Perimetro.Gameplay
         {
             // For example, a cost of 10 with a factor of 2 gives 10 · 2 · 3 = 60. Under 100 this
             // is simply rounded to 60.
-            double raw = Cost * Economy.TreeCostFactor(wave) * 3.0;
+            double raw = Cost * Economy.TreeCostFactor(wave) * Economy.TreeCostMult;
             if (raw < 100) return global::System.Math.Round(raw);
             // The scale is 10^(digits - 2). A raw 1234 gives 100, so the result is 12 · 100 =
             // 1200. A raw 456.7 gives 10, so the result is 460. Math.Round sends exact midpoints

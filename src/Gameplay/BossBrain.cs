@@ -70,7 +70,7 @@ namespace Perimetro.Gameplay
         private float relocEvery = -1f;  // Espejo: per-phase relocation interval
         private int mPhase;              // Espejo HP phase
         private int sentinelStep;        // lanes broken so far
-        private double bubbleFrac = 0.15; // Orbitador: bubble shield HP as a fraction of max HP
+        private double bubbleFrac = BubbleHpFrac; // Orbitador: bubble shield HP as a fraction of max HP
         private bool blindShields;       // Blindado: shields protect only while closed
         private float stunT;             // circle boss: all shields break together for a few seconds
         private float circVel;           // circle boss: current orbit speed
@@ -103,7 +103,7 @@ namespace Perimetro.Gameplay
         private List<Enemy> hives = new List<Enemy>();
         private List<int> hiveVersions = new List<int>();
         private const int HiveMax = 7;
-        private int hiveMax = 7;
+        private int hiveMax = HiveMax;
         private float hiveReplenish = 9f;
         private float hiveBurstEvery = 2.5f;
         private float hiveSpawnT;
@@ -572,7 +572,7 @@ namespace Perimetro.Gameplay
             if (prof.Key == "artillero") { eAdjRay = p >= 3; if (p >= 2) eShotEvery = prof.ShotEvery * 0.8f; }
             if (prof.Key == "enjambre") { if (p >= 2) { eMinCount = 15; eMinEvery = 2f; } }
             if (prof.Key == "orbitador") { orbitSpeed = p == 1 ? 22f : p == 2 ? 30f : 40f; orbitFlip = p == 1 ? 10f : 6f; }
-            if (prof.Key == "colmena") { hiveMax = p >= 2 ? 8 : 7; hiveReplenish = p >= 2 ? 6f : 9f; hiveBurstEvery = p >= 3 ? 1.5f : 2.5f; }
+            if (prof.Key == "colmena") { hiveMax = p >= 2 ? 8 : HiveMax; hiveReplenish = p >= 2 ? 6f : 9f; hiveBurstEvery = p >= 3 ? 1.5f : 2.5f; }
             // Two jams per cycle in phase 1, three afterwards.
             if (prof.Key == "eclipse") { jamCount = Mathf.Min(3, p + 1); jamLeft = p >= 3 ? 6f : 5f; if (p >= 3) { eShoot = true; eShotEvery = 6f; eShotWarn = 1.5f; ePct = 0.06f; } }
         }

@@ -58,7 +58,7 @@ namespace Perimetro.Gameplay
         private float orbitFlip = 10f;
         private List<Enemy> shields = new List<Enemy>();
         private List<int> shieldVersions = new List<int>();
-        private int shieldTarget = 6;    // orbit shield count
+        private int shieldTarget = Economy.CircleShields;    // orbit shield count
         private bool shieldsMade;
         private float shieldPhase;
         private bool eAdjRay;            // second beam at the adjacent face
@@ -182,7 +182,7 @@ namespace Perimetro.Gameplay
             if (bc == null) return;
 
             var center = (Vector2)bc.transform.position;
-            float holdR = Mathf.Max(4f, Cannon.SharedRange - 1f); // stay in our own lasers' reach
+            float holdR = Mathf.Max(4f, Cannon.SharedRange - Economy.BossHoldMargin); // stay in our own lasers' reach
             // Never let the boss overlap the base's own hexagon.
             holdR = Mathf.Max(holdR, bc.ContactRadius + boss.radius + 0.3f);
             var mine = (Vector2)boss.t.position - center;
@@ -232,7 +232,7 @@ namespace Perimetro.Gameplay
 
             age += dt;
             // Ritual cadence runs 40% faster after 35 s
-            float glob = age > 35f ? 0.6f : 1f;
+            float glob = age > Economy.BossEnrageAfter ? Economy.BossEnrageFactor : 1f;
 
             // The e* values are rebuilt from the profile every step, so any override has to be
             // reapplied each time. Later helpers win: ApplyLate, then ExtraPhases, then the
@@ -359,7 +359,7 @@ namespace Perimetro.Gameplay
                 case Stage.Warn:
                     stageT += dt;
                     // The move warning lasts a flat 2 s and is not scaled by glob.
-                    if (stageT >= 2f)
+                    if (stageT >= Economy.BossRelocateWarn)
                     {
                         stage = Stage.Glide;
                         stageT = 0f;
@@ -1171,7 +1171,7 @@ namespace Perimetro.Gameplay
             return w;
         }
 
-        private float shieldSize => shieldTarget < 12 ? 1.25f : 1f;
+        private float shieldSize => shieldTarget < 12 ? Economy.CircleShieldSize : 1f;
 
         private void UpdateShields(float dt)
         {
@@ -1190,7 +1190,7 @@ namespace Perimetro.Gameplay
                     em.Shields.Add(s);
                 }
             }
-            shieldPhase += 38f * dt;
+            shieldPhase += Economy.CircleShieldSpin * dt;
             int alive = 0;
             // The orbit radius clears both the boss and the shield's size. A boss radius of 2 with
             // size 1.25 gives 2 + 1.0625 + 0.35 ≈ 3.41.
@@ -1210,7 +1210,7 @@ namespace Perimetro.Gameplay
             }
             em.Shields.RemoveAll(e => e == null || !e.alive || !e.shield);
             if (prof.Armor < 1f) return; // only solid fronts armor themselves
-            boss.armor = alive > 0 ? 0.3f : 1f; // 70% reduction while shields last
+            boss.armor = alive > 0 ? Economy.CircleShieldArmor : 1f; // 70% reduction while shields last
             bool armored = alive > 0;
             if (armored != boss.armored)
             {

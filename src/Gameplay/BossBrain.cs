@@ -216,12 +216,12 @@ namespace Perimetro.Gameplay
                 // Once exposedT reaches zero, prof.Armor scales damage until the next glide
                 // finishes and refills exposedT. The material only swaps when the state flips.
                 exposedT -= dt;
-                bool open = exposedT <= 0f;
-                boss.armor = open ? prof.Armor : 1f;
-                if (open != boss.armored)
+                bool armored = exposedT <= 0f;
+                boss.armor = armored ? prof.Armor : 1f;
+                if (armored != boss.armored)
                 {
-                    boss.armored = open;
-                    boss.rend.sharedMaterial = open
+                    boss.armored = armored;
+                    boss.rend.sharedMaterial = armored
                         ? Shapes.AreaMaterial(new Color(0.78f, 0.8f, 0.88f, 1f))
                         : Shapes.Material(Tint.Danger);
                 }
@@ -1434,10 +1434,10 @@ namespace Perimetro.Gameplay
             // Blinks during the charge warning, visible for 60% of each 1/6 s.
             front.rend.enabled = chargeState != 1 || Mathf.Repeat(Time.time * 6f, 1f) < 0.6f;
             // Plate turned away from the base: the core is exposed.
-            bool armored = Mathf.Abs(Mathf.DeltaAngle(frontAng, ci)) > 90f;
+            bool exposed = Mathf.Abs(Mathf.DeltaAngle(frontAng, ci)) > 90f;
             // armor 2 doubles damage while the plate faces away, which happens while the boss
             // returns from a charge.
-            boss.armor = armored ? 2f : 1f;
+            boss.armor = exposed ? 2f : 1f;
             boss.armored = false;
             em.Shields.RemoveAll(e => e == null || !e.alive || !e.shield);
         }

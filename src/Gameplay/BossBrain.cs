@@ -138,8 +138,8 @@ namespace Perimetro.Gameplay
             brain.prof = Economy.BossProfileFor(waveNumber);
             brain.exposedT = brain.prof.ExposedSeconds;
             {
-                bool cyclopean = brain.prof.Key == "circulo";
-                if (EnemyManager.Instance != null) EnemyManager.Instance.FitLabel(e, cyclopean ? 0.36f : 1f, cyclopean ? 0.34 : 1.0);
+                bool circle = brain.prof.Key == "circulo";
+                if (EnemyManager.Instance != null) EnemyManager.Instance.FitLabel(e, circle ? 0.36f : 1f, circle ? 0.34 : 1.0);
             }
             brain.BuildShape();
         }
@@ -185,7 +185,7 @@ namespace Perimetro.Gameplay
             float holdR = Mathf.Max(4f, Cannon.SharedRange - Economy.BossHoldMargin); // stay in our own lasers' reach
             // Never let the boss overlap the base's own hexagon.
             holdR = Mathf.Max(holdR, bc.ContactRadius + boss.radius + 0.3f);
-            var mine = (Vector2)boss.t.position - center;
+            var rel = (Vector2)boss.t.position - center;
 
             // This runs before the approach check, so the bubble is up and following the boss from
             // its first step.
@@ -194,11 +194,11 @@ namespace Perimetro.Gameplay
             if (stage == Stage.Approach)
             {
                 // Settle once inside the lasers' reach, then glide to the nearest face.
-                if (mine.magnitude <= holdR)
+                if (rel.magnitude <= holdR)
                 {
                     boss.hold = true;
                     boss.speed = 0f;
-                    angle = Mathf.Atan2(mine.y, mine.x) * Mathf.Rad2Deg;
+                    angle = Mathf.Atan2(rel.y, rel.x) * Mathf.Rad2Deg;
                     fromAngle = angle;
                     toAngle = bc.SlotAngleDegrees(NearestFace(bc, angle));
                     stage = Stage.Glide;
@@ -282,12 +282,12 @@ namespace Perimetro.Gameplay
                 if (ringShipT >= 5f * glob)
                 {
                     ringShipT = 0f;
-                    float ring = Vector2.Distance(center, (Vector2)boss.t.position);
+                    float ringR = Vector2.Distance(center, (Vector2)boss.t.position);
                     float start = UnityEngine.Random.Range(0f, 360f);
                     for (int n = 0; n < 6; n++)
                     {
                         float a = (start + n * 60f) * Mathf.Deg2Rad;
-                        Vector2 p = center + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * ring + UnityEngine.Random.insideUnitCircle * 0.3f;
+                        Vector2 p = center + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * ringR + UnityEngine.Random.insideUnitCircle * 0.3f;
                         SpawnMinionAt(p, true);
                     }
                 }
@@ -409,13 +409,13 @@ namespace Perimetro.Gameplay
             // falls back to it while chargeEvery is -1.
             if (prof.Key == "blindado" && BossIsAlone()) eShotEvery = 4.5f;
             eLaneShips = prof.Key == "centinela" || InfiniteArtillery;
-            double apct = (boss.hp / maxHp).ToDouble();
+            double hpf = (boss.hp / maxHp).ToDouble();
             if (prof.Key == "centinela" || InfiniteArtillery)
             {
                 // Lanes broken: centinela has 0 above 66%, 1 at or below 66% and 2 at or below
                 // 33%; the artillery loop has 1 at or below 50%. sentinelStep only rises, so each
                 // break fires once, and clearing shieldsMade rebuilds the shields.
-                int need = prof.Key == "centinela" ? (apct <= 0.33 ? 2 : apct <= 0.66 ? 1 : 0) : (apct <= 0.5 ? 1 : 0);
+                int need = prof.Key == "centinela" ? (hpf <= 0.33 ? 2 : hpf <= 0.66 ? 1 : 0) : (hpf <= 0.5 ? 1 : 0);
                 { 
                     if (need > sentinelStep) // a lane broke: drop the shields
                     {
@@ -428,9 +428,9 @@ namespace Perimetro.Gameplay
             }
             // The full swarm spawns only at or below half HP with nothing else on the field.
             // Otherwise half spawns, by integer division (9 gives 4).
-            if (prof.Key == "enjambre") eMinCount = (apct <= 0.5 && BossIsAlone() ? prof.MinionCount : prof.MinionCount / 2);
-            ApplyLate(apct);
-            ExtraPhases(apct);
+            if (prof.Key == "enjambre") eMinCount = (hpf <= 0.5 && BossIsAlone() ? prof.MinionCount : prof.MinionCount / 2);
+            ApplyLate(hpf);
+            ExtraPhases(hpf);
             if (prof.Key == "circulo")
             {
                 // Three rings, one breaks at each third of the HP.
@@ -1419,13 +1419,13 @@ namespace Perimetro.Gameplay
             }
 
             // Heading: toward the base center; reversed while returning from a charge.
-            Vector2 cam = center - (Vector2)boss.t.position;
-            float ci = Mathf.Atan2(cam.y, cam.x) * Mathf.Rad2Deg;
-            float w = chargeState == 3 ? ci + 180f : ci;
-            if (!frontInit) { frontAng = ci; frontInit = true; }
+            Vector2 toCenter = center - (Vector2)boss.t.position;
+            float centerAng = Mathf.Atan2(toCenter.y, toCenter.x) * Mathf.Rad2Deg;
+            float heading = chargeState == 3 ? centerAng + 180f : centerAng;
+            if (!frontInit) { frontAng = centerAng; frontInit = true; }
             // It swings at 540°/s, so the 180° turn when a return starts takes a third of a
             // second.
-            frontAng = Mathf.MoveTowardsAngle(frontAng, w, 540f * dt);
+            frontAng = Mathf.MoveTowardsAngle(frontAng, heading, 540f * dt);
             Vector2 dir = new Vector2(Mathf.Cos(frontAng * Mathf.Deg2Rad), Mathf.Sin(frontAng * Mathf.Deg2Rad));
             front.t.position = (Vector3)((Vector2)boss.t.position + dir * (boss.radius + 0.3f + size * 0.4f));
             front.t.rotation = Quaternion.Euler(0f, 0f, frontAng - 90f);
@@ -1434,7 +1434,7 @@ namespace Perimetro.Gameplay
             // Blinks during the charge warning, visible for 60% of each 1/6 s.
             front.rend.enabled = chargeState != 1 || Mathf.Repeat(Time.time * 6f, 1f) < 0.6f;
             // Plate turned away from the base: the core is exposed.
-            bool exposed = Mathf.Abs(Mathf.DeltaAngle(frontAng, ci)) > 90f;
+            bool exposed = Mathf.Abs(Mathf.DeltaAngle(frontAng, centerAng)) > 90f;
             // armor 2 doubles damage while the plate faces away, which happens while the boss
             // returns from a charge.
             boss.armor = exposed ? 2f : 1f;
@@ -1466,15 +1466,15 @@ namespace Perimetro.Gameplay
                 // Aim at the base face nearest to the boss.
                 Vector2 rel = (Vector2)boss.t.position - center;
                 float af = bc.SlotAngleDegrees(NearestFace(bc, Mathf.Atan2(rel.y, rel.x) * Mathf.Rad2Deg)) * Mathf.Deg2Rad;
-                Vector2 out_ = new Vector2(Mathf.Cos(af), Mathf.Sin(af));
+                Vector2 outward = new Vector2(Mathf.Cos(af), Mathf.Sin(af));
                 // Apothem: the distance from the base center to a face's middle. Radius 2 on 6
                 // sides gives 1.73.
                 float reach = bc.Radius * Mathf.Cos(Mathf.PI / bc.Sides); // to the face
-                shotTarget = center + out_ * reach;
+                shotTarget = center + outward * reach;
                 chargeFrom = (Vector2)boss.t.position;
                 // Stops at the base's contact radius plus the boss radius plus 0.2, or at holdR if
                 // that is closer.
-                chargeStop = center + out_ * Mathf.Min(holdR, bc.ContactRadius + boss.radius + 0.2f); // never inside the base
+                chargeStop = center + outward * Mathf.Min(holdR, bc.ContactRadius + boss.radius + 0.2f); // never inside the base
                 chargeMark = MakeMarker(chargeFrom, chargeStop);
                 chargeState = 1; chargeT = 0f;
                 Fx.Float(chargeFrom + Vector2.up * (boss.radius + 0.9f), Loc.T("boss.charge.warn"), Palette.Reward, true);

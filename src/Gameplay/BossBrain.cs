@@ -42,12 +42,12 @@ namespace Perimetro.Gameplay
         private Vector2 lineEnd;
 
         // Per-step effective values, rebuilt from the profile by ApplyPhase.
-        private float eMinEvery;
+        private float eMinionEvery;
         private float eShotEvery;
         private float eShotWarn;
         private bool eLaneShips;         // fixed-lane ship waves
         private float laneT;
-        private int eMinCount;
+        private int eMinionCount;
         private double eShotMult;
         private bool eShoot;
         private bool eSpread;
@@ -268,7 +268,7 @@ namespace Perimetro.Gameplay
             if (swarmOn) minionT += dt;
             // Minion cadence: swarm bosses ship a bit faster
             float mGlob = prof.Key == "enjambre" ? 0.5f * (1f + glob) : glob;
-            if (swarmOn && minionT >= eMinEvery * mGlob)
+            if (swarmOn && minionT >= eMinionEvery * mGlob)
             {
                 minionT = 0f;
                 SpawnMinions(center);
@@ -392,8 +392,8 @@ namespace Perimetro.Gameplay
 
         private void ApplyPhase()
         {
-            eMinEvery = prof.MinionEvery;
-            eMinCount = prof.MinionCount;
+            eMinionEvery = prof.MinionEvery;
+            eMinionCount = prof.MinionCount;
             eShotEvery = prof.ShotEvery;
             eShotWarn = prof.ShotWarn;
             eShotMult = prof.ShotMult;
@@ -428,7 +428,7 @@ namespace Perimetro.Gameplay
             }
             // The full swarm spawns only at or below half HP with nothing else on the field.
             // Otherwise half spawns, by integer division (9 gives 4).
-            if (prof.Key == "enjambre") eMinCount = (hpf <= 0.5 && BossIsAlone() ? prof.MinionCount : prof.MinionCount / 2);
+            if (prof.Key == "enjambre") eMinionCount = (hpf <= 0.5 && BossIsAlone() ? prof.MinionCount : prof.MinionCount / 2);
             ApplyLate(hpf);
             ExtraPhases(hpf);
             if (prof.Key == "circulo")
@@ -448,13 +448,13 @@ namespace Perimetro.Gameplay
                 if (p == 1)
                 {
                     // spawner: lane ships and a spread swarm, no beam
-                    eMinEvery = 5f; eMinCount = 4;
+                    eMinionEvery = 5f; eMinionCount = 4;
                     eShoot = false; eSpread = true; eLaneShips = true;
                 }
                 else if (p == 2)
                 {
                     // big swarm, beams and charges
-                    eMinEvery = 2.5f; eMinCount = 12;
+                    eMinionEvery = 2.5f; eMinionCount = 12;
                     eShoot = true; eSpread = true;
                     eShotEvery = 7f; eShotWarn = 1.6f;
                     chargeEvery = 6f; chargeWarn = 2f;
@@ -462,7 +462,7 @@ namespace Perimetro.Gameplay
                 else
                 {
                     // orbiting with adjacent beams, charges and jamming
-                    eMinEvery = 4f; eMinCount = 6;
+                    eMinionEvery = 4f; eMinionCount = 6;
                     eShoot = true; eSpread = true;
                     eShotEvery = 4.5f; eShotWarn = 1.4f;
                     // ApplyLate cleared eOrbit and eJam earlier this step, so they must be set
@@ -570,7 +570,7 @@ namespace Perimetro.Gameplay
                 }
             }
             if (prof.Key == "artillero") { eAdjRay = p >= 3; if (p >= 2) eShotEvery = prof.ShotEvery * 0.8f; }
-            if (prof.Key == "enjambre") { if (p >= 2) { eMinCount = 15; eMinEvery = 2f; } }
+            if (prof.Key == "enjambre") { if (p >= 2) { eMinionCount = 15; eMinionEvery = 2f; } }
             if (prof.Key == "orbitador") { orbitSpeed = p == 1 ? 22f : p == 2 ? 30f : 40f; orbitFlip = p == 1 ? 10f : 6f; }
             if (prof.Key == "colmena") { hiveMax = p >= 2 ? 8 : HiveMax; hiveReplenish = p >= 2 ? 6f : 9f; hiveBurstEvery = p >= 3 ? 1.5f : 2.5f; }
             // Two jams per cycle in phase 1, three afterwards.
@@ -623,9 +623,9 @@ namespace Perimetro.Gameplay
             }
             // Espejo relocates faster with each phase.
             relocEvery = p == 2 ? 8f : (p == 1 ? prof.RelocateEvery : 6f);
-            if (p == 3) eMinCount = 10;
+            if (p == 3) eMinionCount = 10;
             // Minion cadence is 20% faster while the field holds only the boss and its own units.
-            eMinEvery = BossIsAlone() ? prof.MinionEvery * 0.8f : prof.MinionEvery;
+            eMinionEvery = BossIsAlone() ? prof.MinionEvery * 0.8f : prof.MinionEvery;
         }
 
         private void NucleoPhase(double hpf)
@@ -651,10 +651,10 @@ namespace Perimetro.Gameplay
             {
                 // Each phase is its own mode: 1 orbits with fast weak beams, 2 mirrors, 3 has only
                 // hives (no beams, no minions), and 4 jams.
-                case 1: eOrbit = true; eShoot = true; eShotEvery = 2.2f; eShotWarn = 0.7f; ePct = 0.035f; eMinEvery = 6f; eMinCount = 4; break;
-                case 2: eMirror = true; eShoot = true; eShotEvery = 6f; eShotWarn = 1.6f; ePct = 0.08f; eMinEvery = 5f; eMinCount = 7; break;
-                case 3: eHives = true; eShoot = false; eMinCount = 0; break;
-                default: eJam = true; eShoot = true; eShotEvery = 3.5f; eShotWarn = 1.5f; ePct = 0.13f; eMinEvery = 4f; eMinCount = 5; break;
+                case 1: eOrbit = true; eShoot = true; eShotEvery = 2.2f; eShotWarn = 0.7f; ePct = 0.035f; eMinionEvery = 6f; eMinionCount = 4; break;
+                case 2: eMirror = true; eShoot = true; eShotEvery = 6f; eShotWarn = 1.6f; ePct = 0.08f; eMinionEvery = 5f; eMinionCount = 7; break;
+                case 3: eHives = true; eShoot = false; eMinionCount = 0; break;
+                default: eJam = true; eShoot = true; eShotEvery = 3.5f; eShotWarn = 1.5f; ePct = 0.13f; eMinionEvery = 4f; eMinionCount = 5; break;
             }
         }
 
@@ -1239,12 +1239,12 @@ namespace Perimetro.Gameplay
         {
             if (EnemyManager.Instance == null) return;
             int phase = UnityEngine.Random.Range(0, 1000);
-            for (int i = 0; i < eMinCount; i++)
+            for (int i = 0; i < eMinionCount; i++)
             {
                 int sides = Mathf.Max(3, boss.sides);
                 // Minions are spread over the boss's sides from a random offset. 6 sides and 4
                 // minions use offsets 0, 1, 3 and 4.
-                int finalIdx = (phase + Mathf.FloorToInt(i * (float)sides / eMinCount)) % sides;
+                int finalIdx = (phase + Mathf.FloorToInt(i * (float)sides / eMinionCount)) % sides;
                 float sideAngle = (90f + 360f * finalIdx / sides) * Mathf.Deg2Rad;
                 Vector3 local = new Vector3(Mathf.Cos(sideAngle), Mathf.Sin(sideAngle), 0f) * (boss.t.localScale.x * 1.05f);
                 // With the mirror on, every odd minion comes from the ghost.
@@ -1254,7 +1254,7 @@ namespace Perimetro.Gameplay
                 // distance, starting at its angle.
                 if (eSpread)
                 {
-                    float a = (angle + 360f * i / eMinCount) * Mathf.Deg2Rad;
+                    float a = (angle + 360f * i / eMinionCount) * Mathf.Deg2Rad;
                     p = center + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * Vector2.Distance(center, (Vector2)boss.t.position) + UnityEngine.Random.insideUnitCircle * 0.3f;
                 }
                 SpawnMinionAt(p);

@@ -1165,8 +1165,7 @@ namespace Perimetro.Gameplay
             var em = EnemyManager.Instance;
             if (em == null) return null;
             double size = small ? 0.5 : 1.0;
-            double hpFactor = 1.0;
-            var w = em.Spawn(3, Economy.EnemyHp(wave, 3) * (Prestige.EnemyHpMult * size * hpFactor), Economy.EnemyReward(wave, 3) * (0.5 * size), Economy.EnemyContactDamage(wave, 3) * size * (prof.Key == "enjambre" ? 0.35 : 1.0), Economy.EnemySpeed(3) * (small ? 1.5f : 1.25f) * Prestige.EnemySpeedMult, small ? 0.4f : 0.69f, p);
+            var w = em.Spawn(3, Economy.EnemyHp(wave, 3) * (Prestige.EnemyHpMult * size), Economy.EnemyReward(wave, 3) * (0.5 * size), Economy.EnemyContactDamage(wave, 3) * size * (prof.Key == "enjambre" ? 0.35 : 1.0), Economy.EnemySpeed(3) * (small ? 1.5f : 1.25f) * Prestige.EnemySpeedMult, small ? 0.4f : 0.69f, p);
             w.minion = true;
             return w;
         }

@@ -23,7 +23,7 @@ namespace Perimetro.UI
         GameObject root;
         RectTransform pausePanel, optionsPanel, confirmPanel;
         MenuRow resume, saveRow, options, toMenu;
-        MenuRow volume, sounds, glow, fullscreen, shake;
+        MenuRow music, sounds, glow, fullscreen, shake;
         MenuRow yes, no;
         GameObject lastSelected;
         float prevScale = 1f;
@@ -89,9 +89,9 @@ namespace Perimetro.UI
             toMenu = Row(pausePanel, 3, () => Loc.T("pause.menu"), ShowConfirm, SfxId.MenuConfirm);
 
             optionsPanel = Panel(rect, "Options", 680f, "options.title", 60);
-            volume = Row(optionsPanel, 0, () => Loc.T("options.music") + ":   " + Mathf.RoundToInt(GameSettings.MusicVolume * 100f) + " %", null, SfxId.MenuTick);
-            volume.Bar = () => GameSettings.MusicVolume;
-            volume.OnStep = d =>
+            music = Row(optionsPanel, 0, () => Loc.T("options.music") + ":   " + Mathf.RoundToInt(GameSettings.MusicVolume * 100f) + " %", null, SfxId.MenuTick);
+            music.Bar = () => GameSettings.MusicVolume;
+            music.OnStep = d =>
             {
                 GameSettings.MusicVolume = Mathf.Round((GameSettings.MusicVolume + d * 0.1f) * 10f) / 10f;
                 Sfx.Play(SfxId.MenuTick, 1f, 0.7f + GameSettings.MusicVolume * 0.8f);
@@ -185,7 +185,7 @@ namespace Perimetro.UI
         }
 
         void ShowPause(MenuRow select) => Show(pausePanel, select);
-        void ShowOptions() => Show(optionsPanel, volume);
+        void ShowOptions() => Show(optionsPanel, music);
         void ShowConfirm() => Show(confirmPanel, no);   // por defecto: no
         void Show(RectTransform panel, MenuRow select)
         {

@@ -60,9 +60,9 @@ namespace Perimetro.UI
             // Deactivated now because Destroy waits until end of frame.
             for (int i = transform.childCount - 1; i >= 0; i--)
             {
-                var s = transform.GetChild(i).gameObject;
-                s.SetActive(false);
-                Destroy(s);
+                var child = transform.GetChild(i).gameObject;
+                child.SetActive(false);
+                Destroy(child);
             }
 
             // Piezas en orden: palabras y capturas.

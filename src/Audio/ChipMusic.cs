@@ -273,7 +273,7 @@ namespace Perimetro.Audio {
             if (variant <= 0) return RenderBoss();
             // Variants above the last index, 28, clamp to the last style.
             BossStyle s = BossStyles[Mathf.Clamp(variant, 0, BossStyles.Length - 1)];
-            int SR = 44100;
+            int SR = ChipSynth.SampleRate;
             float beat = 60f / s.Bpm;
             // The beat is rounded to whole samples and every position derives from it, so bars
             // tile the buffer exactly and the loop stays bar-aligned; at 172 bpm a beat is 15384
@@ -468,7 +468,7 @@ namespace Perimetro.Audio {
         // -----------------------------------------------------------------
 
         static float[] RenderGame(int theme) {
-            int SR = 44100;
+            int SR = ChipSynth.SampleRate;
             // Themes 0–19 run at 146–184 bpm.
             float bpm = ThemeBpm(theme);
             var ch = ThemeChordsFor(theme);
@@ -536,7 +536,7 @@ namespace Perimetro.Audio {
 
         // menu - arp, motif and drums over the A minor phrase
         static float[] RenderMenu() {
-            int SR = 44100;
+            int SR = ChipSynth.SampleRate;
             float bpm = 126f;
             float beat = 60f / bpm;
             int B = Mathf.RoundToInt(beat * SR), bar = B * 4;
@@ -591,7 +591,7 @@ namespace Perimetro.Audio {
 
         // calmer menu - held bass, a plain arp and two long lead notes a bar
         static float[] RenderMenuCalm() {
-            int SR = 44100;
+            int SR = ChipSynth.SampleRate;
             // Tempo comes from Bpm (92), so this track's length equals DurationSeconds.
             float beat = 60f / Bpm;
             int B = Mathf.RoundToInt(beat * SR), bar = B * 4;
@@ -642,7 +642,7 @@ namespace Perimetro.Audio {
         static float[] RenderBoss() {
             // E phrygian riff, struck chords and a lead that turns into repeated
             // eighths in the second half
-            int SR = 44100;
+            int SR = ChipSynth.SampleRate;
             float bpm = 164f;
             float beat = 60f / bpm;
             // At 164 bpm B = 16134 samples and E = 8067.

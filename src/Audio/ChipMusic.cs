@@ -647,12 +647,12 @@ namespace Perimetro.Audio {
             float beat = 60f / bpm;
             // At 164 bpm B = 16134 samples and E = 8067.
             int B = Mathf.RoundToInt(beat * SR), bar = B * 4, E = B / 2;
-            int secs = 16;
+            int totalBars = 16;
             // Six kick positions, matching kicks = 6 in the first half.
             int[] floorKicks = { 0, 2, 3, 4, 6, 7 };
-            var buf = new float[bar * secs];
+            var buf = new float[bar * totalBars];
 
-            for (int b = 0; b < secs; b++) {
+            for (int b = 0; b < totalBars; b++) {
                 int ph = b / 8, i = b % 4, B0 = b * bar;
                 int root = BossRoots[i];
                 int[] riff = BossRiffs[i];

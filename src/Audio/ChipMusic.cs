@@ -482,8 +482,8 @@ namespace Perimetro.Audio {
             for (int b = 0; b < Bars; b++) {
                 int ph = b / BarsPerSection,
                     barInSection = b % BarsPerSection,
-                    sect = (barInSection / 2 + ph) % 4;   // roles rotate with the sections
-                Chord c = ch[sect];
+                    chordIndex = (barInSection / 2 + ph) % 4;   // roles rotate with the sections
+                Chord c = ch[chordIndex];
                 int B0 = b * bar;
                 bool fill = barInSection == BarsPerSection - 1;   // the last bar of the section
 
@@ -544,8 +544,8 @@ namespace Perimetro.Audio {
             for (int b = 0; b < Bars; b++) {
                 int ph = b / BarsPerSection;
                 int barInSection = b % BarsPerSection;
-                int sect = (barInSection / 2 + ph) % 4;
-                Chord c = Chords[sect];
+                int chordIndex = (barInSection / 2 + ph) % 4;
+                Chord c = Chords[chordIndex];
                 int B0 = b * bar;
                 bool fill = barInSection == BarsPerSection - 1;
                 for (int k = 0; k < 8; k++) {                     // pedal tone pulsing, offbeats up

@@ -71,7 +71,7 @@ namespace Perimetro.Audio {
         /// indices 0–3.
         /// </summary>
         static readonly int[][] ThemeArp = {
-            ArpShapeBase,                                           // v1
+            ArpShapeBase,
             new [] { 0, 2, 1, 3, 0, 2, 1, 3 },                      // clockwise
             new [] { 3, 2, 1, 0, 1, 2, 3, 2 },                      // down into it
             new [] { 0, 1, 0, 2, 0, 3, 0, 2 },                      // the ladder - strong every other beat

@@ -123,7 +123,7 @@ namespace Perimetro.Gameplay {
             new BossProfile("blindado", 9, 3f, 10, 10f, 7f, 2.5f, 1f, 0.35, 0.5f, 2.5f, 1.3, 2.5f)
         };
         private static readonly BossProfile CircleProfile =
-            new BossProfile("circulo", 48, 5f, 3, 9f, 3.5f, 1.5f, 1f, 0.3, 1f, 0f, 1.0, 0.6f);
+            new BossProfile("circulo", CircleSides, 5f, 3, 9f, 3.5f, 1.5f, 1f, 0.3, 1f, 0f, 1.0, 0.6f);
         /// <summary>
         /// Exactly five entries, one per boss wave from 60 to 100, picked by wave / 10 - 6.
         /// </summary>
@@ -252,7 +252,7 @@ namespace Perimetro.Gameplay {
         /// </summary>
         public static BigNumber BaseHp { get { return (BigNumber)CampaignLastWave; } }
         // Cada diez oleadas hay un jefe.
-        public static bool IsBossWave(int wave) { return wave >= BossEvery && wave % 10 == 0; }
+        public static bool IsBossWave(int wave) { return wave >= BossEvery && wave % BossEvery == 0; }
         public static int WaveEnemyCount(int wave) {
             int n = 8 + 2 * wave;
             // Boss waves keep 60% of the normal count, rounded up: wave 10 has ceil(28 × 0.6) =
@@ -419,7 +419,7 @@ namespace Perimetro.Gameplay {
         // Perfil de jefe: el círculo en la 50, los perfiles tardíos de la 60 a la
         // 100 y, en el resto, los cuatro básicos en rotación.
         public static BossProfile BossProfileFor(int wave) {
-            if (wave == 50) return CircleProfile;
+            if (wave == FinalBossWave) return CircleProfile;
             if (wave >= 60 && wave <= CampaignLastWave && wave % BossEvery == 0) return LateProfiles[wave / 10 - 6]; // jefes 60-100
             // 10 gives centinela, 20 artillero, 30 enjambre, 40 blindado. Waves below 10 use
             // centinela, and waves past 100 continue the rotation, so 110 gives enjambre.
@@ -454,7 +454,7 @@ namespace Perimetro.Gameplay {
             // Below 40 returns BossDamageScale. Waves 40–49 and 51–59 get 0.9, wave 50 gets 1.1,
             // 60–69 gets 0.8, 70–99 gets 0.75, and 100 on gets 0.8.
             if (wave >= 40) {
-                if (wave != 50) {
+                if (wave != FinalBossWave) {
                     if (wave >= 60) {
                         if (wave >= 70) {
                             if (wave >= CampaignLastWave) return 0.8;

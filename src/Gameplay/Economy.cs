@@ -172,9 +172,9 @@ namespace Perimetro.Gameplay {
             // The fraction is clamped to 0..1, the step to 0.8..1.1 and the result to 0.7..1.6. At
             // 30% damage the step is 1 + 0.5 × 0.2 = 1.10, at 60% it is 1 − 0.7 × 0.1 = 0.93, and
             // full damage would give 0.65, which is held at 0.8.
-            double rot = Math.Min(1.0, Math.Max(0, damageFraction));
-            double gain = rot > PressureTarget ? PressureGainDown : PressureGain;
-            double step = Math.Min(PressureStepUp, Math.Max(PressureStepDown, 1.0 + gain * (PressureTarget - rot)));
+            double damage = Math.Min(1.0, Math.Max(0, damageFraction));
+            double gain = damage > PressureTarget ? PressureGainDown : PressureGain;
+            double step = Math.Min(PressureStepUp, Math.Max(PressureStepDown, 1.0 + gain * (PressureTarget - damage)));
             pressures[k] = Math.Min(PressureMax, Math.Max(PressureMin, pressures[k] * step));
         }
         // Al caer, la presión de esa fase baja un 15% (nunca por debajo del mínimo).

@@ -225,16 +225,16 @@ namespace Perimetro.Gameplay {
             // Alivio por tipo de fase: el primer jefe recibe el 70% del refuerzo;
             // Enjambre, el 120%; Blindado, Francotiradores y Saboteadores, el 20%,
             // el 30% y el 40%; el resto, el refuerzo completo.
-            double kinetic = 1;
+            double kindShare = 1;
             // Only wave 10 matches here, and this takes precedence over its wave kind. Only the
             // part above 1 is scaled: p = 3.68 on a Heavy wave gives 1 + 2.68 × 0.2 = 1.536.
-            if (IsBossWave(wave) && wave <= 10) kinetic = 0.7;
-            else if (k == WaveSpawner.WaveKind.Swarm) kinetic = 1.2;
-            else if (k == WaveSpawner.WaveKind.Heavy) kinetic = 0.2;
-            else if (k == WaveSpawner.WaveKind.Snipers) kinetic = 0.3;
-            else if (k == WaveSpawner.WaveKind.Saboteurs) kinetic = 0.4;
+            if (IsBossWave(wave) && wave <= 10) kindShare = 0.7;
+            else if (k == WaveSpawner.WaveKind.Swarm) kindShare = 1.2;
+            else if (k == WaveSpawner.WaveKind.Heavy) kindShare = 0.2;
+            else if (k == WaveSpawner.WaveKind.Snipers) kindShare = 0.3;
+            else if (k == WaveSpawner.WaveKind.Saboteurs) kindShare = 0.4;
             // HpBoostScale: escala global del refuerzo.
-            return 1 + (p - 1) * kinetic * HpBoostScale;
+            return 1 + (p - 1) * kindShare * HpBoostScale;
         }
         // La recompensa crece con la fuerza de los lados y un 6% por oleada.
         public static BigNumber EnemyReward(int wave, int sides) {

@@ -396,15 +396,15 @@ namespace Perimetro.Gameplay {
 
         public static BigNumber BossReward(int wave) {
             // Wave 10 gives 1.06^9 × 6 × 40 ≈ 405.
-            BigNumber triangle = EnemyReward(wave, 6) * (BigNumber)(BossRewardMult * Mathf.Max(1, wave / 10));
+            BigNumber reward = EnemyReward(wave, 6) * (BigNumber)(BossRewardMult * Mathf.Max(1, wave / 10));
             // From wave 20 on, a boss pays twice LevelUpNeed, so the catch-up branch below is
             // reached only at wave 10.
             if (wave >= IncomeFrom) return new BigNumber(BossRewardWaves * LevelUpNeed(wave) * IncomeScale);
             if (wave >= BossEvery && wave < 50 && wave % BossEvery == 0) {
                 BigNumber catchUp = new BigNumber(CatchUpFactor * Math.Pow(RawIncomeTo(wave), CatchUpExponent));
-                return catchUp > triangle ? catchUp : triangle;
+                return catchUp > reward ? catchUp : reward;
             }
-            return triangle;
+            return reward;
         }
         /// <summary>
         /// A hexagon's contact of 6 times 3 gives 18.

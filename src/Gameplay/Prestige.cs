@@ -216,8 +216,8 @@ namespace Perimetro.Gameplay
             // Primero el archivo. Si no hay archivo pero sí una clave vieja en
             // PlayerPrefs, se traslada y SOLO se borra la clave con el archivo ya
             // comprobado.
-            string json = SaveStore.Read(Key);
-            if (json == null)
+            string data = SaveStore.Read(Key);
+            if (data == null)
             {
                 try // una copia vieja en PlayerPrefs se migra
                 {
@@ -227,15 +227,15 @@ namespace Perimetro.Gameplay
                     if (legacy.Split(';').Length >= 5 && SaveStore.Write(Key, legacy) && SaveStore.Read(Key) == legacy)
                     {
                         PlayerPrefs.DeleteKey(Key); PlayerPrefs.Save();
-                        json = legacy;
+                        data = legacy;
                         Debug.Log("[Prestige] Herencia migrada de PlayerPrefs a archivo.");
                     }
-                    else if (legacy.Split(';').Length >= 5) json = legacy; // carpeta bloqueada, al menos no se pierde
+                    else if (legacy.Split(';').Length >= 5) data = legacy; // carpeta bloqueada, al menos no se pierde
                 }
                 catch (Exception) { } // sin PlayerPrefs que leer
             }
-            if (json == null) return;
-            string[] parts = json.Split(';');
+            if (data == null) return;
+            string[] parts = data.Split(';');
             if (parts.Length < 5) return;
             // TryParse leaves 0 on failure. Negatives are then clamped to 0 below.
             if (!int.TryParse(parts[0], out Cores)) Cores = 0;

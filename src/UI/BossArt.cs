@@ -99,8 +99,8 @@ namespace Perimetro.UI
         public static PopupWindow.IconSpec ForElite(int kind, int sides)
         {
             // Kind 2 uses the heal colour; every other kind uses gold.
-            var gold = kind == 2 ? Palette.Heal : Gold;
-            var parts = new List<PolyPart> { new PolyPart(sides, Vector2.zero, 0f, 1f, gold) };
+            var tint = kind == 2 ? Palette.Heal : Gold;
+            var parts = new List<PolyPart> { new PolyPart(sides, Vector2.zero, 0f, 1f, tint) };
             float clearance = 1.25f;
             if (kind == 1)
             {
@@ -110,7 +110,7 @@ namespace Perimetro.UI
             }
             else if (kind == 2)
             {
-                parts.Add(new PolyPart(48, Vector2.zero, 0f, 1.45f, new Color(gold.r, gold.g, gold.b, 0.5f)));
+                parts.Add(new PolyPart(48, Vector2.zero, 0f, 1.45f, new Color(tint.r, tint.g, tint.b, 0.5f)));
                 // The ring of size 1.45 sets a clearance of 1.55.
                 clearance = 1.55f;
             }

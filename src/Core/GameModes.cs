@@ -53,7 +53,7 @@ namespace Perimetro.Core
 
         /// <summary>
         /// El Árbol se abre hito a hito durante la campaña (en el primer Núcleo). En modo sin
-        /// fin siempre está abierto (ver §5.8).
+        /// fin siempre está abierto.
         /// </summary>
         /// <remarks>
         /// Estado de sesión, no preferencia: no se persiste, así que al cerrar el juego
@@ -70,7 +70,7 @@ namespace Perimetro.Core
 
         /// <summary>
         /// Acceso al modo sin fin. Fuera del progreso de la cuenta: el prestigio se borra
-        /// al comprar la ampliación tardía (ver §5.6), y sin huella persistente el botón
+        /// al comprar la ampliación tardía, y sin huella persistente el botón
         /// volvería a bloquearse en la sesión siguiente. Aquí queda la huella: en el perfil
         /// guardado si es posible; en PlayerPrefs si no lo es.
         /// </summary>

@@ -136,7 +136,7 @@ namespace Perimetro.Gameplay
             for (int i = 0; i < n; i++)
             {
                 var e = SpawnAtRing(wave, 6, Random.value * 360f,
-                    orbital ? 6f : 4f, IntraSoftFull, HeavyChargeSpeed, 3f);
+                    orbital ? 6f : 4f, 0.9f, 1.3f, 3f);
                 if (e == null) continue;
                 MakeRanged(e, 4, orbital ? OrbitalColor : BlockerColor);
                 e.orbitDir = Random.value < 0.5f ? -1f : 1f;
@@ -277,7 +277,7 @@ namespace Perimetro.Gameplay
             // 1 that is 2 / 4 = 0.5. The > 0.001 test avoids dividing by zero.
             float waveTight = hpMult > 0.001 ? (float)(System.Math.Sqrt(Economy.WaveHpBoost(wave)) / hpMult) : 1f;
             // Nace en el primer carril de la oleada.
-            var e = SpawnAtRing(wave, countedSides, lanes[0] + Random.Range(-LaneSpread, LaneSpread), (kind == 3 ? 9f : kind == 1 ? 28f : 11f) * waveTight, kind == 3 ? RammerRush : 0.75f, 2f, kind == 1 ? 18f : LaneSpread);
+            var e = SpawnAtRing(wave, countedSides, lanes[0] + Random.Range(-LaneSpread, LaneSpread), (kind == 3 ? 9f : kind == 1 ? 28f : 11f) * waveTight, kind == 3 ? RammerRush : 0.75f, 2f, kind == 1 ? 18f : 12f);
             if (e == null) return;
             e.elite = kind;
             if (kind == 1 || kind == 2) e.fireT = 2f;   // tira enseguida
@@ -550,7 +550,7 @@ namespace Perimetro.Gameplay
                 && lastPlainDamage < QuietDamage
                 && OrbitalsAlive() < MaxOrbitals)
             {
-                var o = SpawnAtRing(wave, 6, Random.value * 360f, 6f, IntraSoftFull, 1.4f, 4f);
+                var o = SpawnAtRing(wave, 6, Random.value * 360f, 6f, 0.9f, 1.4f, 4f);
                 if (o != null) { MakeRanged(o, 4, OrbitalColor); o.orbitDir = Random.value < 0.5f ? -1f : 1f;
                     o.fireT = Random.Range(2f, 3.5f); }
             }
@@ -814,7 +814,7 @@ namespace Perimetro.Gameplay
             BossBrain.Attach(e, wave);   // cada jefe tiene una técnica
             BossSpawnedAt = Time.time;
             Sfx.PlayGame(SfxId.BossSpawn, 0.9f);
-            Fx.Shake(RammerShare);
+            Fx.Shake(0.12f);
         }
 
         // --- Oleada mixta y colores de los enemigos especiales ---
@@ -891,7 +891,7 @@ namespace Perimetro.Gameplay
                 // 0.12) spawns. With toSpawn 30 and 3 segments, spawned 6 is still segment 0 while
                 // soon is already 1, so both markers show.
                 int seg = Mathf.Min(segs - 1, spawned * segs / captureCount);
-                int soon = Mathf.Min(segs - 1, (spawned + Mathf.CeilToInt(captureCount * RammerShare)) * segs / captureCount);
+                int soon = Mathf.Min(segs - 1, (spawned + Mathf.CeilToInt(captureCount * 0.12f)) * segs / captureCount);
                 if (seg != sideSeg || soon != sideSoon)
                 {
                     sideSeg = seg; sideSoon = soon;
@@ -915,12 +915,12 @@ namespace Perimetro.Gameplay
             }
             // Normales desde la 20: a veces entra un triángulo, un escudero o un arponero.
             if (KindFor(wave) == WaveKind.Normal && wave >= BlockerFirstWave && spawned >= 2
-                && Random.value < Mathf.Lerp(0.05f, IntraSoftMax, Mathf.Clamp01((wave - BlockerFirstWave) / 50f)))
+                && Random.value < Mathf.Lerp(0.05f, 0.3f, Mathf.Clamp01((wave - BlockerFirstWave) / 50f)))
             {
                 float blockerAngle = lanes[Random.Range(0, lanes.Length)] + Random.Range(-LaneSpread, LaneSpread);
                 float b = Random.value;
                 if (b < 0.5f) SpawnAtRing(wave, 3, blockerAngle, 0.4f, 1.35f, 0.75f, 0.45f);
-                else if (b < 0.8f) SpawnAtRing(wave, Mathf.Max(3, maxSides - 1), blockerAngle, 2.2f, IntraSoftFull, 1.05f, 2f);
+                else if (b < 0.8f) SpawnAtRing(wave, Mathf.Max(3, maxSides - 1), blockerAngle, 2.2f, 0.9f, 1.05f, 2f);
                 else MakeRammer(SpawnAtRing(wave, PickSides(wave), blockerAngle));
                 return;
             }
@@ -941,11 +941,11 @@ namespace Perimetro.Gameplay
                 float toughen = Mathf.Min(HeavyGrowCap, 1f + Mathf.Max(0, wave - HeavyFirstWave) / 16f); // cada oleada pesada viene un poco más dura
                 if (r < 0.25f)
                 {
-                    var e = SpawnAtRing(wave, maxSides, angle, 3.6f * toughen * mixedHp, 0.7f, HeavyChargeSpeed, 3.5f);
+                    var e = SpawnAtRing(wave, maxSides, angle, 3.6f * toughen * mixedHp, 0.7f, 1.3f, 3.5f);
                     if (e != null)
                     {
                         MakeRanged(e, 3, new Color(0.85f, 0.2f, 0.2f, 1f));
-                        float span = Cannon.SharedRange - RammerDamage;
+                        float span = Cannon.SharedRange - 1.5f;
                         e.stopDist = Random.Range(Mathf.Min(5f, span), Mathf.Max(5.5f, span));
                         e.fireT = Random.Range(1f, 3f);
                     }
@@ -960,18 +960,18 @@ namespace Perimetro.Gameplay
             }
             else if (kind == WaveKind.Snipers)
             {
-                MakeRanged(SpawnAtRing(wave, UnityEngine.Random.Range(4, Mathf.Max(5, maxSides + 1)), angle, 2.5f * mixedHp, IntraSoftFull, 0.95f, 2.5f), 1, SniperColor);
+                MakeRanged(SpawnAtRing(wave, UnityEngine.Random.Range(4, Mathf.Max(5, maxSides + 1)), angle, 2.5f * mixedHp, 0.9f, 0.95f, 2.5f), 1, SniperColor);
             }
             else if (kind == WaveKind.Minelayer)
             {
                 // Minero: tira y se mueve entre tiros.
-                var e = SpawnAtRing(wave, 5, angle, 4f * mixedHp, IntraSoftFull, 1.2f, 3f);
-                if (e != null) { MakeRanged(e, 5, MinelayerColor); e.fireT = Random.Range(RammerDamage, 3f); }
+                var e = SpawnAtRing(wave, 5, angle, 4f * mixedHp, 0.9f, 1.2f, 3f);
+                if (e != null) { MakeRanged(e, 5, MinelayerColor); e.fireT = Random.Range(1.5f, 3f); }
             }
             else if (kind == WaveKind.Orbital)
             {
                 // Órbita: gira alrededor del pentágono antes de acercarse.
-                var e = SpawnAtRing(wave, 6, angle, 6f * mixedHp, IntraSoftFull, 1.4f, 4f);
+                var e = SpawnAtRing(wave, 6, angle, 6f * mixedHp, 0.9f, 1.4f, 4f);
                 if (e != null)
                 {
                     MakeRanged(e, 4, OrbitalColor);
@@ -981,7 +981,7 @@ namespace Perimetro.Gameplay
             }
             else if (kind == WaveKind.Saboteurs)
             {
-                MakeRanged(SpawnAtRing(wave, UnityEngine.Random.Range(4, Mathf.Max(5, maxSides + 1)), angle, 2.5f, IntraSoftFull, 0.95f, 2f), 2, SaboteurColor);
+                MakeRanged(SpawnAtRing(wave, UnityEngine.Random.Range(4, Mathf.Max(5, maxSides + 1)), angle, 2.5f, 0.9f, 0.95f, 2f), 2, SaboteurColor);
             }
             else
             {
@@ -997,7 +997,7 @@ namespace Perimetro.Gameplay
             // match TraitStartWave and TraitIntroFor.
             if (e == null || wave < 2) return;    // oleada 2: solo la carga
             float r = Random.value;
-            float sY = wave >= 6 ? OneSideStrayShare : 0f;      // desde la oleada 6
+            float sY = wave >= 6 ? 0.15f : 0f;      // desde la oleada 6
             float sO = wave >= 11 ? 0.08f : 0f;
             float sT = wave >= 16 ? 0.1f : 0f;
             float sD = wave == 2 ? RammerDebutShare : RammerShare;   // en la oleada 2 reparte, después queda raro
@@ -1045,7 +1045,7 @@ namespace Perimetro.Gameplay
             e.ranged = kind;
             e.stopDist = Mathf.Max(5f, Cannon.SharedRange - 1.2f);          // frena cerca del límite de fuego
             // Kind 2 fires within a second; the others wait longer.
-            e.fireT = kind == 2 ? Random.Range(0.6f, 1f) : Random.Range(RammerDamage, 3f);   // su primer disparo
+            e.fireT = kind == 2 ? Random.Range(0.6f, 1f) : Random.Range(1.5f, 3f);   // su primer disparo
             e.armored = true;
             e.rend.sharedMaterial = Shapes.AreaMaterial(tint);
 
@@ -1069,7 +1069,7 @@ namespace Perimetro.Gameplay
             float angle = angleDegrees.HasValue ? angleDegrees.Value * Mathf.Deg2Rad : Random.value * Mathf.PI * 2f;
             Vector2 pos = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * SpawnRadius;
             // Each ship's speed varies between 0.9x and 1.1x.
-            float speed = Economy.EnemySpeed(sides) * Random.Range(IntraSoftFull, 1.1f)
+            float speed = Economy.EnemySpeed(sides) * Random.Range(0.9f, 1.1f)
                           * Prestige.EnemySpeedMult * speedMult;
             // A triangle gets size 0.69 and a ten-sided ship 1.25, before sizeMult.
             float size = (0.45f + 0.08f * sides) * sizeMult;

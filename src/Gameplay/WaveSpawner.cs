@@ -512,7 +512,7 @@ namespace Perimetro.Gameplay
             waveStartedAt = Time.time;
             // Each defeat on this wave takes 6%, up to five: two defeats give 0.88, five or more
             // give 0.70.
-            Economy.DefeatRelief = 1d - 0.06 * Mathf.Min(defeatStreak, 5);
+            Economy.DefeatRelief = 1d - Economy.ReliefPerDefeat * Mathf.Min(defeatStreak, Economy.ReliefMaxSteps);
             GameState.Instance.EarnedThisWave = BigNumber.Zero;
             GameState.Instance.KillsThisWave = 0;
             GameState.Instance.DamageTakenThisWave = BigNumber.Zero;
@@ -742,7 +742,7 @@ namespace Perimetro.Gameplay
                         }
                         // The campaign ends on clearing wave 100. No intermission follows and Wave
                         // is not incremented.
-                        if (!GameModes.IsEndless && GameState.Instance.Wave >= 100)
+                        if (!GameModes.IsEndless && GameState.Instance.Wave >= Economy.CampaignLastWave)
                         {
                             phase = Phase.DemoEnd;
                             RunSave.Delete(GameMode.Campaign);
@@ -804,11 +804,11 @@ namespace Perimetro.Gameplay
             float angle = lanes[0] * Mathf.Deg2Rad;
             Vector2 pos = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * SpawnRadius;
             // Waves 50 and 100 get the larger boss size of 3.2.
-            bool eternal = wave == 50;   // el 50 y el 100 son más grandes
+            bool eternal = wave == Economy.FinalBossWave;   // el 50 y el 100 son más grandes
             var e = EnemyManager.Instance.Spawn(Economy.BossProfileFor(wave).Sides, Economy.BossHp(wave) * Prestige.EnemyHpMult,
                                                 Economy.BossReward(wave), Economy.BossContact(wave),
-                                                0.75f * Prestige.EnemySpeedMult,
-                                                eternal || wave == 100 ? 3.2f : RammerRush, pos);
+                                                Economy.BossSpeedMult * Prestige.EnemySpeedMult,
+                                                eternal || wave == Economy.CampaignLastWave ? Economy.FinalBossSize : Economy.BossSize, pos);
             e.boss = true;
             e.filter.sharedMesh = Shapes.Ring(e.sides, BossLineInner);
             BossBrain.Attach(e, wave);   // cada jefe tiene una técnica
@@ -1000,12 +1000,12 @@ namespace Perimetro.Gameplay
             float sY = wave >= 6 ? 0.15f : 0f;      // desde la oleada 6
             float sO = wave >= 11 ? 0.08f : 0f;
             float sT = wave >= 16 ? 0.1f : 0f;
-            float sD = wave == 2 ? RammerDebutShare : RammerShare;   // en la oleada 2 reparte, después queda raro
+            float sD = wave == RammerFirstWave ? RammerDebutShare : RammerShare;   // en la oleada 2 reparte, después queda raro
             int t = r < sY ? 1 : r < sY + sO ? 2 : r < sY + sO + sT ? 3 : r < sY + sO + sT + sD ? 4 : 0;
             if (t == 0) return;
             e.trait = t;
             // Mirrors MakeRammer; both must stay in step.
-            if (t == 4) { e.pauseT = 0f; e.contactDamage *= 1.5f; }
+            if (t == 4) { e.pauseT = 0f; e.contactDamage *= RammerDamage; }
             e.armored = true;
             e.rend.sharedMaterial = Shapes.AreaMaterial(TraitColor(t));
         }
@@ -1016,7 +1016,7 @@ namespace Perimetro.Gameplay
             if (e == null) return;
             e.trait = 4;
             e.pauseT = 0f;
-            e.contactDamage *= 1.5f;
+            e.contactDamage *= RammerDamage;
             e.armored = true;
             e.rend.sharedMaterial = Shapes.AreaMaterial(RammerColor);
         }
@@ -1034,9 +1034,9 @@ namespace Perimetro.Gameplay
         }
 
         // Oleada en que se desbloquea cada rasgo.
-        public static int TraitStartWave(int t) { switch (t) { case 4: return 2; case 2: return 11; case 1: return 6; default: return 16; } }
+        public static int TraitStartWave(int t) { switch (t) { case 4: return RammerFirstWave; case 2: return 11; case 1: return 6; default: return 16; } }
         // Rasgo que viene de estreno en esta oleada (o 0).
-        public static int TraitIntroFor(int wave) { switch (wave) { case 16: return 3; case 11: return 2; case 6: return 1; default: return wave == 2 ? 4 : 0; } }
+        public static int TraitIntroFor(int wave) { switch (wave) { case 16: return 3; case 11: return 2; case 6: return 1; default: return wave == RammerFirstWave ? 4 : 0; } }
 
         // Convierte al enemigo en tirador del tipo dado, con su color.
         public static void MakeRanged(Enemy e, int kind, Color tint)

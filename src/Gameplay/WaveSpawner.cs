@@ -567,7 +567,7 @@ namespace Perimetro.Gameplay
                 Fx.Float(Vector2.up * 4.6f, Perimetro.Core.Loc.T("hud.card.active") + ": " + Perimetro.Core.Loc.T("card." + Active.Id + ".name"), Palette.Danger, true);
             float waveBonus = GameState.Instance.Mods.WaveBonus;
             // Pays waveBonus per wave number, e.g. a bonus of 2 at wave 30 gives 60 coins.
-            if (waveBonus > 0f) GameState.Instance.AddCoins(new BigNumber((double)(waveBonus * wave)));
+            if (waveBonus > 0f) GameState.Instance.AddCoins(new BigNumber(waveBonus * wave));
             phase = Phase.Spawning;
             if (Time.timeSinceLevelLoad > 1.5f) // no al entrar a la partida ni al cargarla: el sonido que se repite es ruido
                 Sfx.PlayGame(SfxId.WaveStart, 0.55f);

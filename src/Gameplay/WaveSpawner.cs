@@ -730,8 +730,7 @@ namespace Perimetro.Gameplay
                     {
                         if (BaseController.Instance != null)
                         {
-                            var wavePressure = GameState.Instance.DamageTakenThisWave / BaseController.Instance.MaxHp;
-                            double pressure = wavePressure.ToDouble();
+                            double pressure = (GameState.Instance.DamageTakenThisWave / BaseController.Instance.MaxHp).ToDouble();
                             var waveKind = KindFor(GameState.Instance.Wave);
                             // Only plain, non-boss waves feed lastPlainDamage, which drives the
                             // quiet-wave orbiter.

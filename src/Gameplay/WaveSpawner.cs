@@ -428,11 +428,11 @@ namespace Perimetro.Gameplay
             // Waits one frame so the base and modules finish their own startup before the save
             // overwrites them.
             yield return null;   // deja correr a la base y los módulos antes de pisarlos
-            int back = RunSave.Apply();
+            int savedWave = RunSave.Apply();
             // A negative result starts the current wave as is; otherwise play resumes at the wave
             // after the saved one.
-            if (back < 0) { loading = false; StartWave(); yield break; }
-            GameState.Instance.Wave = back + 1;
+            if (savedWave < 0) { loading = false; StartWave(); yield break; }
+            GameState.Instance.Wave = savedWave + 1;
             GameHud.LoadedPending = true;
             loading = false;
             StartWave();
@@ -885,12 +885,12 @@ namespace Perimetro.Gameplay
                 // Banda de llegadas por segmento y con anticipo: cada lado se ataca en su
                 // ventana y el marcador del siguiente lado se enciende antes, así se lee el orden de ataque.
                 int segs = sideDirs.Length;
-                int captureCount = Mathf.Max(1, toSpawn);
+                int total = Mathf.Max(1, toSpawn);
                 // Each side gets an equal share of spawns, and soon looks ahead ceil(toSpawn *
                 // 0.12) spawns. With toSpawn 30 and 3 segments, spawned 6 is still segment 0 while
                 // soon is already 1, so both markers show.
-                int seg = Mathf.Min(segs - 1, spawned * segs / captureCount);
-                int soon = Mathf.Min(segs - 1, (spawned + Mathf.CeilToInt(captureCount * 0.12f)) * segs / captureCount);
+                int seg = Mathf.Min(segs - 1, spawned * segs / total);
+                int soon = Mathf.Min(segs - 1, (spawned + Mathf.CeilToInt(total * 0.12f)) * segs / total);
                 if (seg != sideSeg || soon != sideSoon)
                 {
                     sideSeg = seg; sideSoon = soon;
@@ -899,8 +899,8 @@ namespace Perimetro.Gameplay
                 ApplyTrait(SpawnAtRing(wave, PickSides(wave), sideDirs[seg] + Random.Range(-LaneSpread * 0.6f, LaneSpread * 0.6f)), wave);
                 return;
             }
-            float lead = shown == WaveKind.Saboteurs ? SaboteurEscortShare : shown == WaveKind.Snipers ? EscortShare : shown == WaveKind.Heavy ? HeavyEscortShare : shown == WaveKind.Swarm ? SwarmEscortShare : 0f;
-            if (lead > 0f && spawned >= 2 && Random.value < lead)
+            float escortShare = shown == WaveKind.Saboteurs ? SaboteurEscortShare : shown == WaveKind.Snipers ? EscortShare : shown == WaveKind.Heavy ? HeavyEscortShare : shown == WaveKind.Swarm ? SwarmEscortShare : 0f;
+            if (escortShare > 0f && spawned >= 2 && Random.value < escortShare)
             {
                 // Escolta: trae la vida de una oleada normal, no la de la oleada especial.
                 double lift = Economy.WaveHpBoost(wave, WaveKind.Normal) / Economy.WaveHpBoost(wave, shown);

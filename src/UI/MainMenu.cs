@@ -180,53 +180,53 @@ namespace Perimetro.UI
                 new Vector2(140, -320), new Vector2(700, (mainBtns - 1) * bH + 72));
             Vector2 sz = new Vector2(700, 72);
 
-            float y91 = 0f;
+            float y = 0f;
             // arriba = CONTINUAR la campaña guardada. Aparece solo con save real.
             if (saveCampaign)
             {
-                resume = MenuRow.Create(mainPanel, "ContinueCampaign", new Vector2(0, -y91), sz);
+                resume = MenuRow.Create(mainPanel, "ContinueCampaign", new Vector2(0, -y), sz);
                 resume.Label = () => Loc.T("menu.continue.campaign") + "   "
                     + string.Format(Loc.T("menu.continue.wave"), Gameplay.RunSave.SavedWave(GameMode.Campaign) + 1);
                 resume.ActivateSound = SfxId.GameStart;
                 resume.OnActivate = () => StartGame(GameMode.Campaign, true);
-                y91 += bH;
+                y += bH;
             }
-            play = MenuRow.Create(mainPanel, "Campaign", new Vector2(0, -y91), sz);
+            play = MenuRow.Create(mainPanel, "Campaign", new Vector2(0, -y), sz);
             play.Label = () => NewLabel(play, saveCampaign ? "menu.newcampaign" : "menu.campaign");
             play.ActivateSound = saveCampaign ? SfxId.GameStart : SfxId.MenuConfirm;
             play.OnActivate = () => NewGame(GameMode.Campaign, play, saveCampaign);
-            y91 += bH;
+            y += bH;
 
             if (saveEndless)
             {
-                resumeEndless = MenuRow.Create(mainPanel, "ContinueEndless", new Vector2(0, -y91), sz);
+                resumeEndless = MenuRow.Create(mainPanel, "ContinueEndless", new Vector2(0, -y), sz);
                 resumeEndless.Label = () => Loc.T("menu.continueEndless") + "   "
                     + string.Format(Loc.T("menu.continue.wave"), Gameplay.RunSave.SavedWave(GameMode.Endless) + 1);
                 resumeEndless.ActivateSound = SfxId.GameStart;
                 resumeEndless.OnActivate = () => StartGame(GameMode.Endless, true);
-                y91 += bH;
+                y += bH;
             }
 
-            endlessRow = MenuRow.Create(mainPanel, "Endless", new Vector2(0, -y91), sz);
+            endlessRow = MenuRow.Create(mainPanel, "Endless", new Vector2(0, -y), sz);
             endlessRow.Label = () => endlessUnlocked
                 ? NewLabel(endlessRow, saveEndless ? "menu.newendless" : "menu.endless")
                 : Loc.T("menu.endless.locked");
             endlessRow.Locked = () => !endlessUnlocked;
             endlessRow.ActivateSound = saveEndless ? SfxId.GameStart : SfxId.MenuConfirm;
             endlessRow.OnActivate = () => NewGame(GameMode.Endless, endlessRow, saveEndless);
-            y91 += bH;
+            y += bH;
 
-            options = MenuRow.Create(mainPanel, "Options", new Vector2(0, -y91), sz);
+            options = MenuRow.Create(mainPanel, "Options", new Vector2(0, -y), sz);
             options.Label = () => Loc.T("menu.options");
             options.OnActivate = () => Show(true, language != null ? language : volume);
-            y91 += bH;
+            y += bH;
 
-            credits = MenuRow.Create(mainPanel, "Credits", new Vector2(0, -y91), sz);
+            credits = MenuRow.Create(mainPanel, "Credits", new Vector2(0, -y), sz);
             credits.Label = () => Loc.T("menu.credits");
             credits.OnActivate = () => ShowCredits(true);
-            y91 += bH;
+            y += bH;
 
-            quit = MenuRow.Create(mainPanel, "Quit", new Vector2(0, -y91), sz);
+            quit = MenuRow.Create(mainPanel, "Quit", new Vector2(0, -y), sz);
             quit.Label = () => Loc.T("menu.quit");
             quit.ActivateSound = SfxId.GameQuit;
             quit.OnActivate = () => Invoke(nameof(Quit), 0.45f);
@@ -526,11 +526,11 @@ namespace Perimetro.UI
                 UiKit.FitCard(noteCardR, noteLabelR, 760f, 420f);
 
                 // Alza la tarjeta derecha para no pisar el campo espacial.
-                if (backdrop != null && backdrop.TryGetLayout(out float fy, out float dy))
+                if (backdrop != null && backdrop.TryGetLayout(out float x01, out float y01))
                 {
                     RectTransform noteRtR = noteCardR.rectTransform;
-                    noteRtR.anchorMin = noteRtR.anchorMax = new Vector2(fy, 0f);
-                    noteRtR.anchoredPosition = new Vector2(0f, Mathf.Max(70f, (dy - 0.02f) * 1080f - noteRtR.sizeDelta.y));
+                    noteRtR.anchorMin = noteRtR.anchorMax = new Vector2(x01, 0f);
+                    noteRtR.anchoredPosition = new Vector2(0f, Mathf.Max(70f, (y01 - 0.02f) * 1080f - noteRtR.sizeDelta.y));
                 }
             }
 

@@ -27,10 +27,10 @@ namespace Perimetro.Gameplay
         public void Update(Vector2 from, float outward, float half, float circle)
         {
             if (mesh == null) return;
-            float key01 = circle * 7.31f + half * 3.17f + outward * 1.13f;
+            float newKey = circle * 7.31f + half * 3.17f + outward * 1.13f;
             // 0.0004 is squared distance, so the player must move at least 0.02 units to rebuild.
-            if (Mathf.Approximately(key01, key) && (from - lastFrom).sqrMagnitude < 0.0004f) return;
-            key = key01; lastFrom = from;
+            if (Mathf.Approximately(newKey, key) && (from - lastFrom).sqrMagnitude < 0.0004f) return;
+            key = newKey; lastFrom = from;
 
             // Centre vertex plus 41 edge points; each of the 40 wedges needs six indices.
             var v = new Vector3[Steps + 2];

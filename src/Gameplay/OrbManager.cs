@@ -87,7 +87,7 @@ namespace Perimetro.Gameplay
                     continue;
                 }
                 // The 0.001 floor avoids dividing by zero when the orb sits on the base centre.
-                o.t.position = (Vector2)p + d / Mathf.Max(dist, 0.001f) * (Speed * dt);
+                o.t.position = p + d / Mathf.Max(dist, 0.001f) * (Speed * dt);
                 float k = Size * (1f + 0.12f * Mathf.Sin(Time.time * 8f + o.phase));
                 o.t.localScale = new Vector3(k, k, 1f);
             }

@@ -221,7 +221,7 @@ namespace Perimetro.Gameplay
             {
                 // With regen 0.02, MaxHp 1000 and a 0.5 s frame, this adds 10 HP. The next line
                 // clamps the overshoot.
-                Hp += MaxHp * (BigNumber)(float)(regen * Time.deltaTime);
+                Hp += MaxHp * (BigNumber)(regen * Time.deltaTime);
                 if (Hp > MaxHp) Hp = MaxHp;
             }
         }

@@ -166,7 +166,7 @@ namespace Perimetro.Gameplay
             MoveSelector();
             RecomputeSynergies();
             RefreshSectors();
-            RotateCooldownLeft = 3f;
+            RotateCooldownLeft = Economy.TowerRotateCooldown;
             // The slots have already moved logically, so the visual turn starts one face back and
             // eases to zero. With 4 sides and dir +1, it starts at -90°.
             rotOffset = -dir * 360f / Sides;   // blends from the old position to the current one
@@ -233,7 +233,7 @@ namespace Perimetro.Gameplay
                 if (slots[i] is Shield sh) rep += sh.RepairPerSecond;
             // The combined shield repair is capped at 1% of max HP per second, however many
             // shields are placed.
-            return Mathf.Min(0.01f, rep);
+            return Mathf.Min(Economy.ShieldRepairCap, rep);
         }
 
         // --- Shape ---
@@ -382,9 +382,9 @@ namespace Perimetro.Gameplay
             // roulette leaves/enters cooldown. Inverted: full when the roulette is available.
             if (rotPie == null) return;
             bool ready = RotateCooldownLeft <= 0f;
-            // The 3 here must match the cooldown set in TryRotate. With 0.75 s left, frac = 1 -
+            // The divisor is the 3 s cooldown that TryRotate sets. With 0.75 s left, frac = 1 -
             // 0.25 = 0.75 of the pie is drawn.
-            float frac = ready ? 1f : 1f - Mathf.Clamp01(RotateCooldownLeft / 3f);
+            float frac = ready ? 1f : 1f - Mathf.Clamp01(RotateCooldownLeft / Economy.TowerRotateCooldown);
             // Skips the redraw unless readiness flipped or the fraction moved by at least 0.01.
             if (ready == rotReady && Mathf.Abs(frac - rotFrac) < 0.01f) return;
             rotReady = ready;

@@ -234,7 +234,7 @@ namespace Perimetro.UI
         private string SideLabel()
         {
             // The cap of six here must match the one in AddSide.
-            if (B.Sides >= 6) return Loc.T("shop.side") + "  (" + Loc.T("shop.max") + ")";
+            if (B.Sides >= BaseController.MaxSides) return Loc.T("shop.side") + "  (" + Loc.T("shop.max") + ")";
             return Loc.T("shop.side") + "  " + Economy.SideCost(B.Sides);
         }
 
@@ -271,7 +271,7 @@ namespace Perimetro.UI
 
         private void AddSide()
         {
-            if (B.Sides >= 6) { Info(string.Format(Loc.T("shop.sidesmax"), 6)); return; }
+            if (B.Sides >= BaseController.MaxSides) { Info(string.Format(Loc.T("shop.sidesmax"), BaseController.MaxSides)); return; }
             if (!G.TrySpend(Economy.SideCost(B.Sides))) { Info(Loc.T("shop.cheap")); return; }
             B.AddSide();
             Info("");

@@ -33,7 +33,7 @@ namespace Perimetro.UI
         private MenuRow slotRow, placeRow, removeRow, upgradeRow, sideRow, treeRow;
 
         // Solo en el menú principal: las teclas disponibles. En el árbol no estorba.
-        private HintColumn hintBar;
+        private HintColumn hintColumn;
 
         private Text coinsLabel;
         private float infoMaxWidth = 1500f;
@@ -173,7 +173,7 @@ namespace Perimetro.UI
             msgLabel = UiKit.CardLabel(msgCard, 34, TextAnchor.MiddleLeft, UiTheme.Orange);
             msgCard.gameObject.SetActive(false);
 
-            hintBar = HintColumn.Create(rt, "Hints", "hint.shop", 34, UiTheme.IceDim);
+            hintColumn = HintColumn.Create(rt, "Hints", "hint.shop", 34, UiTheme.IceDim);
         }
 
         private static RectTransform Panel(RectTransform parent, string name, float height,
@@ -414,7 +414,7 @@ namespace Perimetro.UI
                 if (other != node) estorbos.Add(other.BoundsIn(board));
 
             // La columna de teclas, abajo a la izquierda.
-            estorbos.Add(new Rect(area.xMin, area.yMin, hintBar.Width + 20, hintBar.Height + 20));
+            estorbos.Add(new Rect(area.xMin, area.yMin, hintColumn.Width + 20, hintColumn.Height + 20));
             estorbos.Add(treeView.HubBoundsIn(board));   // el Origen no se tapa
             // Las etiquetas de las ramas también estorban.
             var nodes = treeView.Nodes.Count > 0 ? treeView.Nodes[0].transform.parent : null;
@@ -524,10 +524,10 @@ namespace Perimetro.UI
             TreeOpen = panel == treePanel;
             SetWasdNavigation(panel != treePanel);   // en el árbol WASD no navega
             PlaceInfo(panel == treePanel);
-            if (hintBar != null)
+            if (hintColumn != null)
             {
-                hintBar.SetKey(panel == treePanel ? "hint.tree" : "hint.shop");
-                hintBar.gameObject.SetActive(panel != treePanel);   // en el árbol no se muestra
+                hintColumn.SetKey(panel == treePanel ? "hint.tree" : "hint.shop");
+                hintColumn.gameObject.SetActive(panel != treePanel);   // en el árbol no se muestra
             }
             mainPanel.gameObject.SetActive(panel == mainPanel);
             treePanel.gameObject.SetActive(panel == treePanel);
@@ -620,7 +620,7 @@ namespace Perimetro.UI
             // La página visible se redibuja antes que los textos.
             if (treePanel.gameObject.activeSelf)
             {
-                treeView.AvoidBottomLeft = new Vector2(hintBar.Width + 20, hintBar.Height + 20);
+                treeView.AvoidBottomLeft = new Vector2(hintColumn.Width + 20, hintColumn.Height + 20);
                 // Unscaled delta for the same reason: with the game paused, Time.deltaTime is 0
                 // and the tree would never animate.
                 treeView.Tick(Time.unscaledDeltaTime,

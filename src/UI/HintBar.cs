@@ -104,9 +104,9 @@ namespace Perimetro.UI
             // the layout group right away.
             for (int i = transform.childCount - 1; i >= 0; i--)
             {
-                var s = transform.GetChild(i).gameObject;
-                s.SetActive(false);
-                Destroy(s);
+                var child = transform.GetChild(i).gameObject;
+                child.SetActive(false);
+                Destroy(child);
             }
 
             // Destroyed children still count until end of frame, so the new ones start at this
@@ -122,15 +122,15 @@ namespace Perimetro.UI
             AddText(markup.Substring(pos));
 
             // Counts the text labels among the new children.
-            int caps = 0;
+            int texts = 0;
             for (int i = firstText; i < transform.childCount; i++)
             {
                 if (transform.GetChild(i).name != "Text") continue;
-                caps++;
+                texts++;
             }
             // With CapsLast and at most one text label, the text moves ahead of every cap so the
             // caps end the row. Gap spacers keep their place.
-            if (CapsLast && caps <= 1)
+            if (CapsLast && texts <= 1)
             {
                 int index = firstText;
                 for (int i = firstText; i < transform.childCount; i++)
@@ -180,10 +180,10 @@ namespace Perimetro.UI
             // Only this exact label becomes a D-pad icon, a square of 2.4 × size.
             if (InputHints.UsingGamepad && label == "D-Pad ←→")
             {
-                float widePad = size * 2.4f;
-                var joystick = UiDpadIcon.Create(parent, widePad, true, false);
-                w = h = widePad;
-                return joystick.gameObject;
+                float dpadSize = size * 2.4f;
+                var dpad = UiDpadIcon.Create(parent, dpadSize, true, false);
+                w = h = dpadSize;
+                return dpad.gameObject;
             }
 
             if (InputHints.UsingGamepad)

@@ -178,14 +178,14 @@ namespace Perimetro.UI
             Freezing = !pauseOn;
 
             // While the shop is open the card narrows and moves to the top-right corner.
-            bool shopC = ShopMenu.IsOpen;
-            float bw = shopC ? ShopCardW : W;
+            bool shopOpen = ShopMenu.IsOpen;
+            float bw = shopOpen ? ShopCardW : W;
             title.rectTransform.sizeDelta = new Vector2(bw - 190f, 44f);
             flow.Set(bodyMarkup, bw - 60f);
             float th = Mathf.Max(60f, flow.Height);
             nav.rectTransform.sizeDelta = new Vector2(bw - 60f, 56f);
             card.sizeDelta = new Vector2(bw, BodyTop + th + BodyGap + NavH);
-            if (shopC)
+            if (shopOpen)
             {
                 card.anchorMin = card.anchorMax = card.pivot = new Vector2(1f, 1f);
                 card.anchoredPosition = new Vector2(-30f, -112f);

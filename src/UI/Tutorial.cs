@@ -90,7 +90,7 @@ namespace Perimetro.UI
             title = UiKit.Label(img.rectTransform, "Title", "", 34, TextAnchor.UpperLeft, UiTheme.Cyan);
             UiKit.Place(title.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(BodyGap, -16f), new Vector2(670f, 44f));
             flow = HintFlow.Create(img.rectTransform, "Body", 34, UiTheme.Ice);
-            UiKit.Place(flow.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(BodyGap, -78f), new Vector2(800f, 170f));
+            UiKit.Place(flow.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(BodyGap, -BodyTop), new Vector2(800f, 170f));
             count = UiKit.Label(img.rectTransform, "Count", "", 28, TextAnchor.UpperRight, UiTheme.IceDim);
             UiKit.Place(count.rectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-24f, -18f), new Vector2(150f, 40f));
 

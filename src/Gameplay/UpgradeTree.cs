@@ -89,11 +89,11 @@ namespace Perimetro.Gameplay
         {
             // Checked first so that an owned node is always reported as owned, even if its partner
             // is also owned.
-            if (has(n.Id)) return 1;
-            // Blocked takes precedence over locked. Only this node's own Excludes is consulted, so
+            if (has(n.Id)) return UI.UpgradeStatus.Owned;
+            // Excluded takes precedence over Blocked. Only this node's own Excludes is consulted, so
             // a pair is exclusive only if both sides name each other.
-            if (n.Excludes != null && has(n.Excludes)) return 4;
-            if (n.Requires != null && !has(n.Requires)) return 2;
+            if (n.Excludes != null && has(n.Excludes)) return UI.UpgradeStatus.Excluded;
+            if (n.Requires != null && !has(n.Requires)) return UI.UpgradeStatus.Blocked;
             if (n.RequiresAny != null)
             {
                 bool any = false;
@@ -101,9 +101,9 @@ namespace Perimetro.Gameplay
                     if (has(r)) { any = true; break; }
                 // An empty RequiresAny array also ends here, so such a node is always locked. Null
                 // means no requirement.
-                if (!any) return 2;
+                if (!any) return UI.UpgradeStatus.Blocked;
             }
-            return 0;
+            return UI.UpgradeStatus.Available;
         }
     }
 }

@@ -244,7 +244,7 @@ namespace Perimetro.Gameplay {
         public static BigNumber EnemyContactDamage(int wave, int sides) {
             // One percent of base HP per side, counting at most ten sides: a triangle hits for 3,
             // ten or more sides hit for 10.
-            return BaseHp * (BigNumber)(0.01 * System.Math.Min(sides, BossEvery));
+            return BaseHp * (BigNumber)(0.01 * System.Math.Min(sides, 10));
         }
         /// <summary>
         /// Base HP is tied to CampaignLastWave, so changing that constant also rescales all contact

@@ -953,7 +953,7 @@ namespace Perimetro.UI
         public Rect HubBoundsIn(RectTransform space)
         {
             if (content == null) return default;
-            Vector2 c = (Vector2)space.InverseTransformPoint(content.TransformPoint(Center));
+            Vector2 c = space.InverseTransformPoint(content.TransformPoint(Center));
             // 85 leaves a 23-unit margin around the hub radius of 62.
             return Rect.MinMaxRect(c.x - 85, c.y - 85, c.x + 85, c.y + 85); // just larger than the hub (radius 62)
         }

@@ -235,7 +235,7 @@ namespace Perimetro.UI
                 float rot = (SlotAngle(b, slotOf[k].slot, sides) + slotOf[k].prefix + angle) * Mathf.Deg2Rad;
                 tip[k] = new Vector2(Mathf.Cos(rot), Mathf.Sin(rot));
             }
-            float coreLead2 = 0f;
+            float coreLead = 0f;
             for (int k = 0; k < V; k++)
             {
                 if (visible[k] != Branch.Core) continue;
@@ -260,7 +260,7 @@ namespace Perimetro.UI
                 tip[k] = new Vector2(Mathf.Cos(sideRot), Mathf.Sin(sideRot));
                 // No extra stem once the gap reaches 40 degrees. A 20 degree gap gives 300 * 20 /
                 // 40 + 140 = 290, and a 0 degree gap gives 440.
-                if (bestGap < 40f) coreLead2 = CoreStemLength * (40f - bestGap) / 40f + 140f;
+                if (bestGap < 40f) coreLead = CoreStemLength * (40f - bestGap) / 40f + 140f;
             }
             var branchTexts = new Text[V];
             var branchFirst = new Vector2[V][];
@@ -288,7 +288,7 @@ namespace Perimetro.UI
                     int ti = Mathf.Clamp(node.Tier, 0, Radii.Length - 1);
                     // Example: hexagon apotheme 53.7, tier 0 (130), side tip (scl0 2), unit amps
                     // and spread 1 give R ≈ 313.7. Tiers above the last radius use the last one.
-                    float R = apotheme + Radii[ti] * scl0 * baseScl[k] * radialAmp[k][ti] * spread + extraAlong + (branch == Branch.Core ? coreLead2 : 0f);
+                    float R = apotheme + Radii[ti] * scl0 * baseScl[k] * radialAmp[k][ti] * spread + extraAlong + (branch == Branch.Core ? coreLead : 0f);
                     // The fork offset is node.Side * 110 * axialAmp, flipped by the branch's
                     // random side sign.
                     Vector2 pos = Center + tipK * R + perp * (node.Side * ForkOffset * axialAmp[k] * prefixOf[k]);

@@ -120,9 +120,9 @@ namespace Perimetro.UI
             {
                 // With seed 1: attempt 1 uses 1008 and attempt 2 uses 1985. Attempt 0 always uses
                 // the saved seed, so a clean saved layout comes back unchanged.
-                int a = attempt == 0 ? seed : seed * 31 + attempt * 977; // diversifies without losing the first
+                int attemptSeed = attempt == 0 ? seed : seed * 31 + attempt * 977; // diversifies without losing the first
                 LastAttempts = attempt + 1;
-                if (Build(b, gs, a, wide: false) == 0) { LastViolations = 0; return; }
+                if (Build(b, gs, attemptSeed, wide: false) == 0) { LastViolations = 0; return; }
             }
             // 11 marks that every normal attempt failed and the wide pass with the saved seed ran.
             LastAttempts = 11;

@@ -764,21 +764,21 @@ namespace Perimetro.UI
                             Vector2 from = parentPts[i];
                             bool fromHub = parentIds.Count == 0; // origin of the hub
                             string owner = fromHub ? "hub" : (i < parentIds.Count ? parentIds[i] : null);
-                            var two = new[] { from, cand };
-                            if (RouteHits(two, owner, tr, L)) // secondary bend: allowed, must be clean
+                            var route = new[] { from, cand };
+                            if (RouteHits(route, owner, tr, L)) // secondary bend: allowed, must be clean
                             {
                                 // The link from the base cannot bend; if its straight line is hit,
                                 // the spot is dirty.
-                                if (fromHub) { tWeight += 1e6f; why[4]++; routes.Add(two); continue; } // the hub's line goes straight
+                                if (fromHub) { tWeight += 1e6f; why[4]++; routes.Add(route); continue; } // the hub's line goes straight
                                 // The two L-shaped routes: vertical first then horizontal, or
                                 // horizontal first then vertical.
                                 var onCorner = new[] { from, new Vector2(from.x, cand.y), cand };
                                 var onCantil = new[] { from, new Vector2(cand.x, from.y), cand };
-                                if (!RouteHits(onCorner, owner, tr, L)) { two = onCorner; routeCost += 80f; }
-                                else if (!RouteHits(onCantil, owner, tr, L)) { two = onCantil; routeCost += 80f; }
+                                if (!RouteHits(onCorner, owner, tr, L)) { route = onCorner; routeCost += 80f; }
+                                else if (!RouteHits(onCantil, owner, tr, L)) { route = onCantil; routeCost += 80f; }
                                 else { tWeight += 1e6f; } // both corner bends cross: overlap > line
                             }
-                            routes.Add(two);
+                            routes.Add(route);
                         }
                         // the node's own links must not cross each other
                         for (int ra = 0; ra < routes.Count && tWeight == 0f; ra++)

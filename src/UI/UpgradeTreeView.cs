@@ -215,7 +215,7 @@ namespace Perimetro.UI
             var tip = new Vector2[V];        // unit vector toward the branch's tip
             var baseScl = new float[V];      // every branch has its own size
             var axialAmp = new float[V];     // per-branch scale of the sideways fork offset
-            var prefixOf = new float[V];     // side the forks open to (+1 / -1)
+            var forkSign = new float[V];     // side the forks open to (+1 / -1)
             var radialAmp = new float[V][];  // per-tier radial wobble
             for (int k = 0; k < V; k++)
             {
@@ -229,7 +229,7 @@ namespace Perimetro.UI
                 // Ranges: baseScl 0.92–1.20, axialAmp 0.85–1.25, and radialAmp below 0.95–1.10.
                 baseScl[k] = 0.92f + (float)rb.NextDouble() * 0.28f;
                 axialAmp[k] = 0.85f + (float)rb.NextDouble() * 0.4f;
-                prefixOf[k] = (rb.NextDouble() < 0.5 ? 1f : -1f);
+                forkSign[k] = (rb.NextDouble() < 0.5 ? 1f : -1f);
                 radialAmp[k] = new float[Radii.Length];
                 for (int r = 0; r < Radii.Length; r++) radialAmp[k][r] = 0.95f + (float)rb.NextDouble() * 0.15f;
                 float rot = (SlotAngle(b, slotOf[k].slot, sides) + slotOf[k].prefix + angle) * Mathf.Deg2Rad;
@@ -291,7 +291,7 @@ namespace Perimetro.UI
                     float R = apotheme + Radii[ti] * scl0 * baseScl[k] * radialAmp[k][ti] * spread + extraAlong + (branch == Branch.Core ? coreLead : 0f);
                     // The fork offset is node.Side * 110 * axialAmp, flipped by the branch's
                     // random side sign.
-                    Vector2 pos = Center + tipK * R + perp * (node.Side * ForkOffset * axialAmp[k] * prefixOf[k]);
+                    Vector2 pos = Center + tipK * R + perp * (node.Side * ForkOffset * axialAmp[k] * forkSign[k]);
                     // Branches within 30 degrees of horizontal (|y| < 0.5) always get side 0.
                     // Forked nodes pick -1 or 1 by which side of the trunk point they fall on.
                     int side = Mathf.Abs(tipK.y) < 0.5f ? 0 : node.Side != 0 ? (pos.x < Center.x + tipK.x * R ? -1 : 1) : // side forks put the text away from the trunk

@@ -169,7 +169,7 @@ namespace Perimetro.UI
             var visible = new List<Branch>();
             for (int bi = 0; bi < BranchCount; bi++)
                 if (BranchVisible((Branch)bi, b, gs)) visible.Add((Branch)bi);
-            var slotOf = AssignSlots(visible, b, sides); // (slot, prefixDegrees) per visible branch
+            var slotOf = AssignSlots(visible, b, sides); // (slot, offsetDegrees) per visible branch
             Rect vp = Root.rect;
             // A viewport under 200 units (not laid out yet) falls back to a 1920x1080 half-size.
             float halfX = vp.width > 200f ? vp.width * 0.5f : 960f;
@@ -232,7 +232,7 @@ namespace Perimetro.UI
                 forkSign[k] = (rb.NextDouble() < 0.5 ? 1f : -1f);
                 radialAmp[k] = new float[Radii.Length];
                 for (int r = 0; r < Radii.Length; r++) radialAmp[k][r] = 0.95f + (float)rb.NextDouble() * 0.15f;
-                float rot = (SlotAngle(b, slotOf[k].slot, sides) + slotOf[k].prefix + angle) * Mathf.Deg2Rad;
+                float rot = (SlotAngle(b, slotOf[k].slot, sides) + slotOf[k].offset + angle) * Mathf.Deg2Rad;
                 tip[k] = new Vector2(Mathf.Cos(rot), Mathf.Sin(rot));
             }
             float coreLead = 0f;
@@ -885,9 +885,9 @@ namespace Perimetro.UI
         // Each branch takes the hub slot that already carries its module. Branches without a built
         // module get the free slots nearest the front (90 degrees) first; if none is free, they share
         // a slot with a +-22 degree offset. Core takes no slot.
-        static List<(int slot, float prefix)> AssignSlots(List<Branch> visible, BaseController b, int sides)
+        static List<(int slot, float offset)> AssignSlots(List<Branch> visible, BaseController b, int sides)
         {
-            var result = new List<(int slot, float prefix)>();
+            var result = new List<(int slot, float offset)>();
             for (int i = 0; i < visible.Count; i++) result.Add((-1, 0f));
             var taken = new HashSet<int>();
             for (int bi = 0; bi < visible.Count; bi++)

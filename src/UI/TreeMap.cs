@@ -225,7 +225,7 @@ namespace Perimetro.UI
         /// <summary>
         /// With no GameState the node is shown as status 2 (dimmed).
         /// </summary>
-        int State => GameState.Instance != null ? GameState.Instance.Status(Node) : 2;
+        int State => GameState.Instance != null ? GameState.Instance.Status(Node) : UpgradeStatus.Blocked;
 
         void Update()
         {
@@ -249,14 +249,14 @@ namespace Perimetro.UI
 
             switch (s)
             {
-                case 1:     // comprado
+                case UpgradeStatus.Owned:     // comprado
                     frame.color = cyan;
                     fill.color = new Color(0.04f, 0.3f, 0.38f, 1f);
                     cost.text = "OK";
                     cost.color = cyan;
                     label.color = cyan;
                     break;
-                case 2:     // apagado
+                case UpgradeStatus.Blocked:     // apagado
                     frame.color = dim;
                     fill.color = navy;
                     // Without GameState the cost is priced at wave 1.
@@ -264,14 +264,14 @@ namespace Perimetro.UI
                     cost.color = dim;
                     label.color = dim;
                     break;
-                case 4:     // marcado com X
+                case UpgradeStatus.Excluded:     // marcado com X
                     frame.color = new Color(0.30f, 0.16f, 0.16f, 1f);
                     fill.color = navy;
                     cost.text = "X";
                     cost.color = new Color(0.45f, 0.22f, 0.22f, 1f);
                     label.color = new Color(0.45f, 0.30f, 0.30f, 1f);
                     break;
-                case 3:     // custo em vermelho
+                case UpgradeStatus.NoCoins:     // custo em vermelho
                     frame.color = ice;
                     fill.color = navy;
                     cost.text = new BigNumber(Node.CostAt(GameState.Instance != null ? GameState.Instance.Wave : 1)).ToString();
@@ -292,7 +292,7 @@ namespace Perimetro.UI
             if (sel)        // focado
             {
                 frame.color = orange;
-                fill.color = s == 1 ? new Color(0.06f, 0.42f, 0.52f, 1f) : new Color(0.20f, 0.12f, 0.02f, 1f);
+                fill.color = s == UpgradeStatus.Owned ? new Color(0.06f, 0.42f, 0.52f, 1f) : new Color(0.20f, 0.12f, 0.02f, 1f);
                 // Selecionado = fill com inset de 8px.
                 fill.rectTransform.offsetMin = new Vector2(8f, 8f);
                 fill.rectTransform.offsetMax = new Vector2(-8f, -8f);

@@ -47,7 +47,7 @@ namespace Perimetro.Gameplay
             Data d = json == null ? null : Parse(json);
             // An old-format save marked endless is converted into a campaign run whose tree is
             // open from wave 50.
-            if (d != null && m == GameMode.Campaign && d.endless) { d.treeOpen = d.wave >= 50; d.endless = false; } // formato viejo
+            if (d != null && m == GameMode.Campaign && d.endless) { d.treeOpen = d.wave >= Economy.FinalBossWave; d.endless = false; } // formato viejo
             return d;
         }
 
@@ -266,7 +266,7 @@ namespace Perimetro.Gameplay
             if (slots != null) s.AddRange(slots);
             return new Data
             {
-                endless = false, estimated = true, treeOpen = level > 50,
+                endless = false, estimated = true, treeOpen = level > Economy.FinalBossWave,
                 wave = level - 1, coins = coins, treeSeed = level * 7919 + 13,
                 sides = Mathf.Clamp(sides, 3, 6), selected = 0, hp = BigNumber.Zero,
                 owned = owned ?? new string[0], slots = s.ToArray()

@@ -202,7 +202,7 @@ namespace Perimetro.Gameplay
             // Slots are named by the level about to be played: wave 4 saves to
             // "tests/campana-005".
             int lev = d.wave + 1;
-            if (lev < 1 || lev > 100) return;
+            if (lev < 1 || lev > Economy.CampaignLastWave) return;
             if (!SaveStore.Write(TestSlotName(lev), JsonUtility.ToJson(d)))
                 Debug.LogWarning("[RunSave] No se pudo guardar la copia de prueba del nivel " + lev + ".");
         }
@@ -261,7 +261,7 @@ namespace Perimetro.Gameplay
         private static Data MakeGenerated(int level, IList<SlotData> slots, int sides, string[] owned, BigNumber coins)
         {
             // Same 1..100 range as the numbered test slots.
-            if (level < 1 || level > 100) return null;
+            if (level < 1 || level > Economy.CampaignLastWave) return null;
             var s = new List<SlotData>();
             if (slots != null) s.AddRange(slots);
             return new Data

@@ -224,12 +224,12 @@ namespace Perimetro.Gameplay
         /// se conserva aparte.</summary>
         public static bool LoadTestSlot(int level)
         {
-            string best = SaveStore.Read(TestSlotName(level));
-            if (best == null || Parse(best) == null) return false;
+            string json = SaveStore.Read(TestSlotName(level));
+            if (json == null || Parse(json) == null) return false;
             string prev = SaveStore.Read(FileFor(GameMode.Campaign));
             // Only the most recent previous save is kept; each load overwrites this backup.
             if (prev != null) SaveStore.Write("tests/_antes-de-cargar", prev);
-            return SaveStore.Write(FileFor(GameMode.Campaign), best);
+            return SaveStore.Write(FileFor(GameMode.Campaign), json);
         }
 
         /// <summary>Construye una partida a una oleada concreta y la pone como guardado

@@ -124,7 +124,7 @@ namespace Perimetro.Gameplay
                 $"[R] láser {Economy.ModuleCost(ModuleType.Laser, bc.Count(ModuleType.Laser))}", style);
             string upCost = focus == null ? "-" : focus.NextUpgradeCost.ToString();
             // Six sides is the maximum; from there no cost is shown.
-            string sideCost = bc.Sides >= 6 ? "máx" : Economy.SideCost(bc.Sides).ToString();
+            string sideCost = bc.Sides >= BaseController.MaxSides ? "máx" : Economy.SideCost(bc.Sides).ToString();
             GUI.Label(new Rect(x, bottom + lineH, w, lineH), $"[X] quitar   [U] mejorar {upCost}   [G] lado nuevo {sideCost}   [Tab] tienda   [B] árbol   [K] +1000 monedas   [1][2][3] velocidad   [Espacio] pausa   [Esc] menú   [V] alcance   [F2] estrés", style);
 
             // Aviso temporal, o recordatorio de tienda y árbol entre oleadas.

@@ -146,7 +146,7 @@ namespace Perimetro.Gameplay
             if (e == null || e.label == null || e.labelRenderer == null) return;
 
             string whole = e.hp.ToWholeString();
-            e.label.text = sampleFrac < 1d ? (e.hp * (BigNumber)sampleFrac).ToWholeString() : whole;
+            e.label.text = sampleFrac < 1d ? (e.hp * sampleFrac).ToWholeString() : whole;
             // Width is measured on the sample text, then the full number is restored below.
             // Near-zero bounds fall back to 0.33 per character.
             float w = e.labelRenderer.bounds.size.x;
@@ -170,7 +170,7 @@ namespace Perimetro.Gameplay
             int sides = Mathf.Max(3, e.sides - sidesDrop);
             // Children get 80% of the wave hp for their reduced sides and half the reward. Sides
             // never go below 3.
-            BigNumber hp = Economy.EnemyHp(w, sides) * (BigNumber)Prestige.EnemyHpMult * (BigNumber)0.8, reward = Economy.EnemyReward(w, sides) * (BigNumber)0.5;
+            BigNumber hp = Economy.EnemyHp(w, sides) * Prestige.EnemyHpMult * 0.8, reward = Economy.EnemyReward(w, sides) * 0.5;
             Vector2  p  = e.t.position;
             for (int i = 0; i < count; i++)
             {
@@ -203,8 +203,8 @@ namespace Perimetro.Gameplay
             if (mine >= MaxMinesPerLayer) return;
 
             int w = GameState.Instance.Wave;
-            Enemy m = Spawn(4, Economy.EnemyHp(w, 3) * (BigNumber)(1.2 * Prestige.EnemyHpMult),
-                Economy.EnemyReward(w, 3) * (BigNumber)0.3,
+            Enemy m = Spawn(4, Economy.EnemyHp(w, 3) * (1.2 * Prestige.EnemyHpMult),
+                Economy.EnemyReward(w, 3) * 0.3,
                 Economy.EnemyContactDamage(w, 3), 1.8f * Prestige.EnemySpeedMult, 0.5f,
                 layer.t.position);
             if (m == null) return;
@@ -260,7 +260,7 @@ namespace Perimetro.Gameplay
             for (int i = 0; i < 2; i++)
             {
                 float a = Random.value * Mathf.PI * 2f;
-                Spawn(3, Economy.EnemyHp(w, 3) * (BigNumber)(0.6 * Prestige.EnemyHpMult), Economy.EnemyReward(w, 3) * (BigNumber)0.5,
+                Spawn(3, Economy.EnemyHp(w, 3) * (0.6 * Prestige.EnemyHpMult), Economy.EnemyReward(w, 3) * 0.5,
                       Economy.EnemyContactDamage(w, 3), Economy.EnemySpeed(3) * 1.15f * Prestige.EnemySpeedMult, 0.45f + 0.08f * 3,
                       p + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 0.9f);
             }
@@ -278,7 +278,7 @@ namespace Perimetro.Gameplay
                 // Ten pieces sit 36° apart starting at 18°, one unit out. Each pays the full
                 // reward for its sides.
                 float a = (36f * i + 18f) * Mathf.Deg2Rad;
-                Spawn(sides, Economy.EnemyHp(w, sides) * (BigNumber)Prestige.EnemyHpMult, Economy.EnemyReward(w, sides),
+                Spawn(sides, Economy.EnemyHp(w, sides) * Prestige.EnemyHpMult, Economy.EnemyReward(w, sides),
                       Economy.EnemyContactDamage(w, sides), Economy.EnemySpeed(sides) * 1.2f * Prestige.EnemySpeedMult,
                       0.45f + 0.08f * sides,
                       p + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 1f);
@@ -358,7 +358,7 @@ namespace Perimetro.Gameplay
             e.noHitT = 0f;   // reinicia la espera de la regeneración
             // Armor above 1 always multiplies the damage; armor below 1 applies unless ignoreArmor
             // is set. Example: aura armor 0.5 turns 100 into 50, or leaves 100 with ignoreArmor.
-            if (e.armor != 1f) { if (e.armor > 1f || !ignoreArmor) amount *= (BigNumber)e.armor; }  // ignoreArmor atraviesa solo la reducción
+            if (e.armor != 1f) { if (e.armor > 1f || !ignoreArmor) amount *= e.armor; }  // ignoreArmor atraviesa solo la reducción
             // Cuenta lo que SÍ bajó la vida (acotado a lo que quedaba).
             DealtBy[src] += (amount < e.hp ? amount : e.hp).ToDouble();
             e.hp -= amount;
@@ -369,7 +369,7 @@ namespace Perimetro.Gameplay
             {
                 GameState.Instance.KillsThisWave++;
                 // Bosses skip the wave income boost. Every other factor applies to all kills.
-                BigNumber killCoin = e.reward * (BigNumber)(loot * GameState.Instance.Mods.KillCoins * WaveSpawner.CoinMult *
+                BigNumber killCoin = e.reward * (loot * GameState.Instance.Mods.KillCoins * WaveSpawner.CoinMult *
                                       (e.boss ? 1d : Economy.IncomeBoost(GameState.Instance.Wave)));
                 GameState.Instance.AddCoins(killCoin);
                 Fx.Float(e.t.position, "+" + killCoin.ToWholeString(), Palette.Reward, e.boss);
@@ -543,7 +543,7 @@ namespace Perimetro.Gameplay
                 // Damage zeroes noHitT. After 1.5 s without hits the healer regains 8% of max hp
                 // per second. Example: dt 0.02 adds 0.16% per tick, capped at maxHp.
                 if (h.noHitT < 1.5f || h.hp >= h.maxHp) continue;
-                h.hp += h.maxHp * (BigNumber)(0.08 * dt);
+                h.hp += h.maxHp * (0.08 * dt);
                 if (h.hp > h.maxHp) h.hp = h.maxHp;
                 if (labelsOn) ShowHp(h);
             }
@@ -557,9 +557,9 @@ namespace Perimetro.Gameplay
                 if (s.elite != 2) continue;
                 // At or below 30%, the first heal sets hp to 70% and the second to 40%. selfHeals
                 // blocks any further heals.
-                if (s.selfHeals < 2 && s.hp <= s.maxHp * (BigNumber)0.3)
+                if (s.selfHeals < 2 && s.hp <= s.maxHp * 0.3)
                 {
-                    s.hp = (s.selfHeals == 0 ? s.maxHp * (BigNumber)0.7 : s.maxHp * (BigNumber)0.4);
+                    s.hp = (s.selfHeals == 0 ? s.maxHp * 0.7 : s.maxHp * 0.4);
                     s.selfHeals++;
                     if (labelsOn) ShowHp(s);
                     Fx.Burst(s.t.position, 16, true, ShielderRadius);
@@ -578,12 +578,12 @@ namespace Perimetro.Gameplay
                     // Sus hijas se curan estén donde estén.
                     if (!ReferenceEquals(o.mother, s) && ((Vector2)(o.t.position - s.t.position)).sqrMagnitude > HealRadius * HealRadius) continue;
                     if (o.hp >= o.maxHp) continue;
-                    o.hp += o.maxHp * (BigNumber)0.08;              // 8 % de la vida máxima
+                    o.hp += o.maxHp * 0.08;              // 8 % de la vida máxima
                     if (o.hp > o.maxHp) o.hp = o.maxHp;
                     if (labelsOn) ShowHp(o);
                     any = true;
                 }
-                if (any) Fx.Burst((Vector2)s.t.position, 8, true, 2.5f);
+                if (any) Fx.Burst(s.t.position, 8, true, 2.5f);
             }
 
             // This is the base's contact radius, not a damage amount. An enemy touches the base
@@ -633,7 +633,7 @@ namespace Perimetro.Gameplay
                         int keep = e.version;                   // la pool puede reciclarla dentro
                         Fx.Burst(p, 14, false, 4f);
                         Perimetro.Audio.Sfx.PlayGame(Perimetro.Audio.SfxId.MortarBlast, 0.7f, repeatLimit: true);
-                        bc.TakeDamage(Economy.BaseHp * (BigNumber)0.05f, p);   // 5 % de la vida base
+                        bc.TakeDamage(Economy.BaseHp * 0.05f, p);   // 5 % de la vida base
                         // The blast may recycle the mine through the pool. A changed version means
                         // another spawn now owns this object.
                         if (!e.alive || e.version != keep) continue;
@@ -664,7 +664,7 @@ namespace Perimetro.Gameplay
                     if (e.siegeT >= 8f)
                     {
                         e.ranged = 0; e.siegeT = 0f; e.pauseT = 0f;   // deja de disparar y carga con el doble de daño
-                        e.contactDamage = e.contactDamage * (BigNumber)2d; e.speed *= 1.3f;
+                        e.contactDamage = e.contactDamage * 2d; e.speed *= 1.3f;
                         e.rend.sharedMaterial = Shapes.AreaMaterial(WaveSpawner.HeavyChargeColor);
                         Fx.Float((Vector2)p + Vector2.up * 1.1f, Loc.T("heavy.charge"), Palette.Danger, true);
                     }
@@ -704,12 +704,12 @@ namespace Perimetro.Gameplay
                         {
                             // Disparo directo a la base: 45 % del daño de contacto; sin élite, como
                             // mucho el 10 % de la vida máxima de la base.
-                            BigNumber hitDmg = e.contactDamage * (BigNumber)0.45;
+                            BigNumber hitDmg = e.contactDamage * 0.45;
                             // Example: contact damage 200 gives 90. With a base max hp of 500 the
                             // cap is 50, so a non-elite deals 50.
                             if (e.elite == 0)
                             {
-                                BigNumber cap = bc.MaxHp * (BigNumber)0.10;
+                                BigNumber cap = bc.MaxHp * 0.10;
                                 if (hitDmg > cap) hitDmg = cap;
                             }
                             BossBrain.SpawnLine(p, Vector2.zero, 0.12f, 0.12f, new Color(1f, 0.90f, 0.85f, 0.9f));

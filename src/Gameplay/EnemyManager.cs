@@ -527,7 +527,7 @@ namespace Perimetro.Gameplay
                             // An enemy within reach of two shielders is halved once, not
                             // quartered.
                             if (q.auraOn) continue;
-                            if (((Vector2)(q.t.position - s.t.position)).sqrMagnitude > 3.5f * 3.5f) continue;   // a 3,5 del escudero
+                            if (((Vector2)(q.t.position - s.t.position)).sqrMagnitude > ShielderRadius * ShielderRadius) continue;   // a 3,5 del escudero
                             q.armor = 0.5f; q.auraOn = true; auraWasOn = true;
                         }
                     }
@@ -633,7 +633,7 @@ namespace Perimetro.Gameplay
                         int keep = e.version;                   // la pool puede reciclarla dentro
                         Fx.Burst(p, 14, false, 4f);
                         Perimetro.Audio.Sfx.PlayGame(Perimetro.Audio.SfxId.MortarBlast, 0.7f, repeatLimit: true);
-                        bc.TakeDamage(Economy.BaseHp * 0.05f, p);   // 5 % de la vida base
+                        bc.TakeDamage(Economy.BaseHp * MineDamagePct, p);   // 5 % de la vida base
                         // The blast may recycle the mine through the pool. A changed version means
                         // another spawn now owns this object.
                         if (!e.alive || e.version != keep) continue;
@@ -695,7 +695,7 @@ namespace Perimetro.Gameplay
                     {
                         // Reload per kind: ranged 1 waits 1.8 s (4.5 s on elite 3), 3 and 4 wait 5
                         // s, 5 waits 6 s, and any other kind 2.6 s.
-                        e.fireT = e.ranged == 1 ? (e.elite == 3 ? 4.5f : 1.8f) : e.ranged == 3 ? 5f : e.ranged == 4 ? 5f : e.ranged == 5 ? 6f : 2.6f;
+                        e.fireT = e.ranged == 1 ? (e.elite == 3 ? 4.5f : 1.8f) : e.ranged == 3 ? 5f : e.ranged == 4 ? OrbitalFireEvery : e.ranged == 5 ? MinelayerEvery : 2.6f;
                         e.aimShown = false;
                         if (e.ranged == 3) LaunchSmall(e);
                         else if (e.ranged == 5) LayMine(e);
@@ -738,7 +738,7 @@ namespace Perimetro.Gameplay
                         e.fireT -= dt;
                         if (e.fireT <= 0f)
                         {
-                            e.fireT = 3f;
+                            e.fireT = DaughterEvery;
                             SpawnDaughter(e);
                         }
                     }

@@ -562,7 +562,7 @@ namespace Perimetro.Gameplay
                     s.hp = (s.selfHeals == 0 ? s.maxHp * 0.7 : s.maxHp * 0.4);
                     s.selfHeals++;
                     if (labelsOn) ShowHp(s);
-                    Fx.Burst(s.t.position, 16, true, ShielderRadius);
+                    Fx.Burst(s.t.position, 16, true, 3.5f);
                     Fx.Float((Vector2)s.t.position + Vector2.up * 1.2f, Loc.T("elite.selfheal"), Palette.Heal, true);
                 }
                 s.healT += dt;
@@ -686,7 +686,7 @@ namespace Perimetro.Gameplay
                         // The aim line appears once per reload, 0.7 s before the shot. Firing
                         // clears aimShown.
                         e.aimShown = true;
-                        BossBrain.SpawnLine(p, Vector2.zero, MineDamagePct, 0.7f,
+                        BossBrain.SpawnLine(p, Vector2.zero, 0.05f, 0.7f,
                             e.ranged == 1 ? new Color(1f, 0.35f, 0.2f, 0.55f)
                           : e.ranged == 4 ? new Color(1f, 0.45f, 0.8f, 0.55f)
                           : new Color(0.75f, 0.40f, 1f, 0.55f));

@@ -127,13 +127,13 @@ namespace Perimetro.Gameplay
             string text = e.shown ?? e.hp.ToWholeString();
             // This is the hole radius the text needs at MinCs. In the example above it is 5.73 ×
             // 0.055 / 0.88 ≈ 0.358.
-            float from = HalfDiagonal(text) * MinCs / ThinInner;
+            float needR = HalfDiagonal(text) * MinCs / ThinInner;
             float holeR = HollowRadius(e);
-            if (holeR >= from) return;
+            if (holeR >= needR) return;
             // Example: 0.358 / 0.304 grows the triangle 1.18×, after which FitLabelSize lands on
             // MinCs. Above the 1.6 cap the text still overflows, and the size is only clamped at
             // 0.03.
-            float grow = Mathf.Min(1.6f, from / holeR);
+            float grow = Mathf.Min(1.6f, needR / holeR);
             e.t.localScale = new Vector3(e.t.localScale.x * grow, e.t.localScale.y * grow, 1f);
             e.radius *= grow;
             FitLabelSize(e, text);
@@ -197,10 +197,10 @@ namespace Perimetro.Gameplay
         {
             // Only live mines this layer placed are counted. At 3, no more are laid until one is
             // gone.
-            int mine = 0;
+            int mines = 0;
             for (int i = 0; i < Active.Count; i++)
-                if (Active[i].mine && Active[i].mother == layer) mine++;
-            if (mine >= MaxMinesPerLayer) return;
+                if (Active[i].mine && Active[i].mother == layer) mines++;
+            if (mines >= MaxMinesPerLayer) return;
 
             int w = GameState.Instance.Wave;
             Enemy m = Spawn(4, Economy.EnemyHp(w, 3) * (1.2 * Prestige.EnemyHpMult),
@@ -588,7 +588,7 @@ namespace Perimetro.Gameplay
 
             // This is the base's contact radius, not a damage amount. An enemy touches the base
             // when its edge reaches it.
-            float contactDmg = bc.ContactRadius;
+            float contactRadius = bc.ContactRadius;
 
             for (int i = Active.Count - 1; i >= 0; i--)   // hacia atrás: Damage puede desplazar
             {
@@ -601,7 +601,7 @@ namespace Perimetro.Gameplay
                 float   d = p.magnitude;
 
                 // Contacto con la base: hace su daño y desaparece (los escudos no).
-                if (!e.shield && d - e.radius <= contactDmg) {
+                if (!e.shield && d - e.radius <= contactRadius) {
                     int keep = e.version;
                     bc.TakeDamage(e.contactDamage, e.t.position);
                     // TakeDamage may release this enemy, or release it and reuse it through the
@@ -616,7 +616,7 @@ namespace Perimetro.Gameplay
                 {
                     // The stopping band reaches 0.70 past the contact reach. The mine halts there,
                     // outside contact, and burns its fuse. The contact check above runs first.
-                    float touch = contactDmg + e.radius + 0.70f;
+                    float touch = contactRadius + e.radius + 0.70f;
                     if (d <= touch)
                     {
                         e.fuse -= dt;
@@ -676,7 +676,7 @@ namespace Perimetro.Gameplay
                     // The orbit keeps a fixed radius. The angle step is OrbitalSpeed / d rad/s, so
                     // the path speed stays near 1.6, with d floored at 1. Example: d 8 gives 0.2
                     // rad/s.
-                    if (e.ranged == 4) { float cr = Mathf.Atan2(p.y, p.x) + e.orbitDir * (OrbitalSpeed / Mathf.Max(d, 1f)) * dt; e.t.position = new Vector3(Mathf.Cos(cr)*d, Mathf.Sin(cr)*d, p.z); p = e.t.position; }
+                    if (e.ranged == 4) { float a = Mathf.Atan2(p.y, p.x) + e.orbitDir * (OrbitalSpeed / Mathf.Max(d, 1f)) * dt; e.t.position = new Vector3(Mathf.Cos(a)*d, Mathf.Sin(a)*d, p.z); p = e.t.position; }
                     e.t.Rotate(0, 0, e.spin * dt);
                     if (labelsOn) e.labelT.position = e.t.position;
                     e.fireT -= dt;

@@ -59,7 +59,7 @@ namespace Perimetro.Gameplay
             edge.position = pos;
             // The barrel points along its local +y, which sits at 90°. Subtracting 90 turns that
             // +y towards `angle`.
-            edge.rotation = Quaternion.Euler(0f, 0f, angle - BaseArcHalf);
+            edge.rotation = Quaternion.Euler(0f, 0f, angle - 90f);
             // Dividing by the parent's scale keeps the world width at 0.04 and the length at the
             // reach. This holds only if the scale is uniform.
             float parentScale = transform.lossyScale.x;

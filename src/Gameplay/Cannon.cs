@@ -111,8 +111,8 @@ namespace Perimetro.Gameplay
                 aimTarget = e; aimVersion = e.version; // objetivo nuevo
                 TurnToward(e, dt);
             }
-            Vector2 send = (Vector2)e.t.position - p;
-            float diff = Mathf.Abs(Mathf.DeltaAngle(aimAngle, Mathf.Atan2(send.y, send.x) * Mathf.Rad2Deg));
+            Vector2 to = (Vector2)e.t.position - p;
+            float diff = Mathf.Abs(Mathf.DeltaAngle(aimAngle, Mathf.Atan2(to.y, to.x) * Mathf.Rad2Deg));
             // Outside the cone the timer is zeroed, so the shot goes out on the first step the aim
             // comes within 18 degrees.
             if (diff > FireCone) { timer = 0f; return; }
@@ -126,9 +126,9 @@ namespace Perimetro.Gameplay
             {
                 // barrel.up points along the aim because of the -90 rotation, so shots start at
                 // the barrel tip.
-                Vector2 origin2 = p + (Vector2)barrel.up * BarrelLength;
+                Vector2 muzzle = p + (Vector2)barrel.up * BarrelLength;
                 // If the spawn is refused, the burst stops and the leftover debt is cleared below.
-                if (!ProjectileManager.Instance.Spawn(origin2, e, dmg, Syn.Loot)) break;
+                if (!ProjectileManager.Instance.Spawn(muzzle, e, dmg, Syn.Loot)) break;
                 timer += cooldown;
                 shots++;
                 punch = 1f;

@@ -21,21 +21,21 @@ namespace Perimetro.Gameplay
         {
             for (var i = 0; i < MaxLanes; i++)
             {
-                var holster = new GameObject("Lane" + i).transform;
-                holster.SetParent(transform, false);
+                var lane = new GameObject("Lane" + i).transform;
+                lane.SetParent(transform, false);
                 for (var k = 0; k < 2; k++)
                     for (var j = -1; j <= 1; j += 2)
                     {
                         // Each level is a pair of arms tilted ±40° from pointing inward, forming a
                         // chevron; two levels stack along the lane.
-                        var m = Shapes.CreateObject("Arm", Shapes.Barrel(), Tint.Danger, 4, holster);
+                        var m = Shapes.CreateObject("Arm", Shapes.Barrel(), Tint.Danger, 4, lane);
                         // The second chevron sits 0.55 units further out along the lane.
                         m.transform.localPosition = new Vector3(0f, 0.55f * k, 0f);
                         m.transform.localRotation = Quaternion.Euler(0f, 0f, 180f + 40f * j);
                         m.transform.localScale = new Vector3(0.11f, 0.5f, 1f);
                     }
-                holster.gameObject.SetActive(false);
-                markers[i] = holster;
+                lane.gameObject.SetActive(false);
+                markers[i] = lane;
             }
         }
 

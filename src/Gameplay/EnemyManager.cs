@@ -374,7 +374,7 @@ namespace Perimetro.Gameplay
                 GameState.Instance.AddCoins(killCoin);
                 Fx.Float(e.t.position, "+" + killCoin.ToWholeString(), Palette.Reward, e.boss);
                 if (e.boss) { Perimetro.Audio.Sfx.PlayGame(Perimetro.Audio.SfxId.BossKill, 0.9f); Fx.Burst(e.t.position, 28, true, 5f); Fx.Shake(0.22f);
-                    if (e.sides == 48) TreeTutorial.UnlockAtWaveEnd = true; }   // el jefe de 48 lados desbloquea el tutorial del árbol
+                    if (e.sides == Economy.CircleSides) TreeTutorial.UnlockAtWaveEnd = true; }   // el jefe de 48 lados desbloquea el tutorial del árbol
                 else { Perimetro.Audio.Sfx.PlayGame(Perimetro.Audio.SfxId.Kill, 0.4f, repeatLimit: true); Fx.Burst(e.t.position, 4, false, 3.2f); }
 
                 // Children are spawned before Release, so the pool cannot hand this same enemy

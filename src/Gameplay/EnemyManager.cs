@@ -661,10 +661,10 @@ namespace Perimetro.Gameplay
                     // siegeT only grows while within stopDist and is never lowered. After 8 s,
                     // ranged becomes 0, so from the next tick the enemy walks in with double
                     // contact damage and 1.3× speed.
-                    if (e.siegeT >= 8f)
+                    if (e.siegeT >= WaveSpawner.HeavyChargeAfter)
                     {
                         e.ranged = 0; e.siegeT = 0f; e.pauseT = 0f;   // deja de disparar y carga con el doble de daño
-                        e.contactDamage = e.contactDamage * 2d; e.speed *= 1.3f;
+                        e.contactDamage = e.contactDamage * WaveSpawner.HeavyChargeDamage; e.speed *= WaveSpawner.HeavyChargeSpeed;
                         e.rend.sharedMaterial = Shapes.AreaMaterial(WaveSpawner.HeavyChargeColor);
                         Fx.Float((Vector2)p + Vector2.up * 1.1f, Loc.T("heavy.charge"), Palette.Danger, true);
                     }
@@ -763,7 +763,7 @@ namespace Perimetro.Gameplay
                 // Pausa: se detiene pero NO ataca
                 if (e.pauseT > 0f && d <= e.pauseAt) { e.pauseT -= dt; sp = 0f; }
                 // Corredor (trait 4): 2,4× DENTRO del alcance del cañón, después de ralentización y pausa.
-                if (e.trait == 4 && d <= Cannon.SharedRange) sp *= 2.4f;
+                if (e.trait == 4 && d <= Cannon.SharedRange) sp *= WaveSpawner.RammerRush;
 
                 // Avanza hacia (0,0)
                 e.t.position = p - (p / d) * (sp * dt);

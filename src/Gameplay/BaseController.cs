@@ -114,7 +114,7 @@ namespace Perimetro.Gameplay
         private void Start()
         {
             // GameState.Instance must already exist when Start runs.
-            MaxHp = Economy.BaseHp * (BigNumber)GameState.Instance.Mods.BaseHpMult;
+            MaxHp = Economy.BaseHp * GameState.Instance.Mods.BaseHpMult;
             Hp = MaxHp;
             modulesRoot = new GameObject("Modules").transform;
             modulesRoot.SetParent(transform, false);
@@ -129,7 +129,7 @@ namespace Perimetro.Gameplay
         public void RefreshMaxHp()
         {
             BigNumber oldMax = MaxHp;
-            MaxHp = Economy.BaseHp * (BigNumber)GameState.Instance.Mods.BaseHpMult;
+            MaxHp = Economy.BaseHp * GameState.Instance.Mods.BaseHpMult;
             // Keeps the missing amount fixed. With old max 100, HP 70 and new max 150, HP becomes
             // 120 and 30 is still missing.
             Hp += MaxHp - oldMax;     // the missing damage stays apart
@@ -221,7 +221,7 @@ namespace Perimetro.Gameplay
             {
                 // With regen 0.02, MaxHp 1000 and a 0.5 s frame, this adds 10 HP. The next line
                 // clamps the overshoot.
-                Hp += MaxHp * (BigNumber)(regen * Time.deltaTime);
+                Hp += MaxHp * (regen * Time.deltaTime);
                 if (Hp > MaxHp) Hp = MaxHp;
             }
         }
@@ -643,7 +643,7 @@ namespace Perimetro.Gameplay
         public void TakeDamage(BigNumber amount, Vector2 hitPosition)
         {
             if (Invulnerable) return;
-            if (WaveSpawner.DamageMult != 1f) amount *= (BigNumber)WaveSpawner.DamageMult;   // debug
+            if (WaveSpawner.DamageMult != 1f) amount *= WaveSpawner.DamageMult;   // debug
             LastAbsorbed = 0f;
             Vector2 offset = hitPosition - (Vector2)transform.position;
             // A hit at the exact center has no direction, so shields and guard are skipped and the
@@ -681,14 +681,14 @@ namespace Perimetro.Gameplay
                 // Keep is floored at 0.1, so shields and guard together absorb at most 90% of a
                 // hit.
                 LastAbsorbed = 1f - Mathf.Max(0.1f, keep);
-                amount *= (BigNumber)Mathf.Max(0.1f, keep);
+                amount *= Mathf.Max(0.1f, keep);
             }
 
             // Peak cap: a single hit takes at most half the max HP.
-            BigNumber peakCap = MaxHp * (BigNumber)0.5;
+            BigNumber peakCap = MaxHp * 0.5;
             if (amount > peakCap) amount = peakCap;
             // Boss hits scale on a separate base than regular enemies.
-            amount *= (BigNumber)((EnemyManager.Instance != null && EnemyManager.Instance.FindBoss() != null)
+            amount *= ((EnemyManager.Instance != null && EnemyManager.Instance.FindBoss() != null)
                 ? Economy.BossDamageScaleFor(GameState.Instance != null ? GameState.Instance.Wave : 0)
                 : Economy.BaseDamageScale);
             LastHitTime = Time.unscaledTime;
@@ -739,7 +739,7 @@ namespace Perimetro.Gameplay
             Build(Mathf.Clamp(newSides, MinSides, MaxSides));
 
             // Max HP must be recomputed before the saved HP is checked against it.
-            MaxHp = Economy.BaseHp * (BigNumber)GameState.Instance.Mods.BaseHpMult;
+            MaxHp = Economy.BaseHp * GameState.Instance.Mods.BaseHpMult;
             foreach (RunSave.SlotData d in data)
             {
                 // Place rejects out-of-range or already-filled slots, so such entries return null
@@ -770,7 +770,7 @@ namespace Perimetro.Gameplay
             }
             SelectedSlot = 0;
             Build(MinSides);
-            MaxHp = Economy.BaseHp * (BigNumber)GameState.Instance.Mods.BaseHpMult;
+            MaxHp = Economy.BaseHp * GameState.Instance.Mods.BaseHpMult;
             Hp = MaxHp;
             Place(ModuleType.Cannon, 0, BigNumber.Zero);
             SelectNextFreeSlot();

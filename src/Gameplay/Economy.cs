@@ -149,7 +149,7 @@ namespace Perimetro.Gameplay {
 
         public static BigNumber EnemyHp(int wave, int sides) {
             // Boss waves always get pressure 1, so only non-boss waves adjust themselves.
-            return EnemyHpRaw(wave, sides) * (BigNumber)(WaveHpBoost(wave) * DefeatRelief * PressureFor(wave));
+            return EnemyHpRaw(wave, sides) * (WaveHpBoost(wave) * DefeatRelief * PressureFor(wave));
         }
 
         // Presión por fase: el multiplicador de vida de cada tipo de fase (no de
@@ -209,7 +209,7 @@ namespace Perimetro.Gameplay {
         // Vida base: crece un 6% por oleada y escala con la fuerza de los lados.
         public static BigNumber EnemyHpRaw(int wave, int sides) {
             // A triangle at wave 1 has 4 × 3 = 12 HP, a hexagon at wave 11 has 24 × 1.06^10 ≈ 43.
-            return BigNumber.Pow((BigNumber)EnemyHpGrowth, wave - 1) * (BigNumber)(4.0 * SideStrength(sides));
+            return BigNumber.Pow(EnemyHpGrowth, wave - 1) * (4.0 * SideStrength(sides));
         }
         public static double WaveHpBoost(int wave) { return WaveHpBoost(wave, WaveSpawner.KindFor(wave)); }
         public static double WaveHpBoost(int wave, WaveSpawner.WaveKind k) {
@@ -239,18 +239,18 @@ namespace Perimetro.Gameplay {
         // La recompensa crece con la fuerza de los lados y un 6% por oleada.
         public static BigNumber EnemyReward(int wave, int sides) {
             // A triangle at wave 1 pays 3.
-            return BigNumber.Pow((BigNumber)RewardGrowth, wave - 1) * (BigNumber)SideStrength(sides);
+            return BigNumber.Pow(RewardGrowth, wave - 1) * SideStrength(sides);
         }
         public static BigNumber EnemyContactDamage(int wave, int sides) {
             // One percent of base HP per side, counting at most ten sides: a triangle hits for 3,
             // ten or more sides hit for 10.
-            return BaseHp * (BigNumber)(0.01 * System.Math.Min(sides, 10));
+            return BaseHp * (0.01 * System.Math.Min(sides, 10));
         }
         /// <summary>
         /// Base HP is tied to CampaignLastWave, so changing that constant also rescales all contact
         /// and boss shot damage.
         /// </summary>
-        public static BigNumber BaseHp { get { return (BigNumber)CampaignLastWave; } }
+        public static BigNumber BaseHp { get { return CampaignLastWave; } }
         // Cada diez oleadas hay un jefe.
         public static bool IsBossWave(int wave) { return wave >= BossEvery && wave % BossEvery == 0; }
         public static int WaveEnemyCount(int wave) {
@@ -268,7 +268,7 @@ namespace Perimetro.Gameplay {
             if (wave >= BossEvery && wave <= 50 && wave % BossEvery == 0) return new BigNumber(FixedBossHp[wave / BossEvery - 1] * DefeatRelief);
             // A partir de ahí: vida de hexágono por la potencia tardía, el
             // multiplicador de jefe, la decena y el perfil.
-            BigNumber raw = EnemyHpRaw(wave, 6) * (BigNumber)(DefeatRelief * LatePower(wave) * BossHpMult * Mathf.Max(1, wave / 10)
+            BigNumber raw = EnemyHpRaw(wave, 6) * (DefeatRelief * LatePower(wave) * BossHpMult * Mathf.Max(1, wave / 10)
                 * BossProfileFor(wave).HpMult);
             // Ningún jefe vale menos que el círculo (100.000).
             BigNumber floor = new BigNumber(CircleHp);
@@ -396,7 +396,7 @@ namespace Perimetro.Gameplay {
 
         public static BigNumber BossReward(int wave) {
             // Wave 10 gives 1.06^9 × 6 × 40 ≈ 405.
-            BigNumber reward = EnemyReward(wave, 6) * (BigNumber)(BossRewardMult * Mathf.Max(1, wave / 10));
+            BigNumber reward = EnemyReward(wave, 6) * (BossRewardMult * Mathf.Max(1, wave / 10));
             // From wave 20 on, a boss pays twice LevelUpNeed, so the catch-up branch below is
             // reached only at wave 10.
             if (wave >= IncomeFrom) return new BigNumber(BossRewardWaves * LevelUpNeed(wave) * IncomeScale);
@@ -409,7 +409,7 @@ namespace Perimetro.Gameplay {
         /// <summary>
         /// A hexagon's contact of 6 times 3 gives 18.
         /// </summary>
-        public static BigNumber BossContact(int wave) { return EnemyContactDamage(wave, 6) * (BigNumber)BossContactMult; }
+        public static BigNumber BossContact(int wave) { return EnemyContactDamage(wave, 6) * BossContactMult; }
 
         public static double ShieldHpMultFor(string bossKey) {
             // Exact string match, so it must equal the profile Key.
@@ -428,16 +428,16 @@ namespace Perimetro.Gameplay {
 
         // Daño de un proyectil del jefe: el contacto de un hexágono por el
         // multiplicador del perfil.
-        public static BigNumber BossShot(int wave, BossProfile p) { return EnemyContactDamage(wave, 6) * (BigNumber)p.ShotMult; }
+        public static BigNumber BossShot(int wave, BossProfile p) { return EnemyContactDamage(wave, 6) * p.ShotMult; }
 
         public static BigNumber CannonDamage(int level) {
-            return (BigNumber)4.5 * BigNumber.Pow((BigNumber)CannonDamageGrowth, level);
+            return 4.5 * BigNumber.Pow(CannonDamageGrowth, level);
         }
         public static BigNumber LaserDps(int level) {
-            return (BigNumber)LaserBaseDps * BigNumber.Pow((BigNumber)CannonDamageGrowth, level);
+            return LaserBaseDps * BigNumber.Pow(CannonDamageGrowth, level);
         }
         public static BigNumber CollectorIncome(int level) {
-            return (BigNumber)0.8 * BigNumber.Pow((BigNumber)CollectorGrowth, level);
+            return 0.8 * BigNumber.Pow(CollectorGrowth, level);
         }
         public static float ShieldAbsorption(int level, float synergy, float treeMod) {
             // Level 3 with both modifiers at 1 gives 0.88. Level 4 would give 0.94 and is capped
@@ -470,7 +470,7 @@ namespace Perimetro.Gameplay {
         }
 
         public static BigNumber MortarDamage(int level) {
-            return (BigNumber)8 * BigNumber.Pow((BigNumber)CannonDamageGrowth, level);
+            return 8 * BigNumber.Pow(CannonDamageGrowth, level);
         }
         public static float MortarBlastRadius(int level, float mult) {
             // Growth stops at level 14 (1.3 + 0.7 = 2.0). mult applies after the cap, so the
@@ -486,18 +486,18 @@ namespace Perimetro.Gameplay {
             float mult = GameState.Instance != null ? GameState.Instance.Mods.ModuleCostMult : 1f;
             // Each owned copy multiplies the price by 4: base 25 with two owned costs 400, rounded
             // up.
-            return ((BigNumber)(ModuleBase[(int)type] * mult) * BigNumber.Pow((BigNumber)RepeatCostGrowth, owned)).Ceil();
+            return ((ModuleBase[(int)type] * mult) * BigNumber.Pow(RepeatCostGrowth, owned)).Ceil();
         }
         public static BigNumber UpgradeCost(ModuleType type, int level) {
             // Level 10 at multiplier 1 costs 10 × 1.15^10 ≈ 40.46, rounded up to 41.
-            return ((BigNumber)(10.0 * UpgradeMult[(int)type]) * BigNumber.Pow((BigNumber)CostGrowth, level)).Ceil();
+            return ((10.0 * UpgradeMult[(int)type]) * BigNumber.Pow(CostGrowth, level)).Ceil();
         }
         public static BigNumber SideCost(int sides) {
-            return ((BigNumber)150 * BigNumber.Pow((BigNumber)6, sides - 3)).Ceil();
+            return (150 * BigNumber.Pow(6, sides - 3)).Ceil();
         }
         public static BigNumber Refund(BigNumber paid) {
             // Rounded down, so paying 41 refunds 24.
-            return (paid * (BigNumber)RefundRate).Floor();
+            return (paid * RefundRate).Floor();
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace Perimetro.Gameplay
             {
                 pos = spot,
                 at = Time.time + Economy.MortarFlight,
-                damage = Economy.MortarDamage(Level) * (BigNumber)(Syn.Damage * mods.MortarDamage),
+                damage = Economy.MortarDamage(Level) * (Syn.Damage * mods.MortarDamage),
                 loot = Syn.Loot,
                 radius = BlastRadius
             });
@@ -141,7 +141,7 @@ namespace Perimetro.Gameplay
                 float rr = s.radius + e.radius * 0.5f;
                 if (((Vector2)e.t.position - s.pos).sqrMagnitude > rr * rr) continue;
                 EnemyManager.Src = 2; // mortar
-                em.Damage(e, e.boss ? s.damage * (BigNumber)Economy.MortarBossMult : e.ranged == 3 ? s.damage * (BigNumber)2d : s.damage, s.loot, false); // bosses and ranged type 3 take double
+                em.Damage(e, e.boss ? s.damage * Economy.MortarBossMult : e.ranged == 3 ? s.damage * 2d : s.damage, s.loot, false); // bosses and ranged type 3 take double
             }
             Marker(s.pos, s.radius, 0.3f, false);
             Sfx.PlayGame(SfxId.MortarBlast, 0.55f, true);

@@ -83,7 +83,7 @@ namespace Perimetro.Gameplay
                     // comes back into this manager.
                     Release(o, i);
                     // 4% of the current max HP.
-                    bse.TakeDamage(Economy.BaseHp * (BigNumber)DamagePct, p);
+                    bse.TakeDamage(Economy.BaseHp * DamagePct, p);
                     continue;
                 }
                 // The 0.001 floor avoids dividing by zero when the orb sits on the base centre.

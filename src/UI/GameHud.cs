@@ -96,7 +96,7 @@ namespace Perimetro.UI
         string popupValues = "";
         public const int MaxSpeed = 10;
         bool stickLatch;   // gatillo digital del stick de la torreta (mando)
-        const float ScreenMargin = 70f;
+        const float DpadIconSize = 70f;
         // ---- Popups persistentes con seen-list ----
         const string SeenKey = "perimetro.seen.intros";
         string popupSig = "";
@@ -295,7 +295,7 @@ namespace Perimetro.UI
             padPickHint = UiKit.Rect("PadPickHint", pt);
             UiKit.Place(padPickHint, new Vector2(0, 1), new Vector2(0, 1), new Vector2(0, 1),
                 new Vector2(BuildGap, -364 - KeyTypes.Length * CostRowH), new Vector2(500, 78));
-            BuildDpadIcon(padPickHint, ScreenMargin);
+            BuildDpadIcon(padPickHint, DpadIconSize);
             Text pickLabel = UiKit.LocLabel(padPickHint, "PickLabel", "hud.pickmodule", 28,
                 TextAnchor.MiddleLeft, Palette.Reward);
             UiKit.Outlined(pickLabel, 1.7f);

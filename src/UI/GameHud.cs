@@ -582,9 +582,9 @@ namespace Perimetro.UI
         {
             BaseController b = BaseController.Instance;
             // Six sides is the cap. The sides label and the side bar use the same limit.
-            if (b.Sides >= 6)
+            if (b.Sides >= BaseController.MaxSides)
             {
-                NotifyText(string.Format(Loc.T("shop.sidesmax"), 6));
+                NotifyText(string.Format(Loc.T("shop.sidesmax"), BaseController.MaxSides));
                 return;
             }
             if (!GameState.Instance.TrySpend(Economy.SideCost(b.Sides)))
@@ -606,7 +606,7 @@ namespace Perimetro.UI
                 : InputHints.T("hud.hint.speed"));
 
             // Compra de lado en su barra propia, coste ámbar o rojo según fondos.
-            bool sideAvail = !Blocking && b.Sides < 6;
+            bool sideAvail = !Blocking && b.Sides < BaseController.MaxSides;
             if (sideBar.gameObject.activeSelf != sideAvail)
                 sideBar.gameObject.SetActive(sideAvail);
             if (sideAvail)
@@ -717,7 +717,7 @@ namespace Perimetro.UI
             hpFill.anchorMax = new Vector2(fill, 1);
             hpFillImage.color = fill < 0.3f ? Palette.Danger : UiTheme.Ice;
             baseText.text = Loc.T("hud.base") + " " + b.Hp + " / " + b.MaxHp;
-            sides.text = Loc.T("hud.sides") + " " + b.Sides + " / " + 6;
+            sides.text = Loc.T("hud.sides") + " " + b.Sides + " / " + BaseController.MaxSides;
             // Ranura seleccionada y su pieza.
             faceBar.SetMarkup(Loc.T("build.side") + " " + (b.SelectedSlot + 1) + ": " + FaceInfo(b));
             SlotModule sel = b.ModuleAt(b.SelectedSlot);

@@ -106,7 +106,7 @@ namespace Perimetro.UI
         /// Any shape with 48 or more sides uses the circle name.
         /// </summary>
         static string EnemyName(int sides) => Perimetro.Core.Loc.T("enemy.name." +
-            (sides >= 48 ? "circle" : sides.ToString()));
+            (sides >= Economy.CircleSides ? "circle" : sides.ToString()));
 
         void OnDestroy()
         {
@@ -863,9 +863,9 @@ namespace Perimetro.UI
             int plSides = Mathf.Max(3, WaveSpawner.MaxSidesFor(next));
             // Wave 50 introduces the circle, which uses 48 sides so that EnemyName picks the
             // circle name.
-            bool circle = next == 50;
+            bool circle = next == Economy.FinalBossWave;
             // Enemigo visible: el mayor de la oleada, o el círculo.
-            int visSides = circle ? 48 : WaveSpawner.MaxSidesFor(next);
+            int visSides = circle ? Economy.CircleSides : WaveSpawner.MaxSidesFor(next);
             // The enemy counts as new when the next wave's largest shape has more sides than the
             // current wave's.
             bool enemyNew = circle || visSides > WaveSpawner.MaxSidesFor(cur);

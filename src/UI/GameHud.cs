@@ -936,7 +936,7 @@ namespace Perimetro.UI
                             parts.Add(head);   // recordatorio del rasgo que estrena esta oleada
                     }
                 // Bloqueadores: solo en oleadas de un lado, antes de los orbitales.
-                if (WaveSpawner.BlockersFor(next) > 0 && next < 81
+                if (WaveSpawner.BlockersFor(next) > 0 && next < WaveSpawner.OrbitalFirstWave
                     && WaveSpawner.KindFor(next) == WaveSpawner.WaveKind.OneSide
                     && FreeIntro("blocker"))
                 {
@@ -944,13 +944,13 @@ namespace Perimetro.UI
                         + "\n" + Loc.T("blocker.desc"));
                     icons.Add(new PopupWindow.IconSpec(6, WaveSpawner.BlockerColor));
                 }
-                if (next >= 81 && FreeIntro("orbital"))
+                if (next >= WaveSpawner.OrbitalFirstWave && FreeIntro("orbital"))
                 {
                     parts.Add(string.Format(Loc.T("hud.newtrait"), Loc.T("orbital.name"))
                         + "\n" + Loc.T("orbital.desc"));
                     icons.Add(new PopupWindow.IconSpec(6, WaveSpawner.OrbitalColor));
                 }
-                if (next >= 91 && FreeIntro("minelayer"))
+                if (next >= WaveSpawner.MinelayerFirstWave && FreeIntro("minelayer"))
                 {
                     parts.Add(string.Format(Loc.T("hud.newtrait"), Loc.T("minelayer.name"))
                         + "\n" + Loc.T("minelayer.desc"));

@@ -959,8 +959,8 @@ namespace Perimetro.UI
                 // Oleada élite: aviso con su nombre.
                 if (WaveSpawner.IsEliteWave(next))
                 {
-                    int en = WaveSpawner.EliteKindFor(next);
-                    parts.Add(string.Format(Loc.T("hud.next.elite"), Loc.T("elite.name." + en)));
+                    int eliteKind = WaveSpawner.EliteKindFor(next);
+                    parts.Add(string.Format(Loc.T("hud.next.elite"), Loc.T("elite.name." + eliteKind)));
                 }
             }
 

@@ -1054,7 +1054,6 @@ namespace Perimetro.UI
                     statsParts.Add(Loc.T("hud.sum.kills") + "\n" + Loc.T("hud.sum.lanes")
                         + "\n" + Loc.T("hud.sum.coins")
                         + "\n" + Loc.T("hud.sum.damage"));
-                    var statsCol = statsParts;
                     // One value per label line of statsParts and in the same order. Adding a label
                     // means adding a value here.
                     popupValues = gs.KillsThisWave + "\n" + preview.Lanes + "\n" + gs.EarnedThisWave
@@ -1088,7 +1087,7 @@ namespace Perimetro.UI
                     // Sin columna derecha (sin previsión ni tarjetas) vuelve al diseño de una columna.
                     if (string.IsNullOrEmpty(popupCols.Right) && popupCols.CardTitles == null)
                         popupCols = null;
-                    body = statsCol[0];
+                    body = statsParts[0];
                     break;
             }
         }
@@ -1096,9 +1095,8 @@ namespace Perimetro.UI
         void UpdateHint(GameState gs, WaveSpawner spawner)
         {
             // Operaciones globales. Cargar/Ajustes quedan disponibles en Pausa.
-            var globals = new List<string>();
-            globals.Add(InputHints.T("hud.hint.shop"));
-            var hints = globals;
+            var hints = new List<string>();
+            hints.Add(InputHints.T("hud.hint.shop"));
             if (GameModes.IsEndless)
                 hints.Add(InputHints.T("hud.hint.ascend"));
             if (GameModes.TreeAllowed)

@@ -1006,7 +1006,7 @@ namespace Perimetro.UI
                     title = string.Format(Loc.T("hud.boss"), Loc.T("boss.name." + bName));
                     color = Palette.Danger;
                     // Vida del jefe con el multiplicador de prestigio.
-                    BigNumber hp = Economy.BossHp(gs.Wave) * (BigNumber)(double)Prestige.EnemyHpMult;
+                    BigNumber hp = Economy.BossHp(gs.Wave) * (BigNumber)Prestige.EnemyHpMult;
                     body = string.Format(Loc.T("hud.boss.sub"),
                         hp.ToWholeString(), Loc.T("boss.desc." + bName)).Replace("\n", "\n\n");
                     footer = cont;

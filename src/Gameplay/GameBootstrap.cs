@@ -309,7 +309,7 @@ namespace Perimetro.Gameplay
                     var e = act[i];
                     if (e.elite == 2)
                     {
-                        float r = 4.47f;
+                        float r = EnemyManager.HealRadius;
                         // fills and heals always grow together, so index h addresses a matching
                         // fill and edge. The fill at -4 draws below the edge at -3.
                         if (h == heals.Count) { fills.Add(Make(transform, "HealArea", Shapes.Polygon(Segments), HealFill, -4)); heals.Add(Make(transform, "HealRing", Shapes.Ring(Segments, 0.955f), HealEdge, -3)); }
@@ -320,7 +320,7 @@ namespace Perimetro.Gameplay
                     else if (e.trait == 2)   // Shielder
                     {
                         if (s == shields.Count) shields.Add(Make(transform, "ShielderRing", Shapes.Ring(Segments, 0.965f), ShieldEdge, -3));
-                        Put(shields[s++], e.t.position, 3.5f);
+                        Put(shields[s++], e.t.position, EnemyManager.ShielderRadius);
                     }
                 }
             }

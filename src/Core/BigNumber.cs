@@ -5,7 +5,7 @@ namespace Perimetro.Core
 {
     /// <summary>
     /// Numérico de precisión extendida (mantisa × 10^exponent) para sobrevivir a la
-    /// masa del Núcleo en prestigios tardíos sin llegar a Infinity (ver FUNDAMENTOS §4).
+    /// masa del Núcleo en prestigios tardíos sin llegar a Infinity.
     /// La mantisa en double da ~15–16 cifras significativas; el exponente, rango Int32.
     /// </summary>
     [Serializable]

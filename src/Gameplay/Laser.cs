@@ -148,8 +148,8 @@ namespace Perimetro.Gameplay
             float desired = aim;
             if (target != null)
             {
-                Vector2 dt2 = (Vector2)target.t.position - origin;
-                desired = Mathf.Atan2(dt2.y, dt2.x) * Mathf.Rad2Deg;
+                Vector2 toTarget = (Vector2)target.t.position - origin;
+                desired = Mathf.Atan2(toTarget.y, toTarget.x) * Mathf.Rad2Deg;
                 // Aim only moves while there is a target; with none it holds its last angle.
                 aim = Mathf.MoveTowardsAngle(aim, desired, TurnSpeed * dt);
             }
@@ -178,7 +178,7 @@ namespace Perimetro.Gameplay
             Sfx.PlayGame(SfxId.LaserTick, 0.25f);
             // One tick deals a tenth of a second's worth of dps.
             BigNumber dps = Economy.LaserDps(Level) * (BigNumber)(Syn.Damage * mods.LaserDps * TickTime);
-            Vector2 d2 = Dir(aim);
+            Vector2 beamDir = Dir(aim);
             // Hits every enemy CROSSING the ray up to `reach` — within the width band — not just a
             // blob's center.
             List<Enemy> list = EnemyManager.Instance.Active;
@@ -190,9 +190,9 @@ namespace Perimetro.Gameplay
                 Vector2 p = (Vector2)e.t.position;
                 // Clamping to the segment measures enemies behind the emitter from the origin and
                 // enemies past the reach from the tip.
-                float s = Mathf.Clamp(Vector2.Dot(p - origin, d2), 0f, reach);
+                float s = Mathf.Clamp(Vector2.Dot(p - origin, beamDir), 0f, reach);
                 // Uses the unpulsed width, so the hit band does not pulse with the visuals.
-                if ((p - (origin + d2 * s)).magnitude <= e.radius + width * 0.5f)
+                if ((p - (origin + beamDir * s)).magnitude <= e.radius + width * 0.5f)
                 {
                     EnemyManager.Src = 1; // lasers
                     EnemyManager.Instance.Damage(e, dps, Syn.Loot, false);

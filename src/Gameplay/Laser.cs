@@ -187,7 +187,7 @@ namespace Perimetro.Gameplay
             for (int i = list.Count - 1; i >= 0; i--)
             {
                 Enemy e = list[i];
-                Vector2 p = (Vector2)e.t.position;
+                Vector2 p = e.t.position;
                 // Clamping to the segment measures enemies behind the emitter from the origin and
                 // enemies past the reach from the tip.
                 float s = Mathf.Clamp(Vector2.Dot(p - origin, beamDir), 0f, reach);

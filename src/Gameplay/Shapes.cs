@@ -113,8 +113,7 @@ namespace Perimetro.Gameplay
             // own material.
             if (areaMaterials.TryGetValue(color, out cached) && cached != null) return cached;
 
-            var mat = new Material(Material(Tint.Danger)) { name = "Area" };
-            cached = mat;
+            cached = new Material(Material(Tint.Danger)) { name = "Area" };
             cached.color = color;
             areaMaterials[color] = cached;
             return cached;

@@ -177,7 +177,7 @@ namespace Perimetro.Gameplay
             tickTimer += TickTime;
             Sfx.PlayGame(SfxId.LaserTick, 0.25f);
             // One tick deals a tenth of a second's worth of dps.
-            BigNumber dps = Economy.LaserDps(Level) * (BigNumber)(Syn.Damage * mods.LaserDps * TickTime);
+            BigNumber dps = Economy.LaserDps(Level) * (Syn.Damage * mods.LaserDps * TickTime);
             Vector2 beamDir = Dir(aim);
             // Hits every enemy CROSSING the ray up to `reach` — within the width band — not just a
             // blob's center.

@@ -969,7 +969,7 @@ namespace Perimetro.UI
                 // HP is shown divided by DefeatRelief, with a floor of 0.01 so a zero value never
                 // divides by zero. For example, a relief of 0.5 shows double HP.
                 string hp = ((circle ? Economy.BossHp(next) : Economy.EnemyHp(next, visSides))
-                    * (BigNumber)(1.0 / Math.Max(0.01, Economy.DefeatRelief))).ToWholeString();
+                    * (1.0 / Math.Max(0.01, Economy.DefeatRelief))).ToWholeString();
                 float sp = circle ? 0.75f : Economy.EnemySpeed(visSides);
                 string dg = (circle ? Economy.BossContact(next) : Economy.EnemyContactDamage(next, visSides)).ToWholeString();
                 parts.Add(Loc.T("hud.newenemy.title") + ": " + EnemyName(visSides) + "\n"
@@ -1006,7 +1006,7 @@ namespace Perimetro.UI
                     title = string.Format(Loc.T("hud.boss"), Loc.T("boss.name." + bName));
                     color = Palette.Danger;
                     // Vida del jefe con el multiplicador de prestigio.
-                    BigNumber hp = Economy.BossHp(gs.Wave) * (BigNumber)Prestige.EnemyHpMult;
+                    BigNumber hp = Economy.BossHp(gs.Wave) * Prestige.EnemyHpMult;
                     body = string.Format(Loc.T("hud.boss.sub"),
                         hp.ToWholeString(), Loc.T("boss.desc." + bName)).Replace("\n", "\n\n");
                     footer = cont;

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Perimetro.Gameplay
 {
     /// <summary>
-    /// The polygonal base: 3‚Äì6 module slots. A hit reduces HP (the contact point
+    /// The polygonal base: 3–6 module slots. A hit reduces HP (the contact point
     /// decides which slot was hit); 0 HP triggers the result.
     /// </summary>
     public class BaseController : MonoBehaviour
@@ -20,7 +20,7 @@ namespace Perimetro.Gameplay
         public float Radius = 2.0f;
         public BigNumber Hp { get; private set; }
         public BigNumber MaxHp { get; private set; }
-        /// <summary>Distance from the center to the edge where enemies are detoured ‚Äî
+        /// <summary>Distance from the center to the edge where enemies are detoured —
         /// the "hole" in the polygon.</summary>
         public float ContactRadius => Radius;
         /// <summary>
@@ -29,7 +29,7 @@ namespace Perimetro.Gameplay
         public float LastHitTime = -100f;
         public event System.Action Defeated;
         public int SelectedSlot { get; private set; }
-        // The last hit's absorption (0..1) and damage ‚Äî shown in the Run panel (debug).
+        // The last hit's absorption (0..1) and damage — shown in the Run panel (debug).
         public bool Invulnerable;           // tests: the base doesn't take damage
         public float LastAbsorbed;
         // Final damage of the last hit, after all reductions.
@@ -50,7 +50,7 @@ namespace Perimetro.Gameplay
         /// </summary>
         private float rotT = 1f;
         private float rotOffset;
-        private float rotFrac = 1f;          // fraction of the pie revealed at the last redraw (1‚Üí0)
+        private float rotFrac = 1f;          // fraction of the pie revealed at the last redraw (1→0)
         private bool rotReady = true;        // at the last redraw: roulette available or cooldown
         private Mesh rotPie;
         private MeshRenderer selectorRend;   // the free-slot top marker (blinking)
@@ -63,7 +63,7 @@ namespace Perimetro.Gameplay
 
         // Per-frame refreshes only when the value changes.
         private int selBlinkStep = -1;   // 13 blink levels
-        private int hpStep = -1;         // 25 levels pie red‚Üígreen
+        private int hpStep = -1;         // 25 levels pie red→green
 
         private static readonly Color SelDim = new Color(0.85f, 0.62f, 0.02f, 0.75f);
         private static readonly Color SelBright = new Color(1f, 0.96f, 0.45f, 1f);
@@ -120,11 +120,11 @@ namespace Perimetro.Gameplay
             modulesRoot.SetParent(transform, false);
             Build(MinSides);
             // Slot 0 gets the Cannon, so SelectNextFreeSlot then moves the selection to slot 1.
-            Place(ModuleType.Cannon, 0, BigNumber.Zero);   // starting module ‚Äî doesn't cost coins
+            Place(ModuleType.Cannon, 0, BigNumber.Zero);   // starting module — doesn't cost coins
             SelectNextFreeSlot();
         }
 
-        /// <summary>Recalculates max HP with the multiplier ‚Äî the missing HP stays
+        /// <summary>Recalculates max HP with the multiplier — the missing HP stays
         /// the same (for bonus changes mid-run).</summary>
         public void RefreshMaxHp()
         {
@@ -263,7 +263,7 @@ namespace Perimetro.Gameplay
                 sectorFills[i] = fill;
             }
             // Counters: a TextMesh in each block, placed along its bisector toward the
-            // center ‚Äî shown/hidden in RefreshSectors.
+            // center — shown/hidden in RefreshSectors.
             sectorLevels = new TextMesh[Sides];
             for (int i = 0; i < Sides; i++)
             {
@@ -286,7 +286,7 @@ namespace Perimetro.Gameplay
                 {
                     // Copies 0–7 and 8–15 reuse the same 8 directions. The first ring sits at
                     // 0.026 and the second at 0.013.
-                    float a = o % 8 * Mathf.PI / 4f;        // 8 directions, 45¬∞ apart
+                    float a = o % 8 * Mathf.PI / 4f;        // 8 directions, 45° apart
                     GameObject outlineGo = new GameObject("Outline" + o, typeof(TextMesh));
                     outlineGo.transform.SetParent(labelGo.transform, false);
                     outlineGo.transform.localPosition = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f) * (o < 8 ? 0.026f : 0.013f);
@@ -312,7 +312,7 @@ namespace Perimetro.Gameplay
                 MeshRenderer d = Shapes.CreateObject("Sector" + i, Shapes.Barrel(), Tint.Shape, 2, body);
                 // The barrel points along its local Y axis, so subtract 90° to aim it at the
                 // corner angle.
-                d.transform.localRotation = Quaternion.Euler(0f, 0f, angle - 90f);                 // barrel's Y axis ‚Üí angle
+                d.transform.localRotation = Quaternion.Euler(0f, 0f, angle - 90f);                 // barrel's Y axis → angle
                 d.transform.localScale = new Vector3(0.05f, Radius * 0.9f, 1f);
             }
 
@@ -344,7 +344,7 @@ namespace Perimetro.Gameplay
         // Roulette pie radius, relative to the base radius.
         private float RotPieRadius => Radius * 0.14f;
 
-        /// <summary>Circular section from the top (angle 90¬∞) turning clockwise ‚Äî
+        /// <summary>Circular section from the top (angle 90°) turning clockwise —
         /// the portion of the cooldown ring that remains.</summary>
         private static Mesh PieMesh(Mesh mesh, float frac, float r)
         {
@@ -414,7 +414,7 @@ namespace Perimetro.Gameplay
         {
             if (hpCore == null || MaxHp <= BigNumber.Zero) return;
             // 25 discrete colors. At half HP, step = round(0.5 × 24) = 12.
-            int step = Mathf.RoundToInt(Mathf.Clamp01((float)(Hp / MaxHp).ToDouble()) * 24f); // 0..24 (red‚Üígreen)
+            int step = Mathf.RoundToInt(Mathf.Clamp01((float)(Hp / MaxHp).ToDouble()) * 24f); // 0..24 (red→green)
             if (step == hpStep) return;
             hpStep = step;
             hpCore.sharedMaterial = Shapes.AreaMaterial(HpColor(step / 24f));
@@ -429,7 +429,7 @@ namespace Perimetro.Gameplay
             // that has been destroyed.
             int key = sides * 10 + i;
             if (selectorMeshes.TryGetValue(key, out Mesh cached) && cached != null) return cached;
-            // The slot's corners, at 90¬∞ + 360¬∞¬∑i/sides and at the next one.
+            // The slot's corners, at 90° + 360°·i/sides and at the next one.
             float a1 = (90f + 360f * i / sides) * Mathf.Deg2Rad;
             float a2 = (90f + 360f * (i + 1) / sides) * Mathf.Deg2Rad;
             Vector3[] flat = { Vector3.zero, new Vector3(Mathf.Cos(a1), Mathf.Sin(a1), 0f), new Vector3(Mathf.Cos(a2), Mathf.Sin(a2), 0f) };
@@ -456,8 +456,8 @@ namespace Perimetro.Gameplay
 
         private static Material JammedFill => Shapes.AreaMaterial(new Color(0.85f, 0.12f, 0.12f, 1f));  // sector hit by EMP
 
-        /// <summary>Triangle mesh for sector i, between the corners at 90¬∞ + 360¬∞¬∑i/sides and
-        /// the next one ‚Äî the face's color fill between the two separators. Cached per (sides, i).</summary>
+        /// <summary>Triangle mesh for sector i, between the corners at 90° + 360°·i/sides and
+        /// the next one — the face's color fill between the two separators. Cached per (sides, i).</summary>
         public static Mesh SectorMesh(int sides, int i)
         {
             // Same key scheme and destroyed-mesh check as the selector cache.
@@ -515,7 +515,7 @@ namespace Perimetro.Gameplay
         }
 
         /// <summary>Local angle (degrees, CCW) of slot i's face bisector, before the body's
-        /// rotation ‚Äî between the corners at 90¬∞ + 360¬∞¬∑i/sides and the next one.</summary>
+        /// rotation — between the corners at 90° + 360°·i/sides and the next one.</summary>
         public float SlotAngleDegrees(int i) => 90f + 360f * i / Sides + 180f / Sides;
 
         private void MoveSelector()

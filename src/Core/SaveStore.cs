@@ -10,7 +10,7 @@ namespace Perimetro.Core
     /// comprobación.
     /// </summary>
     /// <remarks>
-    /// Tres cosas que faltaban y las tres van aquí:
+    /// Tres cosas van aquí:
     /// 1) escritura atómica (temporal + sustitución): un corte a media escritura dejaba
     ///    antes un fichero a medias que no abría, mientras el juego jugaba sin noticia;
     /// 2) suma de comprobación: un fichero tocado o a medias se descarta entero y se

@@ -724,7 +724,7 @@ namespace Perimetro.Gameplay
                     }
                     break;
                 case Phase.Clearing:
-                    // The respite starts as soon as the wave ends - now WITHOUT the base restoring;
+                    // The respite starts as soon as the wave ends, without the base restoring;
                     // the regen is earned between waves.
                     if (EnemyManager.Instance.Active.Count == 0)
                     {

@@ -63,11 +63,11 @@ namespace Perimetro.Gameplay
 
         private void Tick(float dt)
         {
-            BaseController bse = BaseController.Instance;
-            if (bse == null) return;
-            Vector2 to = bse.transform.position;
+            BaseController bc = BaseController.Instance;
+            if (bc == null) return;
+            Vector2 to = bc.transform.position;
             // Contact counts 0.33 units (0.6 of Size) beyond the base's contact radius.
-            float hit = bse.ContactRadius + Size * 0.6f;
+            float hit = bc.ContactRadius + Size * 0.6f;
             for (int i = live.Count - 1; i >= 0; i--)
             {
                 // Skips indices that no longer exist if live shrank by more than one this pass,
@@ -83,7 +83,7 @@ namespace Perimetro.Gameplay
                     // comes back into this manager.
                     Release(o, i);
                     // 4% of the current max HP.
-                    bse.TakeDamage(Economy.BaseHp * DamagePct, p);
+                    bc.TakeDamage(Economy.BaseHp * DamagePct, p);
                     continue;
                 }
                 // The 0.001 floor avoids dividing by zero when the orb sits on the base centre.
